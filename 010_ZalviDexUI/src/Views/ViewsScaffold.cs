@@ -9,6 +9,14 @@ namespace ZalviDex.UI.Views
         }
     }
 
+    public class SurfaceWindow : Window
+    {
+        public SurfaceWindow()
+        {
+            Classes.Add("zalvidex-surface");
+        }
+    }
+
     public class PageView : Border
     {
         public PageView()
