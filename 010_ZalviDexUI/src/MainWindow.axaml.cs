@@ -1,6 +1,8 @@
 using Avalonia.Controls;
 using Avalonia.Layout;
 using ZalviDex.Common;
+using ZalviDex.UI.Services;
+using ZalviDex.UI.ViewModels;
 using ZalviDex.UI.Views;
 using ZalviDex.UI.Views.Dialogs;
 
@@ -27,6 +29,23 @@ namespace ZalviDex.UI
                 $"Confirmation dialog returned {await new ConfirmationDialog("Confirm", "Do you want to continue?").ShowDialog<bool>(this)}"));
             AddCommand("Open image choice dialog", async () => DebugHelper.WriteLine(
                 $"Open image choice dialog returned {await new OpenImageChoiceDialog().ShowDialog<OpenImageChoice>(this)}"));
+            AddCommand("QR code generator", () => ShowTool(new QrCodeGeneratorDialog
+            {
+                DataContext = UiViewModelFactoryAccessor.GetRequired().CreateQrCodeGeneratorViewModel()
+            }));
+            AddCommand("Image splitter", () =>
+            {
+                var window = new ImageSplitterWindow();
+                window.Initialize(new ImageSplitterViewModel());
+                return ShowTool(window);
+            });
+            AddCommand("Image analyzer", () =>
+            {
+                var window = new ImageAnalyzerWindow();
+                window.Initialize(UiViewModelFactoryAccessor.GetRequired().CreateImageAnalyzerViewModel());
+                return ShowTool(window);
+            });
+            AddCommand("Index folder", () => ShowTool(new IndexFolderView()));
             PageList.SelectedIndex = 0;
         }
 
@@ -38,6 +57,12 @@ namespace ZalviDex.UI
             button.Click += async (_, _) => await run();
             CommandPanel.Children.Add(button);
             return button;
+        }
+
+        private Task ShowTool(Window window)
+        {
+            window.Show(this);
+            return Task.CompletedTask;
         }
 
         private void OnPageSelected(object? sender, SelectionChangedEventArgs e)

@@ -1,6 +1,7 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
+using Avalonia.Platform.Storage;
 using UIViewModels = ZalviDex.UI.ViewModels;
 
 namespace ZalviDex.UI.Views

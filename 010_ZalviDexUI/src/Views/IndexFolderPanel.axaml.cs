@@ -5,7 +5,7 @@ using System;
 
 namespace ZalviDex.UI.Views;
 
-public class IndexFolderPanel : UserControl
+public partial class IndexFolderPanel : UserControl
 {
     private IndexFolderViewModel? _viewModel;
 
