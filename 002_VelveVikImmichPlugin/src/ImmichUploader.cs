@@ -20,7 +20,7 @@ namespace VelveVik.Immich.Plugin;
     AuthInfoUrl = "https://api.immich.app/endpoints/search/uploadAsset",
     VersionInfoUrl = "https://api.immich.app/endpoints/server/getVersion",
     ImageResource = "avares://VelveVik.Immich.Plugin/Resources/immich.png")]
-public sealed class ImmichUploader : Uploader, IUploaderConfigWindow
+public sealed class ImmichUploader : Uploader, IUploaderConfigWindow, IUploaderConfigSettings
 {
     // This must keep the same property names and tag as the view model's envelope so clipboard
     // JSON is interchangeable.
@@ -181,7 +181,7 @@ public sealed class ImmichUploader : Uploader, IUploaderConfigWindow
     }
 
     // Returns null when no settings window is open.
-    private string? GetConfigSettingsJson()
+    public string? GetConfigSettingsJson()
     {
         if (_configViewModel == null)
         {
@@ -198,7 +198,7 @@ public sealed class ImmichUploader : Uploader, IUploaderConfigWindow
     }
 
     // Empty, malformed or wrongly tagged JSON is ignored without any message.
-    private void SetConfigSettingsJson(string? json)
+    public void SetConfigSettingsJson(string? json)
     {
         if (string.IsNullOrWhiteSpace(json))
         {

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using ZalviDex.Common;
+using ZalviDex.Core.Uploaders;
 
 namespace ZalviDex.UI
 {
@@ -15,6 +16,7 @@ namespace ZalviDex.UI
         public override void OnFrameworkInitializationCompleted()
         {
             DebugHelper.WriteLine($"{AppResources.ProductNameWithVersion} started.");
+            UploadService.Instance.Load(Path.Combine(AppContext.BaseDirectory, "Plugins"));
             if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             {
                 desktop.MainWindow = new MainWindow();

@@ -27,6 +27,7 @@ namespace ZalviDex.UI
                 $"Confirmation dialog returned {await new ConfirmationDialog("Confirm", "Do you want to continue?").ShowDialog<bool>(this)}"));
             AddCommand("Open image choice dialog", async () => DebugHelper.WriteLine(
                 $"Open image choice dialog returned {await new OpenImageChoiceDialog().ShowDialog<OpenImageChoice>(this)}"));
+            AddUploaderCommands();
             PageList.SelectedIndex = 0;
         }
 

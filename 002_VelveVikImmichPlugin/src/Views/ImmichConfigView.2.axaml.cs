@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -425,10 +426,10 @@ public partial class ImmichConfigView : UserControl
             }
         };
         banner.Classes.Add("statusBanner");
-        // The "!!" prefix negates the bound value twice, turning StatusMessage into a boolean: a
+        // The converter turns StatusMessage into a boolean: a
         // null or empty message hides the whole banner, including the clear-credentials button, so
         // that button is only reachable while some status text is shown.
-        banner[!Visual.IsVisibleProperty] = new Binding("!!StatusMessage");
+        banner[!Visual.IsVisibleProperty] = new Binding("StatusMessage") { Converter = StringConverters.IsNotNullOrEmpty };
         return banner;
     }
 

@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Markup.Xaml;
 
 namespace VelveVik.Immich.Plugin.Views
 {
@@ -7,13 +6,13 @@ namespace VelveVik.Immich.Plugin.Views
     {
         public ImmichConfigView()
         {
-            // Loads the markup layout; named controls are unavailable until this runs.
+            // Builds the layout in code; its controls are unavailable until this runs.
             InitializeComponent();
         }
 
         private void InitializeComponent()
         {
-            AvaloniaXamlLoader.Load(this);
+            BuildLayout();
         }
     }
 }
