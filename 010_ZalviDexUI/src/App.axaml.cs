@@ -3,6 +3,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using ZalviDex.Common;
 using ZalviDex.UI.Services;
+using ZalviDex.Core.Uploaders;
 
 namespace ZalviDex.UI
 {
@@ -17,6 +18,7 @@ namespace ZalviDex.UI
         {
             DebugHelper.WriteLine($"{AppResources.ProductNameWithVersion} started.");
             UiViewModelFactoryAccessor.Register(new UiViewModelFactory(new DialogService()));
+            UploadService.Instance.Load(Path.Combine(AppContext.BaseDirectory, "Plugins"));
             if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             {
                 desktop.MainWindow = new MainWindow();

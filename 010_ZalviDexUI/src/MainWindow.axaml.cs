@@ -46,6 +46,7 @@ namespace ZalviDex.UI
                 return ShowTool(window);
             });
             AddCommand("Index folder", () => ShowTool(new IndexFolderView()));
+            AddUploaderCommands();
             PageList.SelectedIndex = 0;
         }
 
