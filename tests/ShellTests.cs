@@ -20,7 +20,9 @@ namespace ZalviDex.Tests
             var host = window.FindControl<ContentControl>("PageHost")!;
             var expected = new Dictionary<string, Type>
             {
+                ["Settings"] = typeof(SettingsView),
                 ["Tools"] = typeof(ToolsView),
+                ["Debug"] = typeof(DebugView),
                 ["About"] = typeof(AboutView),
                 ["Theme showcase"] = typeof(ThemeShowcaseView),
             };

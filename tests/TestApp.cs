@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Headless;
 using ZalviDex.Common;
+using ZalviDex.Core;
 
 [assembly: AvaloniaTestApplication(typeof(ZalviDex.Tests.TestApp))]
 
@@ -16,6 +17,7 @@ namespace ZalviDex.Tests
         public static AppBuilder BuildAvaloniaApp()
         {
             DebugHelper.LogFolder = Path.Combine(TempRoot, "Logs");
+            SettingsManager.PersonalFolder = TempRoot;
             return AppBuilder.Configure<ZalviDex.UI.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
         }
     }

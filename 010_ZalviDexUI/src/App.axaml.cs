@@ -2,6 +2,10 @@ using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using ZalviDex.Common;
+using ZalviDex.Core;
+using ZalviDex.Platform.Abstractions;
+using ZalviDex.RegionCapture;
+using ZalviDex.UI.Services;
 
 namespace ZalviDex.UI
 {
@@ -14,6 +18,12 @@ namespace ZalviDex.UI
 
         public override void OnFrameworkInitializationCompleted()
         {
+            // Settings and platform services come before any view model is built.
+            DebugHelper.LogFolder = Path.Combine(SettingsManager.PersonalFolder, "Logs");
+            SecretStore.Folder = SettingsManager.PersonalFolder;
+            SettingsManager.LoadSettings();
+            PlatformServices.Runtime = new AvaloniaPlatformRuntime();
+            PlatformServices.Interactive = new InteractiveRegionSelectorService();
             DebugHelper.WriteLine($"{AppResources.ProductNameWithVersion} started.");
             if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             {

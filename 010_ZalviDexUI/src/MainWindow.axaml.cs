@@ -14,7 +14,9 @@ namespace ZalviDex.UI
     {
         private readonly List<(string Title, Func<Control> Create)> _pages = new()
         {
+            ("Settings", () => new SettingsView()),
             ("Tools", () => new ToolsView()),
+            ("Debug", () => new DebugView()),
             ("About", () => new AboutView()),
             ("Theme showcase", () => new ThemeShowcaseView()),
         };

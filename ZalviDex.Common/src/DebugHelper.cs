@@ -13,7 +13,7 @@ namespace ZalviDex.Common
         /// Folder of the log file; startup points it into the personal folder.
         /// </summary>
         public static string LogFolder { get; set; } = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppResources.AppName, "Logs");
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), AppResources.AppName, "Logs");
 
         public static string LogFilePath => Path.Combine(LogFolder, $"{AppResources.AppName}-Log-{DateTime.Now:yyyy-MM}.txt");
 

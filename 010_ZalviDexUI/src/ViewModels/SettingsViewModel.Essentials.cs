@@ -11,16 +11,9 @@ using Material.Icons;
 using SkiaSharp;
 using ZalviDex.Common;
 using ZalviDex.Core;
-using ZalviDex.Core.ActionsRunner;
-using ZalviDex.Core.Hotkeys;
 using ZalviDex.Core.Managers;
-using ZalviDex.Core.Tasks;
 using ZalviDex.Platform.Abstractions;
 using ZalviDex.RegionCapture;
-using ZalviDex.UI.Controls;
-using ZalviDex.UI.Controls.SettingsSections.Advanced;
-using ZalviDex.UpdateLocker;
-using AvaloniaColorHelpers = ZalviDex.UI.Helpers.AvaloniaColorHelpers;
 
 namespace ZalviDex.UI.ViewModels
 {

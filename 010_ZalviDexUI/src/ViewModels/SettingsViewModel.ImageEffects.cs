@@ -10,16 +10,9 @@ using SkiaSharp;
 using ZalviDex.Common;
 using ZalviDex.Core;
 using ZalviDex.Core.Managers;
-using ZalviDex.Core.Services;
 using ZalviDex.Platform.Abstractions;
 using ZalviDex.RegionCapture;
-using ZalviDex.UI.Binding;
-using ZalviDex.UI.Controls;
-using ZalviDex.UI.Dialogs;
 using ZalviDex.UI.Services;
-using ZalviDex.UI.Services.Notifications;
-using ZalviDex.UI.ViewModels.ImageEffects;
-using ZalviDex.UI.Views.ImageEffects;
 
 namespace ZalviDex.UI.ViewModels
 {

@@ -1,8 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ZalviDex.Core.ActionsRunner;
-using ZalviDex.Core.Services;
-using ZalviDex.UI.Subscriptions;
 
 namespace ZalviDex.UI.ViewModels
 {

@@ -1,0 +1,19 @@
+namespace ZalviDex.Core
+{
+    /// <summary>
+    /// Settings of one task (the defaults in ApplicationConfig, or one workflow's own).
+    /// </summary>
+    public class TaskSettings
+    {
+        public AfterUploadTasks AfterUploadJob { get; set; } = AfterUploadTasks.CopyURLToClipboard;
+
+        public SendToBatchExecutionPolicy SendToBatchPolicy { get; set; } = SendToBatchExecutionPolicy.OpenAllImmediately;
+
+        public SendToFolderPolicy SendToFolderPolicy { get; set; } = SendToFolderPolicy.DoNotExpandFolders;
+
+        /// <summary>
+        /// The send-to action remembered per selection kind, so the prompt is skipped next time.
+        /// </summary>
+        public Dictionary<SendToRememberScope, SendToAction> RememberedSendToActions { get; set; } = new();
+    }
+}

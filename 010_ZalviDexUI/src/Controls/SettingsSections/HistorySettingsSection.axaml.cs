@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace ZalviDex.UI.Controls.SettingsSections
+{
+    public partial class HistorySettingsSection : UserControl
+    {
+        public HistorySettingsSection()
+        {
+            InitializeComponent();
+        }
+    }
+}
