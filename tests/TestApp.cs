@@ -4,6 +4,8 @@ using ZalviDex.Common;
 using ZalviDex.Core;
 
 [assembly: AvaloniaTestApplication(typeof(ZalviDex.Tests.TestApp))]
+// The settings, the personal folder and the upload service are process-wide, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ZalviDex.Tests
 {

@@ -36,8 +36,8 @@ namespace ZalviDex.Tests
             Assert.Contains(DebugHelper.Lines, line => line.Contains("Uploader plugins loaded: Immich"));
             var window = new MainWindow();
             window.Show();
-            var settingsButton = window.GetLogicalDescendants().OfType<Button>().Single(b => (string?)b.Content == "Immich settings...");
-            Assert.Contains(window.GetLogicalDescendants().OfType<Button>(), b => (string?)b.Content == "Upload file...");
+            var settingsButton = window.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "Immich settings...");
+            Assert.Contains(window.GetLogicalDescendants().OfType<Button>(), b => b.Content as string == "Upload file...");
 
             // The destination and its settings window: what the window holds on close goes back into the destination.
             settingsButton.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
@@ -62,6 +62,7 @@ namespace ZalviDex.Tests
             Assert.Equal(content, await Http.GetByteArrayAsync(result.URL));
             var album = (await GetJsonAsync("albums?albumName=Screens")).Single();
             Assert.Equal(result.URL.Split('/').Last(), (string?)album["assets"]![0]!["id"]);
+            Assert.Contains(result.URL, File.ReadAllText(Path.Combine(SettingsManager.PersonalFolder, "History.json")));
         }
 
         [AvaloniaFact]
@@ -193,6 +194,8 @@ namespace ZalviDex.Tests
         {
             var root = Directory.CreateTempSubdirectory("zalvidex-uploads-").FullName;
             SettingsManager.PersonalFolder = Path.Combine(root, "Personal");
+            SettingsManager.Settings.ProxyMethod = ProxyMethod.None;
+            SettingsManager.ApplyProxySettings();
             var pluginFolder = Directory.CreateDirectory(Path.Combine(root, "Plugins", "Immich")).FullName;
             File.Copy(typeof(ImmichUploader).Assembly.Location, Path.Combine(pluginFolder, "VelveVik.Immich.Plugin.dll"));
             UploadService.Instance.Load(Path.Combine(root, "Plugins"));

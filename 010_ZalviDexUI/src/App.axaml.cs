@@ -2,8 +2,11 @@ using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using ZalviDex.Common;
-using ZalviDex.UI.Services;
+using ZalviDex.Core;
 using ZalviDex.Core.Uploaders;
+using ZalviDex.Platform.Abstractions;
+using ZalviDex.RegionCapture;
+using ZalviDex.UI.Services;
 
 namespace ZalviDex.UI
 {
@@ -16,6 +19,12 @@ namespace ZalviDex.UI
 
         public override void OnFrameworkInitializationCompleted()
         {
+            // Settings and platform services come before any view model is built.
+            DebugHelper.LogFolder = Path.Combine(SettingsManager.PersonalFolder, "Logs");
+            SecretStore.Folder = SettingsManager.PersonalFolder;
+            SettingsManager.LoadSettings();
+            PlatformServices.Runtime = new AvaloniaPlatformRuntime();
+            PlatformServices.Interactive = new InteractiveRegionSelectorService();
             DebugHelper.WriteLine($"{AppResources.ProductNameWithVersion} started.");
             UiViewModelFactoryAccessor.Register(new UiViewModelFactory(new DialogService()));
             UploadService.Instance.Load(Path.Combine(AppContext.BaseDirectory, "Plugins"));

@@ -16,10 +16,15 @@ namespace ZalviDex.UI
     {
         private readonly List<(string Title, Func<Control> Create)> _pages = new()
         {
+            ("Settings", () => new SettingsView()),
             ("Tools", () => new ToolsView()),
+            ("Debug", () => new DebugView()),
             ("About", () => new AboutView()),
             ("Theme showcase", () => new ThemeShowcaseView()),
         };
+
+        // Each page is built on its first visit and kept, so its view model lives as long as the window.
+        private readonly Dictionary<int, Control> _createdPages = new();
 
         public MainWindow()
         {
@@ -70,7 +75,12 @@ namespace ZalviDex.UI
         {
             if (PageList.SelectedIndex >= 0)
             {
-                PageHost.Content = _pages[PageList.SelectedIndex].Create();
+                int index = PageList.SelectedIndex;
+                if (!_createdPages.TryGetValue(index, out var page))
+                {
+                    page = _createdPages[index] = _pages[index].Create();
+                }
+                PageHost.Content = page;
             }
         }
     }

@@ -2,6 +2,7 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using ZalviDex.Common;
+using ZalviDex.History;
 using ZalviDex.UploaderPluginSdk;
 using ZalviDex.Uploaders.PluginSdk;
 using ZalviDex.Uploaders.PluginSdk.Platform;
@@ -147,6 +148,10 @@ namespace ZalviDex.Core.Uploaders
                 }
 
                 DebugHelper.WriteLine(result.IsSuccess ? $"Upload finished: {result.URL}" : $"Upload failed: {result.Response}");
+                if (result.IsSuccess)
+                {
+                    HistoryManager.Instance.AddHistoryItem(new HistoryItem { FilePath = filePath, URL = result.URL, DateTime = DateTime.Now });
+                }
                 return result;
             });
         }
