@@ -14,6 +14,7 @@ using ZalviDex.Core;
 using ZalviDex.Core.Managers;
 using ZalviDex.Platform.Abstractions;
 using ZalviDex.RegionCapture;
+using ZalviDex.UI.Controls;
 
 namespace ZalviDex.UI.ViewModels
 {

@@ -12,6 +12,7 @@ using ZalviDex.Core;
 using ZalviDex.Core.Managers;
 using ZalviDex.Platform.Abstractions;
 using ZalviDex.RegionCapture;
+using ZalviDex.UI.Controls;
 using ZalviDex.UI.Services;
 
 namespace ZalviDex.UI.ViewModels

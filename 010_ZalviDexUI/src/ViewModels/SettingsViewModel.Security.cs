@@ -9,7 +9,9 @@ using CommunityToolkit.Mvvm.Input;
 using ZalviDex.Common;
 using ZalviDex.Core;
 using ZalviDex.History;
+using ZalviDex.Indexer;
 using ZalviDex.Platform.Abstractions;
+using ZalviDex.UI.Controls;
 using ZalviDex.UI.Services;
 
 namespace ZalviDex.UI.ViewModels
