@@ -64,9 +64,6 @@ namespace ZalviDex.Tests
                     File.SetUnixFileMode(SecretStore.FilePath, (UnixFileMode)Convert.ToInt32("644", 8));
                     Assert.StartsWith("Warning", SecretStore.Describe().Status);
                 }
-                Assert.True(SecretStore.Remove("immich.apiKey"));
-                Assert.False(SecretStore.Remove("immich.apiKey"));
-                Assert.Null(SecretStore.Get("immich.apiKey"));
 
                 File.WriteAllText(SecretStore.FilePath, "{ broken");
                 Assert.StartsWith("Unreadable", SecretStore.Describe().Status);

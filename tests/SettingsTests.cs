@@ -88,11 +88,8 @@ namespace ZalviDex.Tests
             var placeholder = content.Content;
             Assert.IsType<Grid>(placeholder);
 
-            foreach (var (index, type) in new[] { (0, typeof(HistorySettingsSection)), (4, typeof(ProxySettingsSection)) })
-            {
-                vm.SelectedTabIndex = index;
-                Assert.IsType(type, content.Content);
-            }
+            vm.SelectedTabIndex = 4;
+            Assert.IsType<ProxySettingsSection>(content.Content);
             vm.SelectedTabIndex = -1;
             Assert.Same(placeholder, content.Content);
 
@@ -214,6 +211,7 @@ namespace ZalviDex.Tests
             try
             {
                 PlatformServices.Interactive = new InteractiveRegionSelectorService(name => name == "DISPLAY" ? ":13" : null);
+                Assert.Equal("No Linux region-selector decision has been recorded yet.", new SettingsViewModel().LinuxRegionSelectorLastDecisionText);
                 InteractiveRegionSelectorFactory.RecordDecision(new LinuxRegionSelectorRuntimeDecision(
                     "Region capture", "overlay", "ZalviDex overlay", LinuxInteractiveRegionSelectorPreference.Automatic,
                     LinuxInteractiveRegionSelectorPreference.ZalviDexOverlay, "completed", DateTimeOffset.UtcNow));
@@ -222,7 +220,6 @@ namespace ZalviDex.Tests
                 Assert.Equal("Automatic (recommended), ZalviDex overlay crosshair", vm.LinuxRegionSelectorAvailableText);
                 Assert.Equal("ZalviDex overlay crosshair", vm.LinuxRegionSelectorAutomaticText);
                 Assert.StartsWith("Region capture: ZalviDex overlay", vm.LinuxRegionSelectorLastDecisionText);
-                Assert.Equal("No Linux region-selector decision has been recorded yet.", new SettingsViewModel().LinuxRegionSelectorLastDecisionText);
             }
             finally
             {

@@ -28,7 +28,7 @@ namespace ZalviDex.Tests
             };
             foreach (var (title, type) in expected)
             {
-                list.SelectedIndex = window.PageTitles.ToList().IndexOf(title);
+                list.SelectedItem = title;
                 Assert.IsType(type, host.Content);
             }
             Assert.Equal("ZalviDex", window.Title);

@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Headless;
-using ZalviDex.Common;
 using ZalviDex.Core;
 
 [assembly: AvaloniaTestApplication(typeof(ZalviDex.Tests.TestApp))]
@@ -18,7 +17,6 @@ namespace ZalviDex.Tests
 
         public static AppBuilder BuildAvaloniaApp()
         {
-            DebugHelper.LogFolder = Path.Combine(TempRoot, "Logs");
             SettingsManager.PersonalFolder = Path.Combine(TempRoot, "Personal");
             return AppBuilder.Configure<ZalviDex.UI.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
         }

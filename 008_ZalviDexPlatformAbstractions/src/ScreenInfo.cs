@@ -7,10 +7,7 @@ namespace ZalviDex.Platform.Abstractions
     /// </summary>
     public class ScreenInfo
     {
-        public string DeviceName { get; set; } = string.Empty;
         public Rectangle Bounds { get; set; }
         public Rectangle WorkingArea { get; set; }
-        public bool IsPrimary { get; set; }
-        public double Scaling { get; set; } = 1.0;
     }
 }

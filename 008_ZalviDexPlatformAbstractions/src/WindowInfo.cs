@@ -9,10 +9,6 @@ namespace ZalviDex.Platform.Abstractions
     {
         public nint Handle { get; set; }
         public string Title { get; set; } = string.Empty;
-        public string ClassName { get; set; } = string.Empty;
         public Rectangle Bounds { get; set; }
-        public uint ProcessId { get; set; }
-        public bool IsVisible { get; set; }
-        public bool IsMinimized { get; set; }
     }
 }

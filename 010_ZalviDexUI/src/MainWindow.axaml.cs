@@ -55,14 +55,11 @@ namespace ZalviDex.UI
             PageList.SelectedIndex = 0;
         }
 
-        public IReadOnlyList<string> PageTitles => _pages.Select(page => page.Title).ToList();
-
-        public Button AddCommand(string title, Func<Task> run)
+        public void AddCommand(string title, Func<Task> run)
         {
             var button = new Button { Content = title, HorizontalAlignment = HorizontalAlignment.Stretch };
             button.Click += async (_, _) => await run();
             CommandPanel.Children.Add(button);
-            return button;
         }
 
         private Task ShowTool(Window window)

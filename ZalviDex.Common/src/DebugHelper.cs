@@ -46,7 +46,7 @@ namespace ZalviDex.Common
             LineWritten?.Invoke(line);
         }
 
-        public static void WriteException(Exception exception, string message = "Exception")
+        public static void WriteException(Exception exception, string message)
         {
             WriteLine($"{message}:{Environment.NewLine}{exception}");
         }

@@ -37,17 +37,6 @@ namespace ZalviDex.Common
             }
         }
 
-        public static bool Remove(string key)
-        {
-            lock (SyncRoot)
-            {
-                var secrets = Read();
-                if (!secrets.Remove(key)) return false;
-                Write(secrets);
-                return true;
-            }
-        }
-
         /// <summary>
         /// The store's state for the Debug page: whether the file exists, can be read, and is kept from other users.
         /// </summary>

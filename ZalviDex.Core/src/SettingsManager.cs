@@ -12,7 +12,7 @@ namespace ZalviDex.Core
     public static class SettingsManager
     {
         public static string PersonalFolder { get; set; } = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "ZalviDex");
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), AppResources.AppName);
 
         public static string ApplicationConfigFilePath => Path.Combine(PersonalFolder, "ApplicationConfig.json");
 

@@ -1,6 +1,5 @@
 using Avalonia.Input.Platform;
 using Avalonia.Threading;
-using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZalviDex.Common;
 using ZalviDex.Core;
@@ -16,16 +15,16 @@ namespace ZalviDex.UI.ViewModels
         public DebugViewModel()
         {
             DebugHelper.LineWritten += _ => Dispatcher.UIThread.Post(() => OnPropertyChanged(nameof(LogContent)));
-            RefreshSecretStore();
+            (SecretStoreStatus, SecretStoreDetails) = SecretStore.Describe();
         }
 
         public string LogContent => string.Join(Environment.NewLine, DebugHelper.Lines);
 
         public string SecretStoreBackend => SecretStore.Backend;
 
-        [ObservableProperty] private string _secretStoreStatus = string.Empty;
+        public string SecretStoreStatus { get; }
 
-        [ObservableProperty] private string _secretStoreDetails = string.Empty;
+        public string SecretStoreDetails { get; }
 
         [RelayCommand]
         private void OpenLogsFolder() => ShellHelper.OpenFolder(DebugHelper.LogFolder);
@@ -57,11 +56,6 @@ namespace ZalviDex.UI.ViewModels
         {
             var result = await UploadService.Instance.UploadFileAsync(DebugHelper.LogFilePath);
             DebugHelper.WriteLine(result.IsSuccess ? $"Log uploaded: {result.URL}" : $"Log upload failed: {result.Response}");
-        }
-
-        private void RefreshSecretStore()
-        {
-            (SecretStoreStatus, SecretStoreDetails) = SecretStore.Describe();
         }
     }
 }

@@ -206,7 +206,7 @@ namespace ZalviDex.UI.ViewModels
         }
 
         /// <summary>
-        /// The save-folder choices depend on whether this PC's folder is a destination; the view re-reads them.
+        /// Makes the view re-read the save folder and the custom path after the settings changed.
         /// </summary>
         private void RefreshImageExplorerItems()
         {

@@ -11,15 +11,16 @@ namespace ZalviDex.RegionCapture
 
         public static void RecordDecision(LinuxRegionSelectorRuntimeDecision decision)
         {
-            Interlocked.Exchange(ref _lastDecision, decision);
+            _lastDecision = decision;
         }
 
         /// <summary>
-        /// Returns the last recorded decision and clears it; null when none was recorded since.
+        /// Returns the last recorded decision, or null when none was recorded. It is not cleared: the settings page
+        /// builds two view models (the shared Instance and its own), and both show it.
         /// </summary>
         public static Task<LinuxRegionSelectorRuntimeDecision?> TakeLastDecisionAsync()
         {
-            return Task.FromResult(Interlocked.Exchange(ref _lastDecision, null));
+            return Task.FromResult(_lastDecision);
         }
     }
 }

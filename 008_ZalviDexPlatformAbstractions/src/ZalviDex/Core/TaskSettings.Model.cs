@@ -1,7 +1,7 @@
 namespace ZalviDex.Core
 {
     /// <summary>
-    /// Settings of one task (the defaults in ApplicationConfig, or one workflow's own).
+    /// Settings of one task (a workflow's or a hotkey's).
     /// </summary>
     public class TaskSettings
     {
