@@ -7,7 +7,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using SkiaSharp;
-using ZalviDex.Core;
+using VelveVik.Immich.Plugin.Settings;
 using ZalviDex.Indexer;
 using ZalviDex.UI;
 using ZalviDex.UI.Services;
@@ -215,7 +215,7 @@ namespace ZalviDex.Tests
         [AvaloniaFact]
         public async Task IndexFolder_CopySaveOpenInBrowserUpload()
         {
-            SettingsManager.PersonalFolder = Directory.CreateTempSubdirectory("zalvidex-personal-").FullName;
+            await UploaderTests.UseStandInDestinationAsync(new ImmichUploaderSettingsSnapshot());
             var dialogs = new FakeDialogService { SavePath = TempFile("index.html") };
             var vm = new IndexFolderViewModel(dialogs, new IndexerSettings(), false) { FolderPath = MakeTree() };
             await vm.GenerateCommand.ExecuteAsync(null);
@@ -230,13 +230,15 @@ namespace ZalviDex.Tests
             Assert.Equal(vm.PreviewText, File.ReadAllText(dialogs.LaunchedPath!));
 
             await vm.UploadCommand.ExecuteAsync(null);
-            Assert.True(vm.StatusMessage.StartsWith("Uploaded: ") || vm.ErrorMessage.StartsWith("Upload failed: "));
+            Assert.StartsWith("Uploaded: ", vm.StatusMessage);
+            Assert.Equal(vm.PreviewText, await UploaderTests.Http.GetStringAsync(vm.StatusMessage["Uploaded: ".Length..]));
         }
 
         [AvaloniaFact]
         public async Task IndexFolder_NoFolderMissingFolderEmptyFolderAndCancel()
         {
-            var vm = new IndexFolderViewModel(new FakeDialogService(), new IndexerSettings { Output = IndexerOutput.Txt, AddFooter = false }, true);
+            var settings = new IndexerSettings { Output = IndexerOutput.Txt, AddFooter = false };
+            var vm = new IndexFolderViewModel(new FakeDialogService(), settings, true);
             Assert.False(vm.IsSaveVisible || vm.IsUploadVisible);
             await vm.GenerateCommand.ExecuteAsync(null);
             Assert.Equal("Select a folder to index.", vm.ErrorMessage);
@@ -250,7 +252,7 @@ namespace ZalviDex.Tests
             Assert.False(vm.HasError);
             Assert.Equal($"{Path.GetFileName(vm.FolderPath)} [0 B]", vm.PreviewText.Trim());
 
-            Assert.Throws<OperationCanceledException>(() => FolderIndexer.Index(vm.FolderPath, vm.Settings, new CancellationToken(true)));
+            Assert.Throws<OperationCanceledException>(() => FolderIndexer.Index(vm.FolderPath, settings, new CancellationToken(true)));
         }
 
         /// <summary>root: a.txt, b.cs, sub/c.txt, sub/deep/d.txt, .hidden/x.txt.</summary>

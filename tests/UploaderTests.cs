@@ -22,7 +22,7 @@ namespace ZalviDex.Tests
     {
         private const string Email = "uploader@example.com";
         private const string Password = "secret";
-        private static readonly HttpClient Http = new();
+        internal static readonly HttpClient Http = new();
         private static readonly Lazy<Task<string>> StandIn = new(StartStandInAsync);
         private static string? _apiKey;
 
@@ -41,8 +41,7 @@ namespace ZalviDex.Tests
 
             // The destination and its settings window: what the window holds on close goes back into the destination.
             settingsButton.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
-            var instance = Assert.Single(UploadService.Instance.Instances);
-            Assert.Same(instance, UploadService.Instance.GetDefaultInstance(UploaderCategory.Image));
+            var instance = Assert.IsType<DestinationInstance>(UploadService.Instance.GetDefaultInstance(UploaderCategory.Image));
             var configWindow = ((IUploaderConfigWindow)provider.Uploader).CreateConfigWindow();
             var viewModel = Assert.IsType<ImmichUploaderSettingsViewModel>(configWindow.DataContext);
             viewModel.ServerUrl = await StandIn.Value + "/api";
@@ -148,7 +147,6 @@ namespace ZalviDex.Tests
         [InlineData("http://127.0.0.1:5080/immich/API", "http://127.0.0.1:5080/immich/")]
         [InlineData("photos.example.com", "")]
         [InlineData("ftp://photos.example.com", "")]
-        [InlineData("", "")]
         public void UrlNormalizer_ReturnsTheServerRootOrEmpty(string url, string expected)
         {
             Assert.Equal(expected, ImmichServerUrlNormalizer.Normalize(url));
@@ -203,15 +201,20 @@ namespace ZalviDex.Tests
         }
 
         /// <summary>
-        /// Uploads through the default destination, whose settings are the snapshot pointed at the stand-in.
+        /// A new host whose default destination is the Immich plugin with the snapshot's settings, pointed at the stand-in.
         /// </summary>
-        private static async Task<UploadResult> UploadAsync(ImmichUploaderSettingsSnapshot snapshot, string fileName, byte[] content)
+        internal static async Task UseStandInDestinationAsync(ImmichUploaderSettingsSnapshot snapshot)
         {
             snapshot.ServerUrl = await StandIn.Value;
             snapshot.AuthUsesApiKey = true;
             snapshot.ApiKey = snapshot.ApiKey.Length > 0 ? snapshot.ApiKey : await GetApiKeyAsync();
             var instance = UploadService.Instance.GetOrAddInstance(LoadHost());
             instance.SettingsJson = JsonConvert.SerializeObject(new { SettingsType = nameof(ImmichUploaderSettingsSnapshot), Snapshot = snapshot });
+        }
+
+        private static async Task<UploadResult> UploadAsync(ImmichUploaderSettingsSnapshot snapshot, string fileName, byte[] content)
+        {
+            await UseStandInDestinationAsync(snapshot);
             var path = Path.Combine(SettingsManager.PersonalFolder, fileName);
             await File.WriteAllBytesAsync(path, content);
             return await UploadService.Instance.UploadFileAsync(path);

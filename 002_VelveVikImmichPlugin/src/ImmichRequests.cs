@@ -1,3 +1,5 @@
+// A shared link's album is an album response.
+global using ImmichSharedLinkAlbumResponse = VelveVik.Immich.Plugin.ImmichAlbumResponse;
 using System.Net;
 using Newtonsoft.Json;
 
@@ -33,7 +35,6 @@ internal static class ImmichFinalStates
         [JsonProperty("id")]
         public string assetId { get; set; } = string.Empty;
 
-        [JsonProperty("checksum")]
         public string checksum { get; set; } = string.Empty;
     }
 }
@@ -51,12 +52,6 @@ internal sealed class ImmichAlbumResponse
 
     [JsonProperty("assets")]
     public ImmichAssetResponse[]? Assets { get; set; }
-}
-
-internal sealed class ImmichSharedLinkAlbumResponse
-{
-    [JsonProperty("id")]
-    public Guid Id { get; set; }
 }
 
 internal sealed class ImmichSearchResponse

@@ -38,7 +38,7 @@ public sealed class ImmichUploaderSettings
     public string? AlbumName { get; set; }
 
     /// <summary>
-    /// Asset ids of earlier uploads: a JSON array of GUIDs or one GUID.
+    /// Asset ids a visibility upload checks on the server: a JSON array of GUIDs or one GUID.
     /// </summary>
     public string? AlbumConfig { get; set; }
 

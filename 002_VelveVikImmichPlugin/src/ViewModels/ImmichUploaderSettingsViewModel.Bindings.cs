@@ -211,7 +211,7 @@ public partial class ImmichUploaderSettingsViewModel
     [RelayCommand]
     private async Task CreateApiKeyAsync()
     {
-        if (!TryGetServerUrl(out var serverUrl))
+        if (!TryGetServerUrl(out _))
         {
             return;
         }
@@ -220,7 +220,7 @@ public partial class ImmichUploaderSettingsViewModel
         {
             IsBusy = true;
             var keyName = string.IsNullOrWhiteSpace(ApiKeyName) ? Environment.MachineName : ApiKeyName;
-            ApiKey = await CreateClient(serverUrl).CreateApiKeyAsync(keyName);
+            ApiKey = await CreateClient().CreateApiKeyAsync(keyName);
             ApiKeyName = keyName;
             BootstrapPassword = null;
             AuthModeIndex = 1;
@@ -257,7 +257,7 @@ public partial class ImmichUploaderSettingsViewModel
     [RelayCommand]
     private async Task RefreshAlbumsAsync()
     {
-        if (!TryGetServerUrl(out var serverUrl))
+        if (!TryGetServerUrl(out _))
         {
             return;
         }
@@ -266,7 +266,7 @@ public partial class ImmichUploaderSettingsViewModel
         {
             IsBusy = true;
             var albumName = AlbumName;
-            var albums = await CreateClient(serverUrl).GetAlbumsAsync();
+            var albums = await CreateClient().GetAlbumsAsync();
             AvailableAlbums.Clear();
             foreach (var album in albums)
             {
@@ -308,10 +308,8 @@ public partial class ImmichUploaderSettingsViewModel
         return false;
     }
 
-    private ImmichConnectionClient CreateClient() => CreateClient(ImmichServerUrlNormalizer.Normalize(ServerUrl));
-
-    private ImmichConnectionClient CreateClient(string serverUrl) =>
-        new(serverUrl, UsesApiKey, ApiKey, BootstrapEmail, BootstrapPassword);
+    private ImmichConnectionClient CreateClient() =>
+        new(ImmichServerUrlNormalizer.Normalize(ServerUrl), UsesApiKey, ApiKey, BootstrapEmail, BootstrapPassword);
 
     /// <summary>
     /// Copies the window's values into the plugin's stored settings and writes them.

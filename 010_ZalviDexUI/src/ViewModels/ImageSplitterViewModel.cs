@@ -33,7 +33,7 @@ namespace ZalviDex.UI.ViewModels
         public void SetInputFile(string path)
         {
             InputFilePath = path;
-            using var codec = File.Exists(path) ? SKCodec.Create(path) : null;
+            using var codec = SKCodec.Create(path);
             HasImage = codec != null;
             if (codec == null)
             {

@@ -31,10 +31,6 @@ namespace ZalviDex.UI.ViewModels
         private bool _isIndexing;
 
         [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(CanUpload))]
-        private bool _isUploading;
-
-        [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(CanCopy), nameof(CanSave), nameof(CanUpload), nameof(CanOpenInBrowser))]
         private string _previewText = string.Empty;
 
@@ -46,122 +42,122 @@ namespace ZalviDex.UI.ViewModels
         }
 
         /// <summary>The settings this view model edits.</summary>
-        public IndexerSettings Settings { get; }
+        private IndexerSettings Settings { get; }
 
         public IReadOnlyList<IndexerOutput> OutputFormats { get; } = Enum.GetValues<IndexerOutput>();
 
         public IndexerOutput SelectedOutputFormat
         {
             get => Settings.Output;
-            set => SetSetting(Settings.Output, value, v => Settings.Output = v);
+            set => SetProperty(Settings.Output, value, v => Settings.Output = v);
         }
 
         public int MaxDepthLevel
         {
             get => Settings.MaxDepthLevel;
-            set => SetSetting(Settings.MaxDepthLevel, value, v => Settings.MaxDepthLevel = v);
+            set => SetProperty(Settings.MaxDepthLevel, value, v => Settings.MaxDepthLevel = v);
         }
 
         public bool SkipHiddenFolders
         {
             get => Settings.SkipHiddenFolders;
-            set => SetSetting(Settings.SkipHiddenFolders, value, v => Settings.SkipHiddenFolders = v);
+            set => SetProperty(Settings.SkipHiddenFolders, value, v => Settings.SkipHiddenFolders = v);
         }
 
         public bool SkipHiddenFiles
         {
             get => Settings.SkipHiddenFiles;
-            set => SetSetting(Settings.SkipHiddenFiles, value, v => Settings.SkipHiddenFiles = v);
+            set => SetProperty(Settings.SkipHiddenFiles, value, v => Settings.SkipHiddenFiles = v);
         }
 
         public bool SkipFiles
         {
             get => Settings.SkipFiles;
-            set => SetSetting(Settings.SkipFiles, value, v => Settings.SkipFiles = v);
+            set => SetProperty(Settings.SkipFiles, value, v => Settings.SkipFiles = v);
         }
 
         public bool IgnoreEmptyFolders
         {
             get => Settings.IgnoreEmptyFolders;
-            set => SetSetting(Settings.IgnoreEmptyFolders, value, v => Settings.IgnoreEmptyFolders = v);
+            set => SetProperty(Settings.IgnoreEmptyFolders, value, v => Settings.IgnoreEmptyFolders = v);
         }
 
         public bool ShowSizeInfo
         {
             get => Settings.ShowSizeInfo;
-            set => SetSetting(Settings.ShowSizeInfo, value, v => Settings.ShowSizeInfo = v);
+            set => SetProperty(Settings.ShowSizeInfo, value, v => Settings.ShowSizeInfo = v);
         }
 
         public bool UseBinaryUnits
         {
             get => Settings.UseBinaryUnits;
-            set => SetSetting(Settings.UseBinaryUnits, value, v => Settings.UseBinaryUnits = v);
+            set => SetProperty(Settings.UseBinaryUnits, value, v => Settings.UseBinaryUnits = v);
         }
 
         public bool AddFooter
         {
             get => Settings.AddFooter;
-            set => SetSetting(Settings.AddFooter, value, v => Settings.AddFooter = v);
+            set => SetProperty(Settings.AddFooter, value, v => Settings.AddFooter = v);
         }
 
         public string IncludedExtensionsText
         {
             get => Settings.IncludedExtensions;
-            set => SetSetting(Settings.IncludedExtensions, value, v => Settings.IncludedExtensions = v);
+            set => SetProperty(Settings.IncludedExtensions, value, v => Settings.IncludedExtensions = v);
         }
 
         public string ExcludedExtensionsText
         {
             get => Settings.ExcludedExtensions;
-            set => SetSetting(Settings.ExcludedExtensions, value, v => Settings.ExcludedExtensions = v);
+            set => SetProperty(Settings.ExcludedExtensions, value, v => Settings.ExcludedExtensions = v);
         }
 
         public string IndentationText
         {
             get => Settings.IndentationText;
-            set => SetSetting(Settings.IndentationText, value, v => Settings.IndentationText = v);
+            set => SetProperty(Settings.IndentationText, value, v => Settings.IndentationText = v);
         }
 
         public bool AddEmptyLineAfterFolders
         {
             get => Settings.AddEmptyLineAfterFolders;
-            set => SetSetting(Settings.AddEmptyLineAfterFolders, value, v => Settings.AddEmptyLineAfterFolders = v);
+            set => SetProperty(Settings.AddEmptyLineAfterFolders, value, v => Settings.AddEmptyLineAfterFolders = v);
         }
 
         public bool UseCustomCss
         {
             get => Settings.UseCustomCss;
-            set => SetSetting(Settings.UseCustomCss, value, v => Settings.UseCustomCss = v);
+            set => SetProperty(Settings.UseCustomCss, value, v => Settings.UseCustomCss = v);
         }
 
         public string CustomCssFilePath
         {
             get => Settings.CustomCssFilePath;
-            set => SetSetting(Settings.CustomCssFilePath, value, v => Settings.CustomCssFilePath = v);
+            set => SetProperty(Settings.CustomCssFilePath, value, v => Settings.CustomCssFilePath = v);
         }
 
         public bool DisplayPathForSubfolders
         {
             get => Settings.DisplayPathForSubfolders;
-            set => SetSetting(Settings.DisplayPathForSubfolders, value, v => Settings.DisplayPathForSubfolders = v);
+            set => SetProperty(Settings.DisplayPathForSubfolders, value, v => Settings.DisplayPathForSubfolders = v);
         }
 
         public bool LimitDisplayPathToRoot
         {
             get => Settings.LimitDisplayPathToRoot;
-            set => SetSetting(Settings.LimitDisplayPathToRoot, value, v => Settings.LimitDisplayPathToRoot = v);
+            set => SetProperty(Settings.LimitDisplayPathToRoot, value, v => Settings.LimitDisplayPathToRoot = v);
         }
 
         public bool XmlUseAttributes
         {
             get => Settings.XmlUseAttributes;
-            set => SetSetting(Settings.XmlUseAttributes, value, v => Settings.XmlUseAttributes = v);
+            set => SetProperty(Settings.XmlUseAttributes, value, v => Settings.XmlUseAttributes = v);
         }
 
         public bool CreateParseableJson
         {
             get => Settings.CreateParseableJson;
-            set => SetSetting(Settings.CreateParseableJson, value, v => Settings.CreateParseableJson = v);
+            set => SetProperty(Settings.CreateParseableJson, value, v => Settings.CreateParseableJson = v);
         }
 
         public bool HasError => !string.IsNullOrEmpty(ErrorMessage);
@@ -170,7 +166,7 @@ namespace ZalviDex.UI.ViewModels
         public bool CanCancel => IsIndexing;
         public bool CanCopy => PreviewText.Length > 0;
         public bool CanSave => PreviewText.Length > 0;
-        public bool CanUpload => PreviewText.Length > 0 && !IsIndexing && !IsUploading;
+        public bool CanUpload => PreviewText.Length > 0 && !IsIndexing;
         public bool CanOpenInBrowser => PreviewText.Length > 0 && _outputFormat == IndexerOutput.Html;
         public bool IsSaveVisible { get; }
         public bool IsUploadVisible { get; }
@@ -217,7 +213,6 @@ namespace ZalviDex.UI.ViewModels
                 var text = await Task.Run(() => FolderIndexer.Index(folder, settings, cancellation.Token), cancellation.Token);
                 _outputFormat = output;
                 PreviewText = text;
-                OnPropertyChanged(nameof(CanOpenInBrowser));
                 StatusMessage = $"Index of {folder} ({output}) generated in {stopwatch.ElapsedMilliseconds} ms.";
             }
             catch (OperationCanceledException)
@@ -279,23 +274,15 @@ namespace ZalviDex.UI.ViewModels
             {
                 return;
             }
-            IsUploading = true;
-            try
+            var result = await UploadService.Instance.UploadFileAsync(path);
+            if (result.IsSuccess)
             {
-                var result = await UploadService.Instance.UploadFileAsync(path);
-                if (result.IsSuccess)
-                {
-                    StatusMessage = $"Uploaded: {result.URL}";
-                }
-                else
-                {
-                    ErrorMessage = $"Upload failed: {result.Response}";
-                    StatusMessage = "Upload failed.";
-                }
+                StatusMessage = $"Uploaded: {result.URL}";
             }
-            finally
+            else
             {
-                IsUploading = false;
+                ErrorMessage = $"Upload failed: {result.Response}";
+                StatusMessage = "Upload failed.";
             }
         }
 
@@ -326,15 +313,6 @@ namespace ZalviDex.UI.ViewModels
         {
             var name = Path.GetFileName(Path.TrimEndingDirectorySeparator(FolderPath.Trim()));
             return string.IsNullOrEmpty(name) ? "index" : name;
-        }
-
-        private void SetSetting<T>(T current, T value, Action<T> set, [System.Runtime.CompilerServices.CallerMemberName] string? propertyName = null)
-        {
-            if (!EqualityComparer<T>.Default.Equals(current, value))
-            {
-                set(value);
-                OnPropertyChanged(propertyName);
-            }
         }
     }
 }

@@ -8,7 +8,7 @@ namespace ZalviDex.Core.Uploaders
     /// <summary>
     /// A loaded uploader class: its attribute and the one instance the host keeps of it.
     /// </summary>
-    public sealed record UploaderProviderInfo(UploaderProviderAttribute Attribute, Uploader Uploader, string AssemblyPath)
+    public sealed record UploaderProviderInfo(UploaderProviderAttribute Attribute, Uploader Uploader)
     {
         public string Name => Attribute.Name;
     }
@@ -20,18 +20,6 @@ namespace ZalviDex.Core.Uploaders
     /// </summary>
     public static class PluginLoader
     {
-        private static readonly List<string> ProbeFolders = new();
-
-        static PluginLoader()
-        {
-            // A plugin's own dependencies that the host lacks are found beside the plugin.
-            AssemblyLoadContext.Default.Resolving += (context, name) =>
-            {
-                var path = ProbeFolders.Select(folder => Path.Combine(folder, name.Name + ".dll")).FirstOrDefault(File.Exists);
-                return path == null ? null : context.LoadFromAssemblyPath(path);
-            };
-        }
-
         public static IReadOnlyList<UploaderProviderInfo> Load(string pluginsFolder)
         {
             var providers = new List<UploaderProviderInfo>();
@@ -43,11 +31,6 @@ namespace ZalviDex.Core.Uploaders
 
             foreach (var folder in Directory.GetDirectories(pluginsFolder))
             {
-                if (!ProbeFolders.Contains(folder))
-                {
-                    ProbeFolders.Add(folder);
-                }
-
                 foreach (var path in Directory.GetFiles(folder, "*.dll"))
                 {
                     try
@@ -60,7 +43,7 @@ namespace ZalviDex.Core.Uploaders
                             }
 
                             var attribute = type.GetCustomAttribute<UploaderProviderAttribute>()!;
-                            providers.Add(new UploaderProviderInfo(attribute, (Uploader)Activator.CreateInstance(type)!, path));
+                            providers.Add(new UploaderProviderInfo(attribute, (Uploader)Activator.CreateInstance(type)!));
                             DebugHelper.WriteLine($"Plugin loaded: {attribute.Name} ({type.FullName}) from {path}");
                         }
                     }

@@ -37,8 +37,6 @@ namespace ZalviDex.Core.Uploaders
 
         public IReadOnlyList<UploaderProviderInfo> Providers { get; private set; } = Array.Empty<UploaderProviderInfo>();
 
-        public IReadOnlyList<DestinationInstance> Instances => _config.Instances;
-
         private static string DestinationsFilePath => Path.Combine(SettingsManager.PersonalFolder, "Destinations.json");
 
         /// <summary>
