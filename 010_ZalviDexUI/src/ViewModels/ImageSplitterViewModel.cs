@@ -89,7 +89,7 @@ namespace ZalviDex.UI.ViewModels
                         row * bitmap.Height / rows,
                         (column + 1) * bitmap.Width / columns - column * bitmap.Width / columns,
                         (row + 1) * bitmap.Height / rows - row * bitmap.Height / rows);
-                    using var piece = image.Subset(rect);
+                    using var piece = image.Subset(rect) ?? throw new InvalidOperationException($"{input} is too small for {columns} x {rows} pieces.");
                     using var data = piece.Encode(format, 95);
                     using var stream = File.Create(Path.Combine(folder, $"{name}_{row + 1}_{column + 1}{extension}"));
                     data.SaveTo(stream);
