@@ -42,8 +42,8 @@ namespace ZalviDex.Tests
             // The destination and its settings window: what the window holds on close goes back into the destination.
             settingsButton.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
             var instance = Assert.IsType<DestinationInstance>(UploadService.Instance.GetDefaultInstance(UploaderCategory.Image));
-            var configWindow = ((IUploaderConfigWindow)provider.Uploader).CreateConfigWindow();
-            var viewModel = Assert.IsType<ImmichUploaderSettingsViewModel>(configWindow.DataContext);
+            var configWindow = Assert.Single(window.OwnedWindows);
+            var viewModel = Assert.IsType<ImmichUploaderSettingsViewModel>(((ScrollViewer)configWindow.Content!).Content is Control view ? view.DataContext : null);
             viewModel.ServerUrl = await StandIn.Value + "/api";
             configWindow.Close();
             Assert.Contains("\"ServerUrl\": \"" + await StandIn.Value + "/\"", instance.SettingsJson);

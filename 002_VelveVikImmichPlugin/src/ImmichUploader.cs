@@ -20,7 +20,7 @@ namespace VelveVik.Immich.Plugin;
     AuthInfoUrl = "https://api.immich.app/endpoints/search/uploadAsset",
     VersionInfoUrl = "https://api.immich.app/endpoints/server/getVersion",
     ImageResource = "avares://VelveVik.Immich.Plugin/Resources/immich.png")]
-public sealed class ImmichUploader : Uploader, IUploaderConfigWindow, IUploaderConfigSettings
+public sealed class ImmichUploader : Uploader, IUploaderConfigWindow, IUploaderConfigView, IUploaderConfigSettings
 {
     // This must keep the same property names and tag as the view model's envelope so clipboard
     // JSON is interchangeable.
@@ -48,6 +48,39 @@ public sealed class ImmichUploader : Uploader, IUploaderConfigWindow, IUploaderC
             return _configWindow;
         }
 
+        _configWindow = new ImmichConfigWindow
+        {
+            DataContext = CreateConfigViewModel(),
+            ConfigAction = ConfigActionType.OpenAndEdit,
+        };
+        // Clearing both references makes SaveConfigSnapshotAsync a no-op and sends
+        // SetConfigSettingsJson down its settings-only path.
+        _configWindow.Closed += (_, _) =>
+        {
+            _configWindow = null;
+            _configViewModel = null;
+        };
+
+        return _configWindow;
+    }
+
+    // The settings view the host shows in its own window or pane; leaving it clears the view model
+    // reference as closing the window does.
+    public Control CreateConfigView()
+    {
+        var view = new ImmichConfigView { DataContext = CreateConfigViewModel() };
+        view.DetachedFromLogicalTree += (_, _) =>
+        {
+            if (_configViewModel == view.DataContext)
+            {
+                _configViewModel = null;
+            }
+        };
+        return view;
+    }
+
+    private ImmichUploaderSettingsViewModel CreateConfigViewModel()
+    {
         var settings = (ImmichUploaderSettings?)_settings;
         var viewModel = new ImmichUploaderSettingsViewModel
         {
@@ -98,21 +131,7 @@ public sealed class ImmichUploader : Uploader, IUploaderConfigWindow, IUploaderC
         }
 
         _configViewModel = viewModel;
-
-        _configWindow = new ImmichConfigWindow
-        {
-            DataContext = viewModel,
-            ConfigAction = ConfigActionType.OpenAndEdit,
-        };
-        // Clearing both references makes SaveConfigSnapshotAsync a no-op and sends
-        // SetConfigSettingsJson down its settings-only path.
-        _configWindow.Closed += (_, _) =>
-        {
-            _configWindow = null;
-            _configViewModel = null;
-        };
-
-        return _configWindow;
+        return viewModel;
     }
 
     // Copies the open window's values into the stored settings and saves them. Does nothing when

@@ -19,7 +19,7 @@ namespace ZalviDex.UI
             AddCommand("Upload file...", UploadFileAsync);
             _uploadResultText = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(8, 0) };
             CommandPanel.Children.Add(_uploadResultText);
-            foreach (var provider in UploadService.Instance.Providers.Where(provider => provider.Uploader is IUploaderConfigWindow))
+            foreach (var provider in UploadService.Instance.Providers.Where(provider => provider.Uploader is IUploaderConfigView))
             {
                 AddCommand($"{provider.Name} settings...", () => OpenUploaderSettings(provider));
             }
@@ -40,20 +40,20 @@ namespace ZalviDex.UI
         }
 
         /// <summary>
-        /// Opens the settings window of the provider's destination with that destination's settings;
+        /// Opens a window with the provider's settings view, filled with its destination's settings;
         /// closing it stores them back into the destination and the plugin's settings.
         /// </summary>
         private Task OpenUploaderSettings(UploaderProviderInfo provider)
         {
             var instance = UploadService.Instance.GetOrAddInstance(provider);
-            var window = ((IUploaderConfigWindow)provider.Uploader).CreateConfigWindow();
-            if (window.IsVisible)
-            {
-                window.Activate();
-                return Task.CompletedTask;
-            }
-
             UploadService.Instance.ImportInstanceSettings(instance);
+            var window = new Window
+            {
+                Title = $"{provider.Name} settings",
+                Width = 1000,
+                Height = 760,
+                Content = new ScrollViewer { Content = ((IUploaderConfigView)provider.Uploader).CreateConfigView() }
+            };
             window.Closing += (_, _) => UploadService.Instance.ExportInstanceSettings(instance);
             window.Closed += (_, _) => UploadService.Instance.ImportInstanceSettings(instance);
             window.Show(this);

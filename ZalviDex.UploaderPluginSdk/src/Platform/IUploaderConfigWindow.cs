@@ -11,6 +11,16 @@ namespace ZalviDex.Uploaders.PluginSdk.Platform
     }
 
     /// <summary>
+    /// An uploader with a settings view, which the host shows in its own window or pane. The view is bound to the
+    /// uploader's current settings; while it is shown, <see cref="IUploaderConfigSettings.GetConfigSettingsJson"/>
+    /// returns its values.
+    /// </summary>
+    public interface IUploaderConfigView
+    {
+        Control CreateConfigView();
+    }
+
+    /// <summary>
     /// An uploader whose settings the host exports and imports as JSON, one copy per destination instance.
     /// </summary>
     public interface IUploaderConfigSettings
