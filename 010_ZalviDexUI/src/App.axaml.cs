@@ -30,7 +30,13 @@ namespace ZalviDex.UI
             UploadService.Instance.Load(Path.Combine(AppContext.BaseDirectory, "Plugins"));
             if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             {
-                desktop.MainWindow = new MainWindow();
+                var mainWindow = new MainWindow();
+                desktop.MainWindow = mainWindow;
+                var sent = desktop.Args?.Where(path => File.Exists(path) || Directory.Exists(path)).Select(path => Path.TrimEndingDirectorySeparator(Path.GetFullPath(path))).ToList();
+                if (sent is { Count: > 0 })
+                {
+                    mainWindow.Opened += async (_, _) => await mainWindow.HandleSendToAsync(sent);
+                }
             }
             base.OnFrameworkInitializationCompleted();
         }

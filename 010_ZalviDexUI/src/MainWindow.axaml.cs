@@ -52,6 +52,11 @@ namespace ZalviDex.UI
             });
             AddCommand("Index folder", () => ShowTool(new IndexFolderView()));
             AddUploaderCommands();
+            AddCommand("Assistant", () =>
+            {
+                ShowAssistant();
+                return Task.CompletedTask;
+            });
             PageList.SelectedIndex = 0;
         }
 

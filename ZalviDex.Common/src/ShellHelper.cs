@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace ZalviDex.Common
 {
     /// <summary>
-    /// Hands folders to the operating system's file manager.
+    /// Hands folders, files and URLs to the operating system's handler.
     /// </summary>
     public static class ShellHelper
     {
@@ -13,17 +13,22 @@ namespace ZalviDex.Common
         public static void OpenFolder(string folderPath)
         {
             Directory.CreateDirectory(folderPath);
+            Open(folderPath);
+        }
+
+        public static void Open(string path)
+        {
             var startInfo = OperatingSystem.IsWindows()
-                ? new ProcessStartInfo(folderPath) { UseShellExecute = true }
-                : new ProcessStartInfo(OperatingSystem.IsMacOS() ? "open" : "xdg-open", folderPath) { UseShellExecute = false };
-            DebugHelper.WriteLine($"Opening folder: {folderPath}");
+                ? new ProcessStartInfo(path) { UseShellExecute = true }
+                : new ProcessStartInfo(OperatingSystem.IsMacOS() ? "open" : "xdg-open", path) { UseShellExecute = false };
+            DebugHelper.WriteLine($"Opening: {path}");
             try
             {
                 Process.Start(startInfo)?.Dispose();
             }
             catch (System.ComponentModel.Win32Exception ex)
             {
-                DebugHelper.WriteException(ex, $"Could not open folder {folderPath}");
+                DebugHelper.WriteException(ex, $"Could not open {path}");
             }
         }
     }

@@ -68,6 +68,8 @@ namespace ZalviDex.Core
         [ObservableProperty] private string _textSubDir = "Text";
         [ObservableProperty] private string _fileSubDir = "Files";
 
+        [ObservableProperty] private TaskSettings _defaultTaskSettings = new();
+
         /// <summary>
         /// Copies every setting of source into this instance; each changed value raises PropertyChanged.
         /// </summary>

@@ -7,6 +7,13 @@ namespace ZalviDex.UI.Views;
 
 public partial class AssistantOverlayWindow : OverlayWindow
 {
+    public AssistantOverlayWindow()
+    {
+        InitializeComponent();
+        KeyDown += OnKeyDown;
+        Opened += FocusPromptTextBox;
+    }
+
     public void Initialize(AssistantViewModel viewModel)
     {
         DataContext = viewModel;

@@ -41,6 +41,14 @@ namespace ZalviDex.History
             }
         }
 
+        public List<HistoryItem> GetHistoryItems()
+        {
+            lock (_syncRoot)
+            {
+                return GetItems().ToList();
+            }
+        }
+
         private List<HistoryItem> GetItems()
         {
             string filePath = HistoryFilePath;
