@@ -24,6 +24,8 @@ namespace ZalviDex.Stubs
             var app = builder.Build();
             var dataFolder = app.Configuration["data"] ?? Path.Combine(Path.GetTempPath(), "zalvidex-stubs");
             new ImmichStub(Path.Combine(dataFolder, "immich"), app.Configuration.GetSection("immich")).Map(app);
+            new DropboxStub(Path.Combine(dataFolder, "dropbox"), app.Configuration.GetSection("dropbox")).Map(app);
+            new ImgurStub(Path.Combine(dataFolder, "imgur"), app.Configuration.GetSection("imgur")).Map(app);
             return app;
         }
     }
