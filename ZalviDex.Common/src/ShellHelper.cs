@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace ZalviDex.Common
 {
     /// <summary>
-    /// Hands folders, files and URLs to the operating system's handler.
+    /// Hands folders, files and URLs to the operating system's handler (its file manager, viewer or browser).
     /// </summary>
     public static class ShellHelper
     {
