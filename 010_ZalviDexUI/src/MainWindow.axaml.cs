@@ -18,6 +18,7 @@ namespace ZalviDex.UI
         {
             ("Settings", () => new SettingsView()),
             ("Tools", () => new ToolsView()),
+            ("Recording", () => new RecordingView()),
             ("Debug", () => new DebugView()),
             ("About", () => new AboutView()),
             ("Theme showcase", () => new ThemeShowcaseView()),
@@ -52,6 +53,7 @@ namespace ZalviDex.UI
             });
             AddCommand("Index folder", () => ShowTool(new IndexFolderView()));
             AddUploaderCommands();
+            AddMediaCommands();
             PageList.SelectedIndex = 0;
         }
 

@@ -1,6 +1,7 @@
 using System.Reflection;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZalviDex.Common;
+using ZalviDex.Media;
 using ZalviDex.Platform.Abstractions;
 using ZalviDex.RegionCapture.ScreenRecording;
 
@@ -23,6 +24,12 @@ namespace ZalviDex.Core
         [ObservableProperty] private LinuxInteractiveRegionSelectorPreference _linuxRegionSelectorPreference;
         [ObservableProperty] private LinuxRecordingBackendPreference _linuxRecordingBackendPreference;
         [ObservableProperty] private bool _linuxUseWaylandPortalServices = true;
+        public FFmpegOptions FFmpegOptions { get; set; } = new();
+
+        /// <summary>
+        /// The address of the update feed that "Check for updates" reads.
+        /// </summary>
+        [ObservableProperty] private string _updateFeedUrl = string.Empty;
 
         [ObservableProperty] private bool _historySaveTasks = true;
         [ObservableProperty] private bool _historyCheckURL;

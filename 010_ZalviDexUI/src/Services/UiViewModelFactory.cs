@@ -1,4 +1,5 @@
 using ZalviDex.Indexer;
+using ZalviDex.RegionCapture.ScreenRecording;
 using ZalviDex.UI.ViewModels;
 
 namespace ZalviDex.UI.Services
@@ -15,6 +16,7 @@ namespace ZalviDex.UI.Services
         IndexFolderViewModel CreateIndexFolderViewModel(IndexerSettings? settings, bool settingsOnly);
         QrCodeGeneratorViewModel CreateQrCodeGeneratorViewModel();
         ImageAnalyzerViewModel CreateImageAnalyzerViewModel();
+        RecordingViewModel CreateRecordingViewModel();
     }
 
     public class UiViewModelFactory : IUiViewModelFactory
@@ -32,6 +34,8 @@ namespace ZalviDex.UI.Services
         public QrCodeGeneratorViewModel CreateQrCodeGeneratorViewModel() => new(_dialogService);
 
         public ImageAnalyzerViewModel CreateImageAnalyzerViewModel() => new(_dialogService);
+
+        public RecordingViewModel CreateRecordingViewModel() => new(new LinuxDiagnosticService());
     }
 
     /// <summary>

@@ -9,7 +9,7 @@ namespace ZalviDex.UI.Views
     /// <summary>
     /// Window that displays download progress for application updates.
     /// </summary>
-    public class DownloaderWindow : SurfaceWindow
+    public partial class DownloaderWindow : SurfaceWindow
     {
         private DownloaderWindowViewModel? _viewModel;
 
