@@ -18,6 +18,7 @@ namespace ZalviDex.UI
         {
             ("Settings", () => new SettingsView()),
             ("Tools", () => new ToolsView()),
+            ("Recording", () => new RecordingView()),
             ("Debug", () => new DebugView()),
             ("About", () => new AboutView()),
             ("Theme showcase", () => new ThemeShowcaseView()),
@@ -57,6 +58,7 @@ namespace ZalviDex.UI
                 ShowAssistant();
                 return Task.CompletedTask;
             });
+            AddMediaCommands();
             PageList.SelectedIndex = 0;
         }
 

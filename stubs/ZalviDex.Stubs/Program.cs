@@ -26,6 +26,7 @@ namespace ZalviDex.Stubs
             new ImmichStub(Path.Combine(dataFolder, "immich"), app.Configuration.GetSection("immich")).Map(app);
             new DropboxStub(Path.Combine(dataFolder, "dropbox"), app.Configuration.GetSection("dropbox")).Map(app);
             new ImgurStub(Path.Combine(dataFolder, "imgur"), app.Configuration.GetSection("imgur")).Map(app);
+            new UpdatesStub(Path.Combine(dataFolder, "updates")).Map(app);
             return app;
         }
     }
