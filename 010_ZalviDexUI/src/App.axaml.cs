@@ -31,6 +31,7 @@ namespace ZalviDex.UI
             if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             {
                 desktop.MainWindow = new MainWindow();
+                ((MainWindow)desktop.MainWindow).StartHotkeys();
             }
             base.OnFrameworkInitializationCompleted();
         }

@@ -17,6 +17,7 @@ namespace ZalviDex.UI
         private readonly List<(string Title, Func<Control> Create)> _pages = new()
         {
             ("Settings", () => new SettingsView()),
+            ("Hotkeys", () => new HotkeySettingsView()),
             ("Tools", () => new ToolsView()),
             ("Debug", () => new DebugView()),
             ("About", () => new AboutView()),
@@ -57,6 +58,7 @@ namespace ZalviDex.UI
 
         public void AddCommand(string title, Func<Task> run)
         {
+            _commands[title] = run;
             var button = new Button { Content = title, HorizontalAlignment = HorizontalAlignment.Stretch };
             button.Click += async (_, _) => await run();
             CommandPanel.Children.Add(button);

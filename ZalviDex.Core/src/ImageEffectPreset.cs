@@ -1,3 +1,5 @@
+using VelveVik.ImageEditor.Core.ImageEffects;
+
 namespace ZalviDex.Core
 {
     /// <summary>
@@ -10,6 +12,8 @@ namespace ZalviDex.Core
         public string Name { get; set; } = string.Empty;
 
         public bool IsDefault { get; set; }
+
+        public List<ImageEffect> Effects { get; set; } = new();
     }
 
     /// <summary>

@@ -83,7 +83,7 @@ namespace ZalviDex.Core
 
         public static void WriteApplicationConfig(string filePath, ApplicationConfig config) => WriteJson(filePath, config);
 
-        private static T? ReadJson<T>(string filePath) where T : class
+        internal static T? ReadJson<T>(string filePath) where T : class
         {
             if (!File.Exists(filePath)) return null;
             try
@@ -97,7 +97,7 @@ namespace ZalviDex.Core
             }
         }
 
-        private static void WriteJson<T>(string filePath, T value)
+        internal static void WriteJson<T>(string filePath, T value)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(filePath)!);
             File.WriteAllText(filePath, JsonSerializer.Serialize(value, JsonOptions));

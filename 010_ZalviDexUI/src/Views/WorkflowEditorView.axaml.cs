@@ -5,7 +5,6 @@ using Avalonia.Markup.Xaml;
 using ZalviDex.Common;
 using ZalviDex.RegionCapture;
 using ZalviDex.UI.ViewModels;
-using ZalviDex.WorkflowEngine;
 
 namespace ZalviDex.UI.Views
 {
@@ -15,6 +14,7 @@ namespace ZalviDex.UI.Views
 		{
             DebugHelper.WriteLine("[WorkflowEditorView] ctor start");
             InitializeComponent();
+            AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
             DebugHelper.WriteLine("[WorkflowEditorView] InitializeComponent completed");
             Opened += (_, _) => DebugHelper.WriteLine("[WorkflowEditorView] Opened");
             Closing += (_, _) => DebugHelper.WriteLine("[WorkflowEditorView] Closing");
@@ -56,6 +56,19 @@ namespace ZalviDex.UI.Views
             // Recording ends after one key, even when the DataContext is not the view model and
             // nothing is stored.
             StopRecording();
+        }
+
+        private void HotkeyButton_Click(object? sender, RoutedEventArgs e)
+        {
+            _isRecording = true;
+            if (DataContext is WorkflowEditorViewModel vm) vm.IsRecording = true;
+            (sender as Button)?.Focus();
+        }
+
+        private void StopRecording()
+        {
+            _isRecording = false;
+            if (DataContext is WorkflowEditorViewModel vm) vm.IsRecording = false;
         }
 
         private void OnKeyUp(object? sender, KeyEventArgs e)

@@ -1,3 +1,5 @@
+using VelveVik.ImageEditor.Core.ImageEffects;
+
 namespace ZalviDex.Core.Managers
 {
     public static class ImageEffectPresetManager
@@ -9,7 +11,7 @@ namespace ZalviDex.Core.Managers
         [
             new ImageEffectPreset { Name = ImageEffectModeHelper.ModeNames.Annotate, IsDefault = true },
             new ImageEffectPreset { Name = ImageEffectModeHelper.ModeNames.Stickers, IsDefault = true },
-            new ImageEffectPreset { Name = ImageEffectModeHelper.ModeNames.Watermark, IsDefault = true },
+            new ImageEffectPreset { Name = ImageEffectModeHelper.ModeNames.Watermark, IsDefault = true, Effects = [new TextWatermarkEffect()] },
         ];
     }
 }
