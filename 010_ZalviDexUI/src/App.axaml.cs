@@ -32,6 +32,7 @@ namespace ZalviDex.UI
             {
                 var mainWindow = new MainWindow();
                 desktop.MainWindow = mainWindow;
+                mainWindow.StartHotkeys();
                 var sent = desktop.Args?.Where(path => File.Exists(path) || Directory.Exists(path)).Select(path => Path.TrimEndingDirectorySeparator(Path.GetFullPath(path))).ToList();
                 if (sent is { Count: > 0 })
                 {
