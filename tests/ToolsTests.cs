@@ -285,7 +285,7 @@ namespace ZalviDex.Tests
         }
 
         /// <summary>Answers the pickers with fixed paths and keeps the clipboard in memory.</summary>
-        private sealed class FakeDialogService : IDialogService
+        internal sealed class FakeDialogService : IDialogService
         {
             public string SavePath { get; init; } = string.Empty;
             public string? ClipboardText { get; set; }

@@ -188,7 +188,7 @@ namespace ZalviDex.Tests
         /// <summary>
         /// A new personal folder and a Plugins folder holding the built plugin, loaded as at startup.
         /// </summary>
-        private static UploaderProviderInfo LoadHost()
+        internal static UploaderProviderInfo LoadHost()
         {
             var root = Directory.CreateTempSubdirectory("zalvidex-uploads-").FullName;
             SettingsManager.PersonalFolder = Path.Combine(root, "Personal");

@@ -17,6 +17,7 @@ namespace ZalviDex.UI
         private readonly List<(string Title, Func<Control> Create)> _pages = new()
         {
             ("Settings", () => new SettingsView()),
+            ("Destinations", () => new DestinationSettingsView { DataContext = new DestinationSettingsViewModel(new DialogService()) }),
             ("Tools", () => new ToolsView()),
             ("Debug", () => new DebugView()),
             ("About", () => new AboutView()),

@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
+using ZalviDex.Uploaders;
 
 namespace ZalviDex.UI.Controls;
 
@@ -12,6 +13,8 @@ public partial class FileTypeSelectorControl : UserControl
     {
         InitializeComponent();
     }
+
+    public GenericFileType SelectedFileType { get; set; }
 
     /// <summary>
     /// Loads the paired .axaml markup; without it the control shows nothing.

@@ -6,7 +6,6 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Path = Avalonia.Controls.Shapes.Path;
 
@@ -19,11 +18,6 @@ public partial class DestinationSettingsView : PageView
     public static readonly FuncDataTemplate<object> CategoryItemTemplate = new((_, _) => BuildCategoryItem());
 
     public static readonly FuncDataTemplate<object> InstanceItemTemplate = new((_, _) => BuildInstanceItem());
-
-    public DestinationSettingsView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
 
     private void InstanceOptions_Click(object? sender, RoutedEventArgs e)
     {
@@ -131,7 +125,8 @@ public partial class DestinationSettingsView : PageView
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
-                AncestorType = typeof(ListBox)
+                AncestorType = typeof(ListBox),
+                Tree = TreeType.Logical
             }
         });
         item.Bind(MenuItem.CommandParameterProperty, new Binding());

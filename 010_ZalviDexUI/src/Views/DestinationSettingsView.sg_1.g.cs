@@ -3,11 +3,11 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml.Templates;
-using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Media;
 using ZalviDex.UI.ViewModels;
 
@@ -15,6 +15,8 @@ namespace ZalviDex.UI.Views
 {
     public partial class DestinationSettingsView
     {
+        private void InitializeComponent() => BuildLayout(null!, this);
+
         private static void BuildLayout(IServiceProvider serviceProvider, DestinationSettingsView view)
         {
             var rootGrid = new Grid
@@ -53,11 +55,7 @@ namespace ZalviDex.UI.Views
             categoryList.Bind(ItemsControl.ItemsSourceProperty, new Binding("RootCategories"));
             categoryList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedCategory"));
             AutomationProperties.SetName(categoryList, "Destination Categories");
-            categoryList.ItemTemplate = new DataTemplate
-            {
-                DataType = typeof(CategoryViewModel),
-                Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<Control>(XamlClosure_20.Build_1, serviceProvider)
-            };
+            categoryList.ItemTemplate = CategoryItemTemplate;
             categoryPanel.Children.Add(categoryList);
 
             return categoryPane;
@@ -144,11 +142,7 @@ namespace ZalviDex.UI.Views
             instanceList.Bind(ItemsControl.ItemsSourceProperty, new Binding("SelectedCategory.Instances"));
             instanceList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedCategory.SelectedInstance"));
             AutomationProperties.SetName(instanceList, "Destination Instances");
-            instanceList.ItemTemplate = new DataTemplate
-            {
-                DataType = typeof(UploaderInstanceViewModel),
-                Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<Control>(XamlClosure_20.Build_2, serviceProvider)
-            };
+            instanceList.ItemTemplate = InstanceItemTemplate;
             instancesBorder.Child = instanceList;
             bodyGrid.Children.Add(instancesBorder);
 
@@ -205,6 +199,10 @@ namespace ZalviDex.UI.Views
             };
             BindResource(emptyHint, TextBlock.ForegroundProperty, "TextFillColorTertiaryBrush");
             emptyPanel.Children.Add(emptyHint);
+
+            var selectProviderButton = CreateButton("Select Provider...", "SelectedCategory.SelectProviderCommand", "Select Provider");
+            selectProviderButton.HorizontalAlignment = HorizontalAlignment.Center;
+            emptyPanel.Children.Add(selectProviderButton);
 
             bodyGrid.Children.Add(emptyPanel);
 
@@ -401,11 +399,12 @@ namespace ZalviDex.UI.Views
 
             var fileTypeContent = new ContentControl
             {
-                ContentTemplate = new DataTemplate
+                ContentTemplate = new FuncDataTemplate<UploaderInstanceViewModel>((item, _) =>
                 {
-                    DataType = typeof(UploaderInstanceViewModel),
-                    Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<Control>(XamlClosure_20.Build_3, serviceProvider)
-                }
+                    var selector = FileTypeSelectorTemplate.Build()!;
+                    selector.DataContext = item.FileTypeSelector;
+                    return selector;
+                })
             };
             fileTypeContent.Bind(ContentControl.ContentProperty, new Binding("SelectedCategory.SelectedInstance"));
             section.Children.Add(fileTypeContent);

@@ -15,6 +15,17 @@ namespace ZalviDex.Core.Uploaders
         /// The provider's settings as exported by it; null uses the provider's stored settings.
         /// </summary>
         public string? SettingsJson { get; set; }
+
+        /// <summary>
+        /// The category the instance was added to; null (as written before categories were kept) puts it in every
+        /// category its provider supports.
+        /// </summary>
+        public UploaderCategory? Category { get; set; }
+
+        /// <summary>
+        /// The file extensions (without dot) the instance handles; empty handles all of its category.
+        /// </summary>
+        public List<string> FileTypes { get; set; } = new();
     }
 
     /// <summary>

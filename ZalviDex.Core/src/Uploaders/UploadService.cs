@@ -10,7 +10,7 @@ using ZalviDex.Uploaders.PluginSdk.Platform;
 namespace ZalviDex.Core.Uploaders
 {
     /// <summary>
-    /// The host's one way to upload: the default destination of the file's category runs the upload off the UI thread.
+    /// The host's one way to upload: a destination of the file's category runs the upload off the UI thread.
     /// </summary>
     public sealed class UploadService
     {
@@ -31,11 +31,21 @@ namespace ZalviDex.Core.Uploaders
             ".txt", ".log", ".md", ".json", ".xml", ".csv", ".html", ".htm", ".css", ".js", ".cs", ".ini", ".yaml", ".yml"
         };
 
+        private static readonly HashSet<string> FileExtensions = new(StringComparer.OrdinalIgnoreCase)
+        {
+            ".zip", ".7z", ".rar", ".tar", ".gz", ".pdf", ".doc", ".docx", ".mp4", ".webm", ".mkv", ".mov", ".mp3", ".wav", ".exe", ".deb"
+        };
+
         private DestinationsConfig _config = new();
+
+        // Per provider, the instance whose settings its one uploader object holds now.
+        private readonly Dictionary<string, DestinationInstance> _held = new();
 
         public static UploadService Instance { get; } = new();
 
         public IReadOnlyList<UploaderProviderInfo> Providers { get; private set; } = Array.Empty<UploaderProviderInfo>();
+
+        public string PluginsFolder { get; private set; } = string.Empty;
 
         private static string DestinationsFilePath => Path.Combine(SettingsManager.PersonalFolder, "Destinations.json");
 
@@ -45,6 +55,8 @@ namespace ZalviDex.Core.Uploaders
         public void Load(string pluginsFolder)
         {
             PluginSettingsManager.SettingsFolder = Path.Combine(SettingsManager.PersonalFolder, "PluginSettings");
+            PluginsFolder = pluginsFolder;
+            _held.Clear();
             Providers = PluginLoader.Load(pluginsFolder);
             DebugHelper.WriteLine(Providers.Count == 0
                 ? "No uploader plugins loaded."
@@ -93,10 +105,90 @@ namespace ZalviDex.Core.Uploaders
             _config.Defaults.TryGetValue(category, out var id) ? _config.Instances.FirstOrDefault(item => item.Id == id) : null;
 
         /// <summary>
-        /// Stores the provider's current settings (those of its open settings window) in the instance.
+        /// The instances added to the category, and those kept without a category whose provider supports it or
+        /// that are its default.
+        /// </summary>
+        public IEnumerable<DestinationInstance> GetInstances(UploaderCategory category) =>
+            _config.Instances.Where(item => item.Category == category || item.Category == null
+                && (GetDefaultInstance(category) == item || FindProvider(item.ProviderName) is { } provider && GetCategories(provider).Contains(category)));
+
+        public void SetDefault(UploaderCategory category, DestinationInstance instance)
+        {
+            _config.Defaults[category] = instance.Id;
+            Save();
+        }
+
+        /// <summary>
+        /// A new instance in the category, which becomes its default when it has none.
+        /// </summary>
+        public DestinationInstance AddInstance(string providerName, UploaderCategory category, string name, string? settingsJson = null, IEnumerable<string>? fileTypes = null)
+        {
+            var instance = new DestinationInstance { Name = name, ProviderName = providerName, Category = category, SettingsJson = settingsJson, FileTypes = new(fileTypes ?? []) };
+            _config.Instances.Add(instance);
+            _config.Defaults.TryAdd(category, instance.Id);
+            Save();
+            return instance;
+        }
+
+        public DestinationInstance DuplicateInstance(DestinationInstance instance, UploaderCategory category)
+        {
+            ExportInstanceSettings(instance);
+            return AddInstance(instance.ProviderName, category, instance.Name + " (copy)", instance.SettingsJson, instance.FileTypes);
+        }
+
+        /// <summary>
+        /// Removes the instance; a category it was the default of takes its first remaining instance.
+        /// </summary>
+        public void RemoveInstance(DestinationInstance instance)
+        {
+            _config.Instances.Remove(instance);
+            if (_held.GetValueOrDefault(instance.ProviderName) == instance)
+            {
+                _held.Remove(instance.ProviderName);
+            }
+
+            foreach (var category in _config.Defaults.Where(pair => pair.Value == instance.Id).Select(pair => pair.Key).ToList())
+            {
+                _config.Defaults.Remove(category);
+                if (GetInstances(category).FirstOrDefault() is { } next)
+                {
+                    _config.Defaults[category] = next.Id;
+                }
+            }
+
+            Save();
+        }
+
+        /// <summary>
+        /// Writes the instance, with its provider's settings JSON, to a .xsdc file.
+        /// </summary>
+        public void ExportDestination(DestinationInstance instance, string path)
+        {
+            ExportInstanceSettings(instance);
+            File.WriteAllText(path, JsonSerializer.Serialize(instance, JsonOptions));
+        }
+
+        /// <summary>
+        /// Further copies of the provider's assembly in the Plugins folder, after the one the loader took.
+        /// </summary>
+        public IReadOnlyList<string> FindDuplicatePluginFiles(UploaderProviderInfo provider)
+        {
+            var fileName = Path.GetFileName(provider.Uploader.GetType().Assembly.Location);
+            return Directory.Exists(PluginsFolder)
+                ? Directory.GetDirectories(PluginsFolder).SelectMany(folder => Directory.GetFiles(folder, fileName)).Skip(1).ToList()
+                : [];
+        }
+
+        /// <summary>
+        /// Stores the provider's current settings (those of its open settings view) in the instance whose settings it holds.
         /// </summary>
         public void ExportInstanceSettings(DestinationInstance instance)
         {
+            if (_held.GetValueOrDefault(instance.ProviderName) != instance)
+            {
+                return;
+            }
+
             var json = (FindProvider(instance.ProviderName)?.Uploader as IUploaderConfigSettings)?.GetConfigSettingsJson();
             if (json != null)
             {
@@ -110,29 +202,37 @@ namespace ZalviDex.Core.Uploaders
         /// </summary>
         public void ImportInstanceSettings(DestinationInstance instance)
         {
+            _held[instance.ProviderName] = instance;
             (FindProvider(instance.ProviderName)?.Uploader as IUploaderConfigSettings)?.SetConfigSettingsJson(instance.SettingsJson);
         }
 
-        public Task<UploadResult> UploadFileAsync(string filePath)
+        /// <summary>
+        /// Uploads through the instance of the file's category that names its extension, else the category default.
+        /// </summary>
+        public async Task<UploadResult> UploadFileAsync(string filePath)
         {
             var category = GetCategory(filePath);
-            var instance = GetDefaultInstance(category);
+            var extension = Path.GetExtension(filePath).TrimStart('.');
+            var instance = GetInstances(category).FirstOrDefault(item => item.FileTypes.Contains(extension, StringComparer.OrdinalIgnoreCase))
+                ?? GetDefaultInstance(category);
             if (instance == null)
             {
-                return Task.FromResult(new UploadResult { IsSuccess = false, Response = $"No upload destination is set for {category} files." });
+                return new UploadResult { IsSuccess = false, Response = $"No upload destination is set for {category} files." };
             }
 
             var provider = FindProvider(instance.ProviderName);
             if (provider == null)
             {
-                return Task.FromResult(new UploadResult { IsSuccess = false, Response = $"The uploader '{instance.ProviderName}' of the destination '{instance.Name}' is not loaded." });
+                return new UploadResult { IsSuccess = false, Response = $"The uploader '{instance.ProviderName}' of the destination '{instance.Name}' is not loaded." };
             }
 
-            // An open settings window keeps its values: they are exported before the instance's settings go back in.
-            ExportInstanceSettings(instance);
+            // An open settings view keeps its values: they are exported into its instance before this instance's
+            // settings go in, and that instance's settings go back in after the upload.
+            var held = _held.GetValueOrDefault(instance.ProviderName);
+            ExportInstanceSettings(held ?? instance);
             ImportInstanceSettings(instance);
             DebugHelper.WriteLine($"Uploading {filePath} to {instance.Name}.");
-            return Task.Run(() =>
+            var uploaded = await Task.Run(() =>
             {
                 UploadResult result;
                 try
@@ -152,6 +252,12 @@ namespace ZalviDex.Core.Uploaders
                 }
                 return result;
             });
+            if (held != null && held != instance)
+            {
+                ImportInstanceSettings(held);
+            }
+
+            return uploaded;
         }
 
         public static UploaderCategory GetCategory(string filePath)
@@ -162,6 +268,23 @@ namespace ZalviDex.Core.Uploaders
                 : UploaderCategory.File;
         }
 
+        /// <summary>
+        /// The extensions (without dot) a category's instances can be narrowed to.
+        /// </summary>
+        public static IReadOnlyList<string> GetFileTypes(UploaderCategory category) => (category switch
+        {
+            UploaderCategory.Image => ImageExtensions,
+            UploaderCategory.Text => TextExtensions,
+            UploaderCategory.File => FileExtensions,
+            _ => new HashSet<string>()
+        }).Select(extension => extension.TrimStart('.')).ToList();
+
+        /// <summary>
+        /// The provider's own category and those of the file formats it accepts.
+        /// </summary>
+        public static IReadOnlyList<UploaderCategory> GetCategories(UploaderProviderInfo provider) =>
+            provider.Attribute.FileFormats.Select(GetCategory).Append(provider.Attribute.Category).Distinct().Order().ToList();
+
         private static UploaderCategory GetCategory(FileFormat format) => format switch
         {
             FileFormat.Image => UploaderCategory.Image,
@@ -169,7 +292,7 @@ namespace ZalviDex.Core.Uploaders
             _ => UploaderCategory.File,
         };
 
-        private void Save()
+        public void Save()
         {
             Directory.CreateDirectory(SettingsManager.PersonalFolder);
             File.WriteAllText(DestinationsFilePath, JsonSerializer.Serialize(_config, JsonOptions));
