@@ -17,9 +17,10 @@ namespace ZalviDex.UI
         private readonly List<(string Title, Func<Control> Create)> _pages = new()
         {
             ("Settings", () => new SettingsView()),
+            ("Destinations", () => new DestinationSettingsView { DataContext = new DestinationSettingsViewModel(new DialogService()) }),
             ("Hotkeys", () => new HotkeySettingsView()),
-            ("Tools", () => new ToolsView()),
             ("Recording", () => new RecordingView()),
+            ("Tools", () => new ToolsView()),
             ("Debug", () => new DebugView()),
             ("About", () => new AboutView()),
             ("Theme showcase", () => new ThemeShowcaseView()),
