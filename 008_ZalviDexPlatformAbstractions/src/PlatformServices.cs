@@ -8,6 +8,10 @@ namespace ZalviDex.Platform.Abstractions
         public static IPlatformRuntime Runtime { get; set; } = null!;
 
         public static IInteractiveRegionSelectorService Interactive { get; set; } = null!;
+
+        public static IScreenCaptureService ScreenCapture { get; set; } = null!;
+
+        public static IWindowService Window { get; set; } = null!;
     }
 
     /// <summary>

@@ -3,10 +3,12 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using ZalviDex.Common;
 using ZalviDex.Core;
+using ZalviDex.Core.Capture;
 using ZalviDex.Core.Uploaders;
 using ZalviDex.Platform.Abstractions;
 using ZalviDex.RegionCapture;
 using ZalviDex.UI.Services;
+using ZalviDex.UI.Views;
 
 namespace ZalviDex.UI
 {
@@ -25,6 +27,8 @@ namespace ZalviDex.UI
             SettingsManager.LoadSettings();
             PlatformServices.Runtime = new AvaloniaPlatformRuntime();
             PlatformServices.Interactive = new InteractiveRegionSelectorService();
+            PlatformServices.ScreenCapture = new X11ScreenCaptureService { RegionSelector = RegionSelectorOverlay.SelectAsync };
+            PlatformServices.Window = new X11WindowService();
             DebugHelper.WriteLine($"{AppResources.ProductNameWithVersion} started.");
             UiViewModelFactoryAccessor.Register(new UiViewModelFactory(new DialogService()));
             UploadService.Instance.Load(Path.Combine(AppContext.BaseDirectory, "Plugins"));

@@ -57,6 +57,8 @@ namespace ZalviDex.UI
                 ShowAssistant();
                 return Task.CompletedTask;
             });
+            AddCaptureCommands();
+            AddPickerCommands();
             PageList.SelectedIndex = 0;
         }
 

@@ -6,7 +6,8 @@ using ZalviDex.Uploaders.PluginSdk;
 namespace ZalviDex.UI.Services
 {
     /// <summary>
-    /// The after-upload tasks in their plainest form: copy the URLs, open them, or show them in a window.
+    /// The after-upload tasks in their plainest form: copy the URLs, open or share them (a mailto: link), or show them in
+    /// a window with Copy and Open. No uploader category serves URL shorteners, so the shortener task reports that none is set.
     /// </summary>
     public static class AfterUploadTasksRunner
     {
@@ -17,6 +18,10 @@ namespace ZalviDex.UI.Services
             {
                 return;
             }
+            if (tasks.HasFlag(AfterUploadTasks.UseURLShortener))
+            {
+                DebugHelper.WriteLine("No URL shortener is set; the URLs are not shortened.");
+            }
             if (tasks.HasFlag(AfterUploadTasks.CopyURLToClipboard))
             {
                 await dialogService.SetClipboardTextAsync(string.Join(Environment.NewLine, urls));
@@ -25,13 +30,30 @@ namespace ZalviDex.UI.Services
             {
                 urls.ForEach(ShellHelper.Open);
             }
+            if (tasks.HasFlag(AfterUploadTasks.ShareURL))
+            {
+                urls.ForEach(url => ShellHelper.Open("mailto:?body=" + Uri.EscapeDataString(url)));
+            }
             if (tasks.HasFlag(AfterUploadTasks.ShowAfterUploadWindow))
             {
+                var copy = new Button { Content = "Copy" };
+                copy.Click += async (_, _) => await dialogService.SetClipboardTextAsync(string.Join(Environment.NewLine, urls));
+                var open = new Button { Content = "Open" };
+                open.Click += (_, _) => urls.ForEach(ShellHelper.Open);
                 new Window
                 {
                     Title = "Uploaded",
                     SizeToContent = SizeToContent.WidthAndHeight,
-                    Content = new SelectableTextBlock { Text = string.Join(Environment.NewLine, urls), Margin = new Avalonia.Thickness(16) }
+                    Content = new StackPanel
+                    {
+                        Margin = new Avalonia.Thickness(16),
+                        Spacing = 8,
+                        Children =
+                        {
+                            new SelectableTextBlock { Text = string.Join(Environment.NewLine, urls) },
+                            new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8, Children = { copy, open } }
+                        }
+                    }
                 }.Show();
             }
         }

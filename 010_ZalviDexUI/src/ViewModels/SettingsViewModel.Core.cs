@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZalviDex.Common;
 using ZalviDex.Core;
+using ZalviDex.RegionCapture;
 using ZalviDex.UI.Controls.SettingsSections;
 
 namespace ZalviDex.UI.ViewModels
@@ -43,6 +44,7 @@ namespace ZalviDex.UI.ViewModels
             if (IsLinuxPlatform)
             {
                 _ = PopulateLinuxRegionSelectorDiagnostics();
+                InteractiveRegionSelectorFactory.DecisionRecorded += () => _ = PopulateLinuxRegionSelectorDiagnostics();
             }
         }
 

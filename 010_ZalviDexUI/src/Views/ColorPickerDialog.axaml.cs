@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using ZalviDex.Common;
 using ZalviDex.UI.Services;
+using ZalviDex.UI.ViewModels;
 
 namespace ZalviDex.UI.Views;
 
@@ -12,12 +13,24 @@ public partial class ColorPickerDialog : SurfaceWindow
         InitializeComponent();
     }
 
+    /// <summary>
+    /// The view model's Pick from screen runs PickFromScreenAsync.
+    /// </summary>
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        if (DataContext is ColorPickerViewModel viewModel)
+        {
+            viewModel.PickFromScreenRequester = PickFromScreenAsync;
+        }
+    }
+
     private void InitializeComponent()
     {
         AvaloniaXamlLoader.Load(this);
     }
 
-    public async Task<PointInfo> PickFromScreenAsync()
+    public async Task<PointInfo?> PickFromScreenAsync()
     {
         // Read before Hide() changes them; a dialog that was already hidden stays hidden after the
         // pick.

@@ -9,9 +9,12 @@ namespace ZalviDex.RegionCapture
     {
         private static LinuxRegionSelectorRuntimeDecision? _lastDecision;
 
+        public static event Action? DecisionRecorded;
+
         public static void RecordDecision(LinuxRegionSelectorRuntimeDecision decision)
         {
             _lastDecision = decision;
+            DecisionRecorded?.Invoke();
         }
 
         /// <summary>

@@ -15,5 +15,9 @@ namespace ZalviDex.Core
         /// The send-to action remembered per selection kind, so the prompt is skipped next time.
         /// </summary>
         public Dictionary<SendToRememberScope, SendToAction> RememberedSendToActions { get; set; } = new();
+
+        public bool ShowAfterCaptureWindow { get; set; } = true;
+
+        public AfterCaptureTasks AfterCaptureJob { get; set; } = AfterCaptureTasks.SaveImageToFile;
     }
 }

@@ -85,4 +85,18 @@ namespace ZalviDex.Core
         OpenURL = 16,
         ShowQRCode = 32,
     }
+
+    /// <summary>
+    /// The tasks run on a capture, before any upload.
+    /// </summary>
+    [System.Flags]
+    public enum AfterCaptureTasks
+    {
+        None = 0,
+        SaveImageToFile = 1,
+        CopyImageToClipboard = 2,
+        CopyFilePathToClipboard = 4,
+        AnnotateImage = 8,
+        UploadImageToHost = 16,
+    }
 }
