@@ -1,6 +1,7 @@
 using Avalonia.Threading;
 using ZalviDex.Common;
 using ZalviDex.Core;
+using ZalviDex.UI.Services;
 
 namespace ZalviDex.UI
 {
@@ -21,12 +22,19 @@ namespace ZalviDex.UI
         }
 
         /// <summary>
+        /// Runs a workflow's job; a capture job captures with the workflow's task settings.
+        /// </summary>
+        public Task RunWorkflow(HotkeySettings workflow) => CaptureJobs.TryGetValue(workflow.Job, out var kind)
+            ? CaptureManager.CaptureAsync(kind, workflow.TaskSettings)
+            : RunCommand(workflow.Job);
+
+        /// <summary>
         /// Loads the workflows, registers their hotkeys, and runs a workflow's job when its hotkey is pressed.
         /// </summary>
         public void StartHotkeys()
         {
             HotkeyManager.Instance.Load();
-            HotkeyManager.Instance.HotkeyTriggered += workflow => Dispatcher.UIThread.Post(() => RunCommand(workflow.Job));
+            HotkeyManager.Instance.HotkeyTriggered += workflow => Dispatcher.UIThread.Post(() => RunWorkflow(workflow));
             HotkeyManager.Instance.RegisterHotkeys();
         }
     }

@@ -61,6 +61,8 @@ namespace ZalviDex.UI
                 return Task.CompletedTask;
             });
             AddMediaCommands();
+            AddCaptureCommands();
+            AddPickerCommands();
             PageList.SelectedIndex = 0;
         }
 

@@ -16,6 +16,10 @@ namespace ZalviDex.Core
         /// </summary>
         public Dictionary<SendToRememberScope, SendToAction> RememberedSendToActions { get; set; } = new();
 
+        public bool ShowAfterCaptureWindow { get; set; } = true;
+
+        public AfterCaptureTasks AfterCaptureJob { get; set; } = AfterCaptureTasks.SaveImageToFile;
+
         public ImageFileFormat ImageFormat { get; set; } = ImageFileFormat.PNG;
         public int ImageJpegQuality { get; set; } = 90;
 
