@@ -205,10 +205,10 @@ namespace ZalviDex.Tests
         /// </summary>
         internal static async Task UseStandInDestinationAsync(ImmichUploaderSettingsSnapshot snapshot)
         {
+            var instance = UploadService.Instance.GetOrAddInstance(LoadHost());
             snapshot.ServerUrl = await StandIn.Value;
             snapshot.AuthUsesApiKey = true;
             snapshot.ApiKey = snapshot.ApiKey.Length > 0 ? snapshot.ApiKey : await GetApiKeyAsync();
-            var instance = UploadService.Instance.GetOrAddInstance(LoadHost());
             instance.SettingsJson = JsonConvert.SerializeObject(new { SettingsType = nameof(ImmichUploaderSettingsSnapshot), Snapshot = snapshot });
         }
 

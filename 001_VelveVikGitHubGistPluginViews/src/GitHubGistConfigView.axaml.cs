@@ -2,7 +2,7 @@ using Avalonia.Controls;
 
 namespace VelveVik.GitHubGist.Plugin.Views
 {
-    public class GitHubGistConfigView : UserControl
+    public partial class GitHubGistConfigView : UserControl
     {
         public GitHubGistConfigView()
         {

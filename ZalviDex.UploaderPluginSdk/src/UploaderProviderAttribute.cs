@@ -30,6 +30,7 @@ namespace ZalviDex.Uploaders.PluginSdk
         Image,
         Text,
         File,
+        UrlShortener,
         Custom
     }
 

@@ -24,6 +24,9 @@ namespace ZalviDex.Stubs
             var app = builder.Build();
             var dataFolder = app.Configuration["data"] ?? Path.Combine(Path.GetTempPath(), "zalvidex-stubs");
             new ImmichStub(Path.Combine(dataFolder, "immich"), app.Configuration.GetSection("immich")).Map(app);
+            new GitHubStub(app.Configuration.GetSection("github")).Map(app);
+            new PastebinStub(app.Configuration.GetSection("pastebin")).Map(app);
+            new BitlyStub(app.Configuration.GetSection("bitly")).Map(app);
             return app;
         }
     }

@@ -80,7 +80,7 @@ namespace ZalviDex.Core.Uploaders
 
             instance = new DestinationInstance { Name = provider.Name, ProviderName = provider.Name };
             _config.Instances.Add(instance);
-            foreach (var category in provider.Attribute.FileFormats.Select(GetCategory).Distinct())
+            foreach (var category in provider.Attribute.FileFormats.Select(GetCategory).DefaultIfEmpty(provider.Attribute.Category).Distinct())
             {
                 _config.Defaults.TryAdd(category, instance.Id);
             }
@@ -150,6 +150,27 @@ namespace ZalviDex.Core.Uploaders
                 {
                     HistoryManager.Instance.AddHistoryItem(new HistoryItem { FilePath = filePath, URL = result.URL, DateTime = DateTime.Now });
                 }
+                return result;
+            });
+        }
+
+        /// <summary>
+        /// Shortens the URL through the default URL shortener destination.
+        /// </summary>
+        public Task<UploadResult> ShortenUrlAsync(string url)
+        {
+            var instance = GetDefaultInstance(UploaderCategory.UrlShortener);
+            if (instance == null || FindProvider(instance.ProviderName)?.Uploader is not URLShortener shortener)
+            {
+                return Task.FromResult(new UploadResult { IsSuccess = false, Response = "No URL shortener destination is set." });
+            }
+
+            ExportInstanceSettings(instance);
+            ImportInstanceSettings(instance);
+            return Task.Run(() =>
+            {
+                var result = shortener.ShortenURL(url);
+                DebugHelper.WriteLine(result.IsSuccess ? $"URL shortened: {result.URL}" : $"URL shortening failed: {result.Response}");
                 return result;
             });
         }

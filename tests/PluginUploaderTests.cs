@@ -1,0 +1,117 @@
+using System.Net;
+using System.Text.RegularExpressions;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using VelveVik.Bitly.Plugin;
+using VelveVik.Bitly.Plugin.ViewModels;
+using VelveVik.GitHubGist.Plugin;
+using VelveVik.GitHubGist.Plugin.ViewModels;
+using VelveVik.Pastebin.Plugin;
+using VelveVik.Pastebin.Plugin.ViewModels;
+using ZalviDex.Common;
+using ZalviDex.Core;
+using ZalviDex.Core.Uploaders;
+using ZalviDex.Uploaders.PluginSdk.Platform;
+
+namespace ZalviDex.Tests
+{
+    /// <summary>
+    /// The GitHub Gist, Pastebin and Bitly plugins loaded from a Plugins folder, set through their settings views,
+    /// against their stand-ins.
+    /// </summary>
+    public class PluginUploaderTests
+    {
+        private static readonly Lazy<Task<string>> StandIn = new(async () =>
+        {
+            var app = Stubs.Program.Create(new[] { "--urls", "http://127.0.0.1:0", "--data", Path.Combine(TestApp.TempRoot, "PluginStubs") });
+            await app.StartAsync();
+            return app.Urls.First();
+        });
+
+        [AvaloniaFact]
+        public async Task GitHubGist_LogsInInTwoSteps_UploadsPublicAndSecretGists_AndForgetsTheLogin()
+        {
+            var vm = await OpenSettingsAsync<GitHubGistConfigViewModel>(typeof(GitHubGistUploader), null);
+            (vm.ClientId, vm.ClientSecret, vm.CustomApiUrl) = ("zalvidex-client", "zalvidex-secret", await StandIn.Value + "/github/api/v3");
+            await vm.OpenLoginUrlCommand.ExecuteAsync(null);
+            var page = await UploaderTests.Http.GetStringAsync(vm.StatusMessage!.Split(": ")[1]);
+            vm.AuthCode = Regex.Match(page, @"Callback: (\S+)</p>").Groups[1].Value;
+            await vm.CompleteLoginCommand.ExecuteAsync(null);
+            Assert.True(vm.IsLoggedIn, vm.StatusMessage);
+
+            vm.IsPublic = true;
+            var (text, result) = await UploadAsync();
+            Assert.Contains("Public gist", await UploaderTests.Http.GetStringAsync(result.URL));
+            (vm.IsPublic, vm.UseRawUrl) = (false, true);
+            (text, result) = await UploadAsync();
+            Assert.Equal(text, await UploaderTests.Http.GetStringAsync(result.URL));
+            Assert.Contains("Secret gist", await UploaderTests.Http.GetStringAsync(result.URL[..result.URL.IndexOf("/raw/")]));
+
+            vm.ClearLoginCommand.Execute(null);
+            Assert.False(vm.IsLoggedIn);
+            Assert.Contains("401", (await UploadAsync()).Result.Response);
+        }
+
+        [AvaloniaFact]
+        public async Task Pastebin_UploadsWithAndWithoutAUser_AndReportsAnErrorAnsweredWith200()
+        {
+            var vm = await OpenSettingsAsync<PastebinConfigViewModel>(typeof(PastebinUploader), "/pastebin");
+            (vm.ApiKey, vm.Title) = ("zalvidex-dev-key", "Notes");
+            var (text, result) = await UploadAsync();
+            Assert.Contains(WebUtility.HtmlEncode(text), await UploaderTests.Http.GetStringAsync(result.URL));
+
+            (vm.Username, vm.Password, vm.Exposure, vm.RawUrl) = ("zalvidex", "password", vm.ExposureOptions[2], true);
+            (text, result) = await UploadAsync();
+            Assert.Equal(text, await UploaderTests.Http.GetStringAsync(result.URL));
+
+            vm.ApiKey = "wrong";
+            (_, result) = await UploadAsync();
+            Assert.False(result.IsSuccess);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal("Pastebin upload failed: 200 Bad API request, invalid api_dev_key", vm.StatusMessage);
+        }
+
+        [AvaloniaFact]
+        public async Task Bitly_ShortensAUrlThatRedirectsToIt_AndReportsAMissingToken()
+        {
+            var vm = await OpenSettingsAsync<BitlyConfigViewModel>(typeof(BitlyUploader), "/bitly");
+            vm.AccessToken = "zalvidex-token";
+            var result = await UploadService.Instance.ShortenUrlAsync("https://example.com/a/long/path?x=1");
+            using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+            using var response = await client.GetAsync(result.URL);
+            Assert.Equal(HttpStatusCode.MovedPermanently, response.StatusCode);
+            Assert.Equal("https://example.com/a/long/path?x=1", response.Headers.Location!.ToString());
+
+            vm.AccessToken = string.Empty;
+            Assert.Contains("403", (await UploadService.Instance.ShortenUrlAsync("https://example.com/")).Response);
+        }
+
+        /// <summary>
+        /// A new host with only this plugin, its destination the default, its service address the stand-in, and its
+        /// settings view open as the main window opens it.
+        /// </summary>
+        private static async Task<T> OpenSettingsAsync<T>(Type uploaderType, string? servicePath)
+        {
+            var root = Directory.CreateTempSubdirectory("zalvidex-plugins-").FullName;
+            SecretStore.Folder = SettingsManager.PersonalFolder = Path.Combine(root, "Personal");
+            SettingsManager.Settings.ProxyMethod = ProxyMethod.None;
+            SettingsManager.ApplyProxySettings();
+            var folder = Directory.CreateDirectory(Path.Combine(root, "Plugins", uploaderType.Name)).FullName;
+            File.Copy(uploaderType.Assembly.Location, Path.Combine(folder, Path.GetFileName(uploaderType.Assembly.Location)));
+            UploadService.Instance.Load(Path.Combine(root, "Plugins"));
+            var provider = Assert.Single(UploadService.Instance.Providers);
+            var instance = UploadService.Instance.GetOrAddInstance(provider);
+            instance.SettingsJson = servicePath == null ? null : $"{{\"ServiceUrl\":\"{await StandIn.Value}{servicePath}\"}}";
+            UploadService.Instance.ImportInstanceSettings(instance);
+            return (T)((IUploaderConfigView)provider.Uploader).CreateConfigView().DataContext!;
+        }
+
+        private static async Task<(string Text, Uploaders.PluginSdk.UploadResult Result)> UploadAsync()
+        {
+            var text = "note <" + Guid.NewGuid() + ">";
+            var path = Path.Combine(SettingsManager.PersonalFolder, "note.txt");
+            await File.WriteAllTextAsync(path, text);
+            return (text, await UploadService.Instance.UploadFileAsync(path));
+        }
+    }
+}
