@@ -129,7 +129,7 @@ namespace ZalviDex.Tests
             }
             Assert.Contains(saved, File.ReadAllText(Path.Combine(SettingsManager.PersonalFolder, "History.json")));
             Assert.Contains(reports, line => line.StartsWith("Saved "));
-            Assert.Contains(DebugHelper.Lines, line => line.Contains("No URL shortener is set"));
+            Assert.Contains(DebugHelper.Lines, line => line.Contains("URL not shortened"));
         }
 
         [AvaloniaFact]

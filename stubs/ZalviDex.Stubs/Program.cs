@@ -27,6 +27,9 @@ namespace ZalviDex.Stubs
             new DropboxStub(Path.Combine(dataFolder, "dropbox"), app.Configuration.GetSection("dropbox")).Map(app);
             new ImgurStub(Path.Combine(dataFolder, "imgur"), app.Configuration.GetSection("imgur")).Map(app);
             new UpdatesStub(Path.Combine(dataFolder, "updates")).Map(app);
+            new GitHubStub(app.Configuration.GetSection("github")).Map(app);
+            new PastebinStub(app.Configuration.GetSection("pastebin")).Map(app);
+            new BitlyStub(app.Configuration.GetSection("bitly")).Map(app);
             return app;
         }
     }

@@ -1,13 +1,14 @@
 using Avalonia.Controls;
 using ZalviDex.Common;
 using ZalviDex.Core;
+using ZalviDex.Core.Uploaders;
 using ZalviDex.Uploaders.PluginSdk;
 
 namespace ZalviDex.UI.Services
 {
     /// <summary>
     /// The after-upload tasks in their plainest form: copy the URLs, open or share them (a mailto: link), or show them in
-    /// a window with Copy and Open. No uploader category serves URL shorteners, so the shortener task reports that none is set.
+    /// a window with Copy and Open. The shortener task shortens them through the default URL shortener destination first.
     /// </summary>
     public static class AfterUploadTasksRunner
     {
@@ -20,7 +21,18 @@ namespace ZalviDex.UI.Services
             }
             if (tasks.HasFlag(AfterUploadTasks.UseURLShortener))
             {
-                DebugHelper.WriteLine("No URL shortener is set; the URLs are not shortened.");
+                for (int i = 0; i < urls.Count; i++)
+                {
+                    var shortened = await UploadService.Instance.ShortenUrlAsync(urls[i]);
+                    if (shortened.IsSuccess)
+                    {
+                        urls[i] = shortened.URL;
+                    }
+                    else
+                    {
+                        DebugHelper.WriteLine($"URL not shortened: {shortened.Response}");
+                    }
+                }
             }
             if (tasks.HasFlag(AfterUploadTasks.CopyURLToClipboard))
             {
