@@ -70,11 +70,16 @@ namespace ZalviDex.Core
             new(Capture, "Capture full screen", "Captures all screens into one image."),
             new(Capture, "Capture region", "Opens the region selector and captures the chosen region."),
             new(Capture, "Capture window", "Captures the window you pick."),
+            new(Capture, "Auto capture", "Captures the screen or a region every few seconds."),
             new(Recording, "Recording", "Records the screen with FFmpeg, as a video or a GIF."),
             new(Tools, "QR code generator", "Makes a QR code from a text or URL."),
             new(Tools, "Image splitter", "Cuts an image into a grid of pieces."),
             new(Tools, "Image analyzer", "Shows an image's size, colours and metadata."),
             new(Tools, IndexFolder, "Writes an index of a folder's contents."),
+            new(Tools, "Color picker", "Picks a colour, also from the screen."),
+            new(Tools, "Decode QR code from screen", "Reads the QR codes in a region of the screen."),
+            new(Tools, "Video converter", "Converts a video to another codec with FFmpeg."),
+            new(Tools, "Assistant", "Finds, opens, uploads and reads your captures from a typed request."),
         ];
 
         public static WorkflowJob? Find(string title) => All.FirstOrDefault(j => j.Title == title);
