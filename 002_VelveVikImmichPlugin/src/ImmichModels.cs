@@ -140,6 +140,15 @@ internal sealed class ImmichAssetResponse
 
     [JsonProperty("updatedAt")]
     public DateTimeOffset UpdatedAt { get; set; }
+
+    [JsonProperty("exifInfo")]
+    public ImmichExifInfo? ExifInfo { get; set; }
+}
+
+internal sealed class ImmichExifInfo
+{
+    [JsonProperty("fileSizeInByte")]
+    public long? FileSizeInByte { get; set; }
 }
 
 internal sealed class ImmichSharedLinkResponse

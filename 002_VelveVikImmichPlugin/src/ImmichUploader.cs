@@ -20,7 +20,7 @@ namespace VelveVik.Immich.Plugin;
     AuthInfoUrl = "https://api.immich.app/endpoints/search/uploadAsset",
     VersionInfoUrl = "https://api.immich.app/endpoints/server/getVersion",
     ImageResource = "avares://VelveVik.Immich.Plugin/Resources/immich.png")]
-public sealed class ImmichUploader : Uploader, IUploaderConfigWindow, IUploaderConfigView, IUploaderConfigSettings
+public sealed partial class ImmichUploader : Uploader, IUploaderConfigWindow, IUploaderConfigView, IUploaderConfigSettings
 {
     // This must keep the same property names and tag as the view model's envelope so clipboard
     // JSON is interchangeable.

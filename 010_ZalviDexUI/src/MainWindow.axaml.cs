@@ -52,6 +52,7 @@ namespace ZalviDex.UI
             });
             AddCommand("Index folder", () => ShowTool(new IndexFolderView()));
             AddUploaderCommands();
+            AddPluginCommands();
             AddCommand("Assistant", () =>
             {
                 ShowAssistant();

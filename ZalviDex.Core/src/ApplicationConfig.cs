@@ -45,6 +45,11 @@ namespace ZalviDex.Core
         [ObservableProperty] private string _defaultFolderDestinationPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify), "MyImages");
 
+        /// <summary>
+        /// Address of the plugin registry's index (JSON list of plugins) that the plugin installer reads.
+        /// </summary>
+        [ObservableProperty] private string _pluginRegistryUrl = string.Empty;
+
         [ObservableProperty] private string _whatsNewDataUrl = string.Empty;
         [ObservableProperty] private string _whatsNewReleaseNotesBaseUrl = string.Empty;
         [ObservableProperty] private WhatsNewContentMode _whatsNewContentMode;

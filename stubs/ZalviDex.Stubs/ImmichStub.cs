@@ -7,7 +7,8 @@ namespace ZalviDex.Stubs
     /// <summary>
     /// Stand-in for an Immich server under /immich: one account (e-mail and password from the
     /// "immich" settings), sessions, API keys with permissions, assets stored on disk, albums,
-    /// the bulk upload check, metadata search by album and shared links. Uploaded files are served
+    /// the bulk upload check, metadata search by album and file name, thumbnails, originals, deletion
+    /// and shared links. Uploaded files are served
     /// at /immich/photos/{id}, shared links at /immich/share/{key} and /immich/s/{slug}.
     /// </summary>
     public sealed class ImmichStub
@@ -155,10 +156,12 @@ namespace ZalviDex.Stubs
                     var names = body.AlbumNames ?? Array.Empty<string>();
                     var matches = _assets.Values
                         .Where(asset => names.Length == 0 || _albums.Values.Any(album => names.Contains(album.Name) && album.AssetIds.Contains(asset.Id)))
+                        .Where(asset => body.OriginalFileName == null || asset.FileName.Contains(body.OriginalFileName, StringComparison.OrdinalIgnoreCase))
                         .OrderBy(asset => asset.CreatedAt).ToList();
                     var page = int.TryParse(body.Page, out var number) && number > 0 ? number : 1;
-                    var items = matches.Skip((page - 1) * PageSize).Take(PageSize).Select(ToJson).ToList();
-                    var nextPage = page * PageSize < matches.Count ? (page + 1).ToString() : null;
+                    var size = body.Size is > 0 ? body.Size.Value : PageSize;
+                    var items = matches.Skip((page - 1) * size).Take(size).Select(ToJson).ToList();
+                    var nextPage = page * size < matches.Count ? (page + 1).ToString() : null;
                     return Results.Json(new { assets = new { total = matches.Count, count = items.Count, items, nextPage } });
                 }
             }));
@@ -213,6 +216,27 @@ namespace ZalviDex.Stubs
                 lock (_lock) return _assets.TryGetValue(id, out var asset) ? Results.Json(ToJson(asset)) : Error(HttpStatusCode.BadRequest, "Asset not found");
             }));
 
+            // The stand-in keeps no smaller rendition: the thumbnail is the stored file.
+            api.MapGet("/assets/{id}/thumbnail", (HttpRequest request, string id) => Authorized(request, "asset.view", _ => ServeAsset(id)));
+            api.MapGet("/assets/{id}/original", (HttpRequest request, string id) => Authorized(request, "asset.download", _ => ServeAsset(id)));
+
+            api.MapDelete("/assets", (HttpRequest request, [Microsoft.AspNetCore.Mvc.FromBody] IdsBody body) => Authorized(request, "asset.delete", _ =>
+            {
+                lock (_lock)
+                {
+                    foreach (var id in body.Ids ?? Array.Empty<string>())
+                    {
+                        if (_assets.Remove(id, out var asset))
+                        {
+                            File.Delete(asset.Path);
+                            foreach (var album in _albums.Values) album.AssetIds.Remove(id);
+                        }
+                    }
+                }
+
+                return Results.NoContent();
+            }));
+
             api.MapPost("/shared-links", (HttpRequest request, SharedLinkBody body) => Authorized(request, "sharedLink.create", _ =>
             {
                 lock (_lock)
@@ -254,12 +278,14 @@ namespace ZalviDex.Stubs
                 }
             }));
 
-            app.MapGet(Prefix + "/photos/{id}", (string id) =>
-            {
-                lock (_lock) return _assets.TryGetValue(id, out var asset) ? Results.File(asset.Path, asset.MimeType, asset.FileName) : Results.NotFound();
-            });
+            app.MapGet(Prefix + "/photos/{id}", (string id) => ServeAsset(id));
             app.MapGet(Prefix + "/share/{key}", (string key, string? password) => ServeLink(link => link.Key == key, password));
             app.MapGet(Prefix + "/s/{slug}", (string slug, string? password) => ServeLink(link => link.Slug == slug, password));
+        }
+
+        private IResult ServeAsset(string id)
+        {
+            lock (_lock) return _assets.TryGetValue(id, out var asset) ? Results.File(asset.Path, asset.MimeType, asset.FileName) : Results.NotFound();
         }
 
         /// <summary>
@@ -346,7 +372,8 @@ namespace ZalviDex.Stubs
         {
             id = asset.Id, type = asset.MimeType.StartsWith("video/") ? "VIDEO" : "IMAGE", originalFileName = asset.FileName,
             originalMimeType = asset.MimeType, checksum = Convert.ToBase64String(Convert.FromHexString(asset.Checksum)),
-            createdAt = asset.UploadedAt, fileCreatedAt = asset.CreatedAt, updatedAt = asset.UploadedAt, ownerId = _userId
+            createdAt = asset.UploadedAt, fileCreatedAt = asset.CreatedAt, updatedAt = asset.UploadedAt, ownerId = _userId,
+            exifInfo = new { fileSizeInByte = new FileInfo(asset.Path).Length }
         };
 
         private object ToJson(Album album) => new
@@ -376,7 +403,7 @@ namespace ZalviDex.Stubs
 
         public sealed record IdsBody(string[]? Ids);
 
-        public sealed record SearchBody(string[]? AlbumNames, string? Page);
+        public sealed record SearchBody(string[]? AlbumNames, string? Page, string? OriginalFileName, int? Size);
 
         public sealed record BulkCheckItem(string? Id, string? Checksum);
 

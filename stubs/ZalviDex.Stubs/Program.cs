@@ -24,6 +24,7 @@ namespace ZalviDex.Stubs
             var app = builder.Build();
             var dataFolder = app.Configuration["data"] ?? Path.Combine(Path.GetTempPath(), "zalvidex-stubs");
             new ImmichStub(Path.Combine(dataFolder, "immich"), app.Configuration.GetSection("immich")).Map(app);
+            new PluginRegistryStub(Path.Combine(dataFolder, "plugins")).Map(app);
             return app;
         }
     }

@@ -202,6 +202,35 @@ internal sealed class ImmichHttpClient
     }
 
     /// <summary>
+    /// One page of the assets, of one album when a name is given, whose file name contains the search text.
+    /// </summary>
+    public async Task<ImmichMetadataSearchSchema?> SearchAssetsAsync(string? albumName, string? fileName, string? page, int size)
+    {
+        var response = await PostJsonAsync<ImmichSearchResponse>("search/metadata", new
+        {
+            albumNames = albumName == null ? null : new[] { albumName },
+            originalFileName = string.IsNullOrWhiteSpace(fileName) ? null : fileName,
+            page,
+            size
+        }).ConfigureAwait(false);
+        return response?.assets;
+    }
+
+    /// <summary>
+    /// The body of a GET, such as an asset's thumbnail or original file.
+    /// </summary>
+    public async Task<byte[]> GetBytesAsync(string path)
+    {
+        var response = await SendAsync(CreateRequest(HttpMethod.Get, path)).ConfigureAwait(false);
+        return await response.ReadAsByteArrayAsync().ConfigureAwait(false);
+    }
+
+    public async Task DeleteAssetsAsync(string[] ids)
+    {
+        await SendAsync(CreateJsonRequest(HttpMethod.Delete, "assets", new { ids, force = true })).ConfigureAwait(false);
+    }
+
+    /// <summary>
     /// Bulk check if asset exists
     /// </summary>
     public async Task<ImmichBulkUploadCheckItemResponse?> CheckBulkUploadAsync(ImmichFinalStates.ImmichBulkUploadCheckItem key)

@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Threading;
+using ZalviDex.UI.Services;
 using ZalviDex.UI.ViewModels;
 
 namespace ZalviDex.UI.Views;
@@ -14,6 +15,12 @@ public partial class PluginInstallerDialog : SurfaceWindow
         DataContextChanged += (_, _) => WireCloseRequest(DataContext as PluginInstallerViewModel);
         Opened += (_, _) => InitializeViewModel(DataContext as PluginInstallerViewModel);
     }
+
+    /// <summary>
+    /// Shows the installer over the owner; true when a plugin was installed into <paramref name="pluginsFolder"/>.
+    /// </summary>
+    public static Task<bool> ShowAsync(Window owner, string pluginsFolder) =>
+        new PluginInstallerDialog { DataContext = new PluginInstallerViewModel(new DialogService(), pluginsFolder) }.ShowDialog<bool>(owner);
 
     private void WireCloseRequest(PluginInstallerViewModel? viewModel)
     {

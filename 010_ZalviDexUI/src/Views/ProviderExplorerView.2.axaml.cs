@@ -154,7 +154,7 @@ namespace ZalviDex.UI.Views
             var breadcrumbs = new ItemsControl();
             BindTo(breadcrumbs, ItemsControl.ItemsSourceProperty, "Breadcrumbs");
             // Each ItemsControl instance gets a new panel from this factory.
-            breadcrumbs.ItemsPanel = new FuncTemplate<Panel>(() => CreateBreadcrumbItemsPanel());
+            breadcrumbs.ItemsPanel = CreateBreadcrumbItemsPanel();
             // This template applies only to BreadcrumbPart items. The control it builds gets the
             // item as its DataContext.
             breadcrumbs.ItemTemplate = new FuncDataTemplate<BreadcrumbPart>((_, _) => CreateBreadcrumbItem());
@@ -188,7 +188,7 @@ namespace ZalviDex.UI.Views
             // Pressing Return in the search box runs the same ApplySearchCommand as the Apply
             // button.
             var searchKeyBinding = new KeyBinding { Gesture = KeyGesture.Parse("Return") };
-            BindTo(searchKeyBinding, KeyBinding.CommandProperty, "ApplySearchCommand");
+            searchKeyBinding.Bind(KeyBinding.CommandProperty, new Binding("DataContext.ApplySearchCommand") { Source = searchBox });
             searchBox.KeyBindings.Add(searchKeyBinding);
             grid.Children.Add(searchBox);
 
@@ -221,7 +221,7 @@ namespace ZalviDex.UI.Views
             Grid.SetColumn(sortDirectionButton, 6);
             // The button shows no fixed text. Its content comes from converting IsSortDescending.
             BindTo(sortDirectionButton, ContentControl.ContentProperty, "IsSortDescending", ProviderExplorerConverters.SortDirectionConverter);
-            BindTo(sortDirectionButton, Button.CommandProperty, "ToggleViewModeCommand");
+            BindTo(sortDirectionButton, Button.CommandProperty, "ToggleSortDirectionCommand");
             ToolTip.SetTip(sortDirectionButton, "Toggle sort direction");
             AutomationProperties.SetName(sortDirectionButton, "Toggle Sort Direction");
             grid.Children.Add(sortDirectionButton);
@@ -460,7 +460,7 @@ namespace ZalviDex.UI.Views
             return separator;
         }
 
-        private static void BindTo(AvaloniaObject target, AvaloniaProperty property, string path, IValueConverter converter = null)
+        private static void BindTo(AvaloniaObject target, AvaloniaProperty property, string path, IValueConverter? converter = null)
         {
             // The path is resolved against the target's DataContext. A "!" prefix, as in
             // "!IsLoading", negates a boolean value. A null converter passes the value through

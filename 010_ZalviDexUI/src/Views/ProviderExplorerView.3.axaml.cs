@@ -67,7 +67,8 @@ public partial class ProviderExplorerView : UserControl
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
-                AncestorType = typeof(UserControl)
+                AncestorType = typeof(UserControl),
+                Tree = TreeType.Logical
             }
         });
         // An empty binding passes the item's own DataContext, which is the clicked entry, as the

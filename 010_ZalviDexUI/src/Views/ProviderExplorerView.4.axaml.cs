@@ -9,38 +9,13 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Input;
 using Avalonia.VisualTree;
-using Microsoft.Extensions.DependencyInjection;
 using ZalviDex.Common;
-using ZalviDex.Media;
-using ZalviDex.Services;
 using ZalviDex.UI.ViewModels;
 
 namespace ZalviDex.UI.Views
 {
     public partial class ProviderExplorerView : UserControl
     {
-        public ProviderExplorerView()
-        {
-            InitializeComponent();
-        }
-
-        private void OnItemDoubleTapped(object? sender, RoutedEventArgs e)
-        {
-            // Double-taps are ignored unless the view is bound to the indexer view model.
-            if (this.DataContext is not ImageIndexerViewModel viewModel) return;
-
-            // Only a sender whose Tag holds a MediaItem triggers the action; any other Tag is
-            // ignored.
-            if (sender is Control control && control.Tag is MediaItem item)
-            {
-                // Select the item first so the action targets it
-                viewModel.SelectedItem = item;
-
-                // Trigger the configured double-click action
-                viewModel.PerformDoubleClickAction(item);
-            }
-        }
-
         /// <summary>
         /// Builds one card in code; its bindings other than Tag resolve against the card's own
         /// DataContext, using the Icon, Thumbnail, HasThumbnail, Item.Name, SizeText and DateText

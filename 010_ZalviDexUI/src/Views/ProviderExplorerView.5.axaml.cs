@@ -32,7 +32,7 @@ public partial class ProviderExplorerView : UserControl
         };
         // The row's own DataContext is the item, so Tag carries the DataContext of the element
         // named Root for handlers that need the outer context.
-        row.Bind(TagProperty, new Binding("DataContext") { ElementName = "Root" });
+        row.Bind(TagProperty, new Binding(nameof(DataContext)) { Source = this });
         // Listening for both direct and bubbled events catches double-taps that start on the row
         // itself or on any child.
         row.AddHandler(DoubleTappedEvent, OnItemDoubleTapped, RoutingStrategies.Direct | RoutingStrategies.Bubble);

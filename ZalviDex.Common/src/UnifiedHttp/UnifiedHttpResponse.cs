@@ -32,6 +32,8 @@ namespace ZalviDex.Common.UnifiedHttp
 
         public Task<string> ReadAsStringAsync() => Task.FromResult(Encoding.UTF8.GetString(_body));
 
+        public Task<byte[]> ReadAsByteArrayAsync() => Task.FromResult(_body);
+
         /// <summary>
         /// Deserialises the body with Newtonsoft.Json, so models may use [JsonProperty].
         /// </summary>

@@ -63,6 +63,16 @@ namespace ZalviDex.Core.Uploaders
             }
         }
 
+        /// <summary>
+        /// Adds the providers of plugins installed since start; the ones already loaded are kept.
+        /// </summary>
+        public IReadOnlyList<UploaderProviderInfo> LoadInstalledPlugins(string pluginsFolder)
+        {
+            var added = PluginLoader.Load(pluginsFolder).Where(provider => FindProvider(provider.Name) == null).ToList();
+            Providers = Providers.Concat(added).ToList();
+            return added;
+        }
+
         public UploaderProviderInfo? FindProvider(string providerName) =>
             Providers.FirstOrDefault(provider => provider.Name == providerName);
 
