@@ -55,6 +55,7 @@ namespace ZalviDex.UI
             });
             AddCommand("Index folder", () => ShowTool(new IndexFolderView()));
             AddUploaderCommands();
+            AddPluginCommands();
             AddCommand("Assistant", () =>
             {
                 ShowAssistant();

@@ -30,6 +30,7 @@ namespace ZalviDex.Stubs
             new GitHubStub(app.Configuration.GetSection("github")).Map(app);
             new PastebinStub(app.Configuration.GetSection("pastebin")).Map(app);
             new BitlyStub(app.Configuration.GetSection("bitly")).Map(app);
+            new PluginRegistryStub(Path.Combine(dataFolder, "plugins")).Map(app);
             return app;
         }
     }

@@ -1,7 +1,9 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Text.RegularExpressions;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -11,6 +13,7 @@ using ZalviDex.Uploaders;
 using ZalviDex.Uploaders.PluginSdk;
 using ZalviDex.Uploaders.PluginSdk.Platform;
 using ZalviDex.UI.Services;
+using ZalviDex.UI.Views;
 
 namespace ZalviDex.UI.ViewModels
 {
@@ -108,13 +111,14 @@ namespace ZalviDex.UI.ViewModels
         [RelayCommand]
         private void OpenPluginsFolder() => ShellHelper.OpenFolder(UploadService.Instance.PluginsFolder);
 
-        // The header buttons below and the Media Explorer are filled by the custom uploader editor, plugin
-        // installer and provider explorer issue.
+        internal static Window? MainWindow => (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
+
+        // The header buttons below are filled by the custom uploader editor issue.
         [RelayCommand]
         private void ImportVelveVikConfig() => DebugHelper.WriteLine("Import legacy config is not available yet.");
 
         [RelayCommand]
-        private void InstallPlugin() => DebugHelper.WriteLine("Install Plugin is not available yet.");
+        private Task InstallPlugin() => PluginInstallerDialog.ShowAsync(MainWindow!, UploadService.Instance.PluginsFolder);
 
         [RelayCommand]
         private void AddCustomUploader() => DebugHelper.WriteLine("Add Custom Uploader is not available yet.");
@@ -222,12 +226,12 @@ namespace ZalviDex.UI.ViewModels
 
         public bool CanExportConfig => Provider?.Uploader is IUploaderConfigSettings;
 
-        // The .sxcu definition section and the Media Explorer belong to the custom uploader and provider explorer issue.
+        // The .sxcu definition section belongs to the custom uploader issue.
         public bool IsCustomUploader => false;
 
-        public bool SupportsMediaExplorer => false;
+        public bool SupportsMediaExplorer => Provider?.Uploader is IUploaderMediaBrowser;
 
-        public bool CanBrowseMedia => false;
+        public bool CanBrowseMedia => SupportsMediaExplorer;
 
         public void Refresh()
         {
@@ -293,7 +297,7 @@ namespace ZalviDex.UI.ViewModels
             ShellHelper.OpenFolder(Path.GetDirectoryName(Provider?.Uploader.GetType().Assembly.Location) ?? UploadService.Instance.PluginsFolder);
 
         [RelayCommand]
-        private void OpenMediaExplorer() => DebugHelper.WriteLine("The Media Explorer is not available yet.");
+        private void OpenMediaExplorer() => ProviderExplorerWindow.Open(Provider!, Instance, DestinationSettingsViewModel.MainWindow);
     }
 
     public class DestinationMethodItemViewModel
