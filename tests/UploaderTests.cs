@@ -23,7 +23,7 @@ namespace ZalviDex.Tests
         private const string Email = "uploader@example.com";
         private const string Password = "secret";
         internal static readonly HttpClient Http = new();
-        private static readonly Lazy<Task<string>> StandIn = new(StartStandInAsync);
+        internal static readonly Lazy<Task<string>> StandIn = new(StartStandInAsync);
         private static string? _apiKey;
 
         [AvaloniaFact]

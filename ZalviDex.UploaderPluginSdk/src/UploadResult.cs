@@ -8,5 +8,7 @@ namespace ZalviDex.Uploaders.PluginSdk
         public bool IsSuccess { get; set; }
         public string URL { get; set; } = string.Empty;
         public string Response { get; set; } = string.Empty;
+        public string ThumbnailURL { get; set; } = string.Empty;
+        public string DeletionURL { get; set; } = string.Empty;
     }
 }

@@ -20,6 +20,7 @@ namespace ZalviDex.UI.ViewModels
     public partial class DestinationSettingsViewModel : ViewModelBase
     {
         private static readonly FilePickerFileType XsdcFileType = new("Destination config") { Patterns = new[] { "*.xsdc" } };
+        internal static readonly FilePickerFileType SxcuFileType = new("Custom uploader") { Patterns = new[] { "*.sxcu" } };
         private readonly IDialogService _dialogService;
 
         [ObservableProperty] private CategoryViewModel? _selectedCategory;
@@ -38,7 +39,9 @@ namespace ZalviDex.UI.ViewModels
         /// </summary>
         public DestinationSettingsViewModel InstanceManager => this;
 
-        public bool IsImportVelveVikConfigVisible => true;
+        public bool IsImportVelveVikConfigVisible => File.Exists(UploadService.LegacyConfigPath);
+
+        internal IDialogService DialogService => _dialogService;
 
         public ObservableCollection<DestinationMethodItemViewModel> TestMethods { get; } = new();
 
@@ -48,6 +51,11 @@ namespace ZalviDex.UI.ViewModels
         /// A catalog to show: true asks for the full view, false for the short dialog.
         /// </summary>
         public event Action<ProviderCatalogViewModel, bool>? CatalogRequested;
+
+        /// <summary>
+        /// The custom uploader editor to show in a dialog.
+        /// </summary>
+        public event Action<CustomUploaderEditorViewModel>? CustomUploaderEditorRequested;
 
         internal void OpenCatalog(CategoryViewModel category, bool full) => CatalogRequested?.Invoke(new ProviderCatalogViewModel(category), full);
 
@@ -108,16 +116,32 @@ namespace ZalviDex.UI.ViewModels
         [RelayCommand]
         private void OpenPluginsFolder() => ShellHelper.OpenFolder(UploadService.Instance.PluginsFolder);
 
-        // The header buttons below and the Media Explorer are filled by the custom uploader editor, plugin
-        // installer and provider explorer issue.
+        // Install Plugin and the Media Explorer are filled by the plugin installer and provider explorer issue.
         [RelayCommand]
-        private void ImportVelveVikConfig() => DebugHelper.WriteLine("Import legacy config is not available yet.");
+        private void ImportVelveVikConfig()
+        {
+            try
+            {
+                var count = UploadService.Instance.ImportLegacyConfig(UploadService.LegacyConfigPath);
+                DebugHelper.WriteLine($"{count} custom uploader(s) imported from {UploadService.LegacyConfigPath}");
+            }
+            catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException or KeyNotFoundException or InvalidOperationException)
+            {
+                DebugHelper.WriteException(ex, $"{UploadService.LegacyConfigPath} could not be imported");
+            }
+
+            SelectedCategory?.Reload();
+        }
 
         [RelayCommand]
         private void InstallPlugin() => DebugHelper.WriteLine("Install Plugin is not available yet.");
 
         [RelayCommand]
-        private void AddCustomUploader() => DebugHelper.WriteLine("Add Custom Uploader is not available yet.");
+        private void AddCustomUploader() => CustomUploaderEditorRequested?.Invoke(new CustomUploaderEditorViewModel(definition =>
+        {
+            var instances = UploadService.Instance.AddCustomUploader(definition);
+            SelectedCategory?.Reload(instances.FirstOrDefault(instance => instance.Category == SelectedCategory.Category));
+        }));
 
         [RelayCommand]
         private void ShowPasteListFlyout(GenericFileType fileType) => DebugHelper.WriteLine($"Paste list for {fileType} is not available yet.");
@@ -222,8 +246,21 @@ namespace ZalviDex.UI.ViewModels
 
         public bool CanExportConfig => Provider?.Uploader is IUploaderConfigSettings;
 
-        // The .sxcu definition section and the Media Explorer belong to the custom uploader and provider explorer issue.
-        public bool IsCustomUploader => false;
+        private CustomUploader? Custom => Provider?.Uploader as CustomUploader;
+
+        public bool IsCustomUploader => Custom != null;
+
+        public string DefinitionBindingDescription => "This destination runs a custom uploader definition (.sxcu). Save Definition writes it, bound to this instance, to its file in the Plugins folder.";
+
+        public string DefinitionFilePath => Custom?.FilePath ?? string.Empty;
+
+        public string DefinitionStatusText => File.Exists(DefinitionFilePath) ? $"Saved in {DefinitionFilePath}" : "The definition file is missing; Save Definition writes it again.";
+
+        public string BoundInstanceIds => string.Join(Environment.NewLine, Custom?.Definition.Binding?.InstanceIds.Select(id => id.ToString()) ?? [InstanceId]);
+
+        public bool CanSaveDefinition => IsCustomUploader;
+
+        // The Media Explorer belongs to the provider explorer issue.
 
         public bool SupportsMediaExplorer => false;
 
@@ -290,7 +327,32 @@ namespace ZalviDex.UI.ViewModels
 
         [RelayCommand]
         private void OpenProviderFolder() =>
-            ShellHelper.OpenFolder(Path.GetDirectoryName(Provider?.Uploader.GetType().Assembly.Location) ?? UploadService.Instance.PluginsFolder);
+            ShellHelper.OpenFolder(Path.GetDirectoryName(Custom?.FilePath ?? Provider?.Uploader.GetType().Assembly.Location) ?? UploadService.Instance.PluginsFolder);
+
+        [RelayCommand]
+        private void SaveDefinition()
+        {
+            var binding = Custom!.Definition.Binding ??= new CustomUploaderBinding();
+            if (!binding.InstanceIds.Contains(Instance.Id))
+            {
+                binding.InstanceIds.Add(Instance.Id);
+            }
+
+            Custom.Save(DefinitionFilePath);
+            OnPropertyChanged(nameof(DefinitionStatusText));
+            OnPropertyChanged(nameof(BoundInstanceIds));
+        }
+
+        [RelayCommand]
+        private async Task SaveDefinitionAsNew()
+        {
+            if (await Category.Page.DialogService.SaveFilePickerAsync("Save as new .sxcu", Path.GetFileName(DefinitionFilePath),
+                    new[] { DestinationSettingsViewModel.SxcuFileType }) is { } path)
+            {
+                Custom!.Save(path);
+                DebugHelper.WriteLine($"Custom uploader {ProviderName} saved to {path}");
+            }
+        }
 
         [RelayCommand]
         private void OpenMediaExplorer() => DebugHelper.WriteLine("The Media Explorer is not available yet.");

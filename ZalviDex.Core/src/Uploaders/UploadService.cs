@@ -49,6 +49,8 @@ namespace ZalviDex.Core.Uploaders
 
         private static string DestinationsFilePath => Path.Combine(SettingsManager.PersonalFolder, "Destinations.json");
 
+        public static string LegacyConfigPath => Path.Combine(SettingsManager.PersonalFolder, "UploadersConfig.json");
+
         /// <summary>
         /// Points the plugins' settings into the personal folder, loads the plugins and reads the destinations.
         /// </summary>
@@ -57,7 +59,7 @@ namespace ZalviDex.Core.Uploaders
             PluginSettingsManager.SettingsFolder = Path.Combine(SettingsManager.PersonalFolder, "PluginSettings");
             PluginsFolder = pluginsFolder;
             _held.Clear();
-            Providers = PluginLoader.Load(pluginsFolder);
+            Providers = PluginLoader.Load(pluginsFolder).Concat(CustomUploader.LoadAll(pluginsFolder)).ToList();
             DebugHelper.WriteLine(Providers.Count == 0
                 ? "No uploader plugins loaded."
                 : $"Uploader plugins loaded: {string.Join(", ", Providers.Select(provider => provider.Name))}");
@@ -74,6 +76,12 @@ namespace ZalviDex.Core.Uploaders
                 DebugHelper.WriteException(ex, $"{DestinationsFilePath} could not be read; no destinations are set");
             }
         }
+
+        /// <summary>
+        /// Adds a provider, in place of a loaded one of the same name.
+        /// </summary>
+        public void AddProvider(UploaderProviderInfo provider) =>
+            Providers = Providers.Where(item => item.Name != provider.Name).Append(provider).ToList();
 
         public UploaderProviderInfo? FindProvider(string providerName) =>
             Providers.FirstOrDefault(provider => provider.Name == providerName);
@@ -157,6 +165,38 @@ namespace ZalviDex.Core.Uploaders
             }
 
             Save();
+        }
+
+        /// <summary>
+        /// Writes the definition to a .sxcu file in the plugins folder, loads it as a provider and adds a destination
+        /// for each of its categories, whose ids the file keeps.
+        /// </summary>
+        public IReadOnlyList<DestinationInstance> AddCustomUploader(CustomUploaderDefinition definition)
+        {
+            Directory.CreateDirectory(PluginsFolder);
+            var path = Path.Combine(PluginsFolder, string.Concat(definition.Name.Split(Path.GetInvalidFileNameChars())) + ".sxcu");
+            var provider = CustomUploader.CreateProvider(definition, path);
+            AddProvider(provider);
+            var instances = definition.Categories.DefaultIfEmpty(provider.Attribute.Category)
+                .Select(category => AddInstance(definition.Name, category, definition.Name)).ToList();
+            definition.Binding = new CustomUploaderBinding { InstanceIds = instances.Select(instance => instance.Id).ToList() };
+            ((CustomUploader)provider.Uploader).Save(path);
+            DebugHelper.WriteLine($"Custom uploader {definition.Name} saved to {path}");
+            return instances;
+        }
+
+        /// <summary>
+        /// Adds the custom uploaders of a legacy UploadersConfig.json; returns how many.
+        /// </summary>
+        public int ImportLegacyConfig(string path)
+        {
+            var list = JsonDocument.Parse(File.ReadAllText(path)).RootElement.GetProperty("CustomUploadersList").Deserialize<List<CustomUploaderDefinition>>(CustomUploader.JsonOptions) ?? [];
+            foreach (var definition in list)
+            {
+                AddCustomUploader(definition);
+            }
+
+            return list.Count;
         }
 
         /// <summary>
