@@ -23,6 +23,7 @@ namespace ZalviDex.UI.ViewModels
     public partial class DestinationSettingsViewModel : ViewModelBase
     {
         private static readonly FilePickerFileType XsdcFileType = new("Destination config") { Patterns = new[] { "*.xsdc" } };
+        internal static readonly FilePickerFileType SxcuFileType = new("Custom uploader") { Patterns = new[] { "*.sxcu" } };
         private readonly IDialogService _dialogService;
 
         [ObservableProperty] private CategoryViewModel? _selectedCategory;
@@ -41,7 +42,9 @@ namespace ZalviDex.UI.ViewModels
         /// </summary>
         public DestinationSettingsViewModel InstanceManager => this;
 
-        public bool IsImportVelveVikConfigVisible => true;
+        public bool IsImportVelveVikConfigVisible => File.Exists(UploadService.LegacyConfigPath);
+
+        internal IDialogService DialogService => _dialogService;
 
         public ObservableCollection<DestinationMethodItemViewModel> TestMethods { get; } = new();
 
@@ -51,6 +54,11 @@ namespace ZalviDex.UI.ViewModels
         /// A catalog to show: true asks for the full view, false for the short dialog.
         /// </summary>
         public event Action<ProviderCatalogViewModel, bool>? CatalogRequested;
+
+        /// <summary>
+        /// The custom uploader editor to show in a dialog.
+        /// </summary>
+        public event Action<CustomUploaderEditorViewModel>? CustomUploaderEditorRequested;
 
         internal void OpenCatalog(CategoryViewModel category, bool full) => CatalogRequested?.Invoke(new ProviderCatalogViewModel(category), full);
 
@@ -113,15 +121,31 @@ namespace ZalviDex.UI.ViewModels
 
         internal static Window? MainWindow => (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
 
-        // The header buttons below are filled by the custom uploader editor issue.
         [RelayCommand]
-        private void ImportVelveVikConfig() => DebugHelper.WriteLine("Import legacy config is not available yet.");
+        private void ImportVelveVikConfig()
+        {
+            try
+            {
+                var count = UploadService.Instance.ImportLegacyConfig(UploadService.LegacyConfigPath);
+                DebugHelper.WriteLine($"{count} custom uploader(s) imported from {UploadService.LegacyConfigPath}");
+            }
+            catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException or KeyNotFoundException or InvalidOperationException)
+            {
+                DebugHelper.WriteException(ex, $"{UploadService.LegacyConfigPath} could not be imported");
+            }
+
+            SelectedCategory?.Reload();
+        }
 
         [RelayCommand]
         private Task InstallPlugin() => PluginInstallerDialog.ShowAsync(MainWindow!, UploadService.Instance.PluginsFolder);
 
         [RelayCommand]
-        private void AddCustomUploader() => DebugHelper.WriteLine("Add Custom Uploader is not available yet.");
+        private void AddCustomUploader() => CustomUploaderEditorRequested?.Invoke(new CustomUploaderEditorViewModel(definition =>
+        {
+            var instances = UploadService.Instance.AddCustomUploader(definition);
+            SelectedCategory?.Reload(instances.FirstOrDefault(instance => instance.Category == SelectedCategory.Category));
+        }));
 
         [RelayCommand]
         private void ShowPasteListFlyout(GenericFileType fileType) => DebugHelper.WriteLine($"Paste list for {fileType} is not available yet.");
@@ -226,8 +250,20 @@ namespace ZalviDex.UI.ViewModels
 
         public bool CanExportConfig => Provider?.Uploader is IUploaderConfigSettings;
 
-        // The .sxcu definition section belongs to the custom uploader issue.
-        public bool IsCustomUploader => false;
+        private CustomUploader? Custom => Provider?.Uploader as CustomUploader;
+
+        public bool IsCustomUploader => Custom != null;
+
+        public string DefinitionBindingDescription => "This destination runs a custom uploader definition (.sxcu). Save Definition writes it, bound to this instance, to its file in the Plugins folder.";
+
+        public string DefinitionFilePath => Custom?.FilePath ?? string.Empty;
+
+        public string DefinitionStatusText => File.Exists(DefinitionFilePath) ? $"Saved in {DefinitionFilePath}" : "The definition file is missing; Save Definition writes it again.";
+
+        public string BoundInstanceIds => string.Join(Environment.NewLine, Custom?.Definition.Binding?.InstanceIds.Select(id => id.ToString()) ?? [InstanceId]);
+
+        public bool CanSaveDefinition => IsCustomUploader;
+
 
         public bool SupportsMediaExplorer => Provider?.Uploader is IUploaderMediaBrowser;
 
@@ -294,7 +330,32 @@ namespace ZalviDex.UI.ViewModels
 
         [RelayCommand]
         private void OpenProviderFolder() =>
-            ShellHelper.OpenFolder(Path.GetDirectoryName(Provider?.Uploader.GetType().Assembly.Location) ?? UploadService.Instance.PluginsFolder);
+            ShellHelper.OpenFolder(Path.GetDirectoryName(Custom?.FilePath ?? Provider?.Uploader.GetType().Assembly.Location) ?? UploadService.Instance.PluginsFolder);
+
+        [RelayCommand]
+        private void SaveDefinition()
+        {
+            var binding = Custom!.Definition.Binding ??= new CustomUploaderBinding();
+            if (!binding.InstanceIds.Contains(Instance.Id))
+            {
+                binding.InstanceIds.Add(Instance.Id);
+            }
+
+            Custom.Save(DefinitionFilePath);
+            OnPropertyChanged(nameof(DefinitionStatusText));
+            OnPropertyChanged(nameof(BoundInstanceIds));
+        }
+
+        [RelayCommand]
+        private async Task SaveDefinitionAsNew()
+        {
+            if (await Category.Page.DialogService.SaveFilePickerAsync("Save as new .sxcu", Path.GetFileName(DefinitionFilePath),
+                    new[] { DestinationSettingsViewModel.SxcuFileType }) is { } path)
+            {
+                Custom!.Save(path);
+                DebugHelper.WriteLine($"Custom uploader {ProviderName} saved to {path}");
+            }
+        }
 
         [RelayCommand]
         private void OpenMediaExplorer() => ProviderExplorerWindow.Open(Provider!, Instance, DestinationSettingsViewModel.MainWindow);
