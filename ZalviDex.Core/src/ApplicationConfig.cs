@@ -76,6 +76,7 @@ namespace ZalviDex.Core
         [ObservableProperty] private string _fileSubDir = "Files";
 
         [ObservableProperty] private TaskSettings _defaultTaskSettings = new();
+        public List<WatchFolderSettings> WatchFolders { get; set; } = new();
 
         /// <summary>
         /// Copies every setting of source into this instance; each changed value raises PropertyChanged.

@@ -64,6 +64,7 @@ namespace ZalviDex.Core
         public const string Recording = "Screen record";
         public const string Tools = "Tools";
         public const string IndexFolder = "Index folder";
+        public const string UploadFile = "Upload file...";
 
         public static IReadOnlyList<WorkflowJob> All { get; } =
         [
@@ -75,6 +76,7 @@ namespace ZalviDex.Core
             new(Tools, "Image splitter", "Cuts an image into a grid of pieces."),
             new(Tools, "Image analyzer", "Shows an image's size, colours and metadata."),
             new(Tools, IndexFolder, "Writes an index of a folder's contents."),
+            new("Upload", UploadFile, "Uploads a file to the default destination of its category; a watch folder hands it each new file."),
         ];
 
         public static WorkflowJob? Find(string title) => All.FirstOrDefault(j => j.Title == title);
