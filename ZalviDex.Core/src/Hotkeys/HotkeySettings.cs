@@ -64,6 +64,7 @@ namespace ZalviDex.Core
         public const string Recording = "Screen record";
         public const string Tools = "Tools";
         public const string IndexFolder = "Index folder";
+        public const string UploadFile = "Upload file...";
 
         public static IReadOnlyList<WorkflowJob> All { get; } =
         [
@@ -80,6 +81,7 @@ namespace ZalviDex.Core
             new(Tools, "Decode QR code from screen", "Reads the QR codes in a region of the screen."),
             new(Tools, "Video converter", "Converts a video to another codec with FFmpeg."),
             new(Tools, "Assistant", "Finds, opens, uploads and reads your captures from a typed request."),
+            new("Upload", UploadFile, "Uploads a file to the default destination of its category; a watch folder hands it each new file."),
         ];
 
         public static WorkflowJob? Find(string title) => All.FirstOrDefault(j => j.Title == title);
