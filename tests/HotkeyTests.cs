@@ -41,7 +41,7 @@ namespace ZalviDex.Tests
             Assert.Equal(HotkeyStatus.Registered, row.Status);
             Record(vm.Hotkeys[4], Key.PrintScreen, KeyModifiers.None, Key.Escape);
             Assert.Equal("Ctrl+Shift+4", row.HotkeyText);
-            Record(vm.Hotkeys[4], Key.PrintScreen, KeyModifiers.None);
+            Record(vm.Hotkeys[4], Key.Print, KeyModifiers.None);
             Assert.Equal(HotkeyStatus.Failed, row.Status);
 
             var saved = Manager.Workflows.Select(w => (w.Job, w.Hotkey.ToString())).ToList();

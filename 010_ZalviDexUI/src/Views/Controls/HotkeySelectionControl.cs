@@ -75,7 +75,8 @@ namespace ZalviDex.UI.Views.Controls
                 Commit(item, item.Model.Hotkey);
                 return;
             }
-            var hotkey = new HotkeyInfo { Key = e.Key, Modifiers = e.KeyModifiers };
+            // X11 gives the Print Screen key as Key.Print.
+            var hotkey = new HotkeyInfo { Key = e.Key == Key.Print ? Key.PrintScreen : e.Key, Modifiers = e.KeyModifiers };
             _debug?.Invoke($"Pressed {hotkey}: {(HotkeyManager.Instance.IsHotkeyFree(hotkey, item.Model) ? "free" : "already in use")}");
             Commit(item, hotkey);
             HotkeyChanged?.Invoke(this, EventArgs.Empty);
