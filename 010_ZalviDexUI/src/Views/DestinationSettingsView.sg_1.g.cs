@@ -315,7 +315,7 @@ namespace ZalviDex.UI.Views
             Grid.SetRow(instanceIdBox, 4);
             Grid.SetColumn(instanceIdBox, 2);
             instanceIdBox.Bind(TextBox.TextProperty, new Binding("SelectedCategory.SelectedInstance.InstanceId"));
-            BindResource(instanceIdBox, TemplatedControl.BackgroundProperty, "ControlAltFillColorSecondaryBrush");
+            BindResource(instanceIdBox, TemplatedControl.BackgroundProperty, "ControlAltFillColorDefaultBrush");
             AutomationProperties.SetName(instanceIdBox, "Instance ID");
             identityGrid.Children.Add(instanceIdBox);
 
@@ -352,7 +352,7 @@ namespace ZalviDex.UI.Views
             Grid.SetRow(definitionFileBox, 0);
             Grid.SetColumn(definitionFileBox, 2);
             definitionFileBox.Bind(TextBox.TextProperty, new Binding("SelectedCategory.SelectedInstance.DefinitionFilePath"));
-            BindResource(definitionFileBox, TemplatedControl.BackgroundProperty, "ControlAltFillColorSecondaryBrush");
+            BindResource(definitionFileBox, TemplatedControl.BackgroundProperty, "ControlAltFillColorDefaultBrush");
             definitionFileBox.Bind(ToolTip.TipProperty, new Binding("SelectedCategory.SelectedInstance.DefinitionStatusText"));
             AutomationProperties.SetName(definitionFileBox, "Custom Uploader Definition File");
             definitionGrid.Children.Add(definitionFileBox);
@@ -369,7 +369,7 @@ namespace ZalviDex.UI.Views
             Grid.SetRow(boundIdsBox, 2);
             Grid.SetColumn(boundIdsBox, 2);
             boundIdsBox.Bind(TextBox.TextProperty, new Binding("SelectedCategory.SelectedInstance.BoundInstanceIds"));
-            BindResource(boundIdsBox, TemplatedControl.BackgroundProperty, "ControlAltFillColorSecondaryBrush");
+            BindResource(boundIdsBox, TemplatedControl.BackgroundProperty, "ControlAltFillColorDefaultBrush");
             ToolTip.SetTip(boundIdsBox, "Reads ZalviDex.instanceIds when available, otherwise falls back to the current instance binding.");
             AutomationProperties.SetName(boundIdsBox, "Bound Instance IDs");
             definitionGrid.Children.Add(boundIdsBox);
