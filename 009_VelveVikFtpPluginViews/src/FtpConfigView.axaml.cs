@@ -6,7 +6,7 @@ namespace VelveVik.Ftp.Plugin.Views;
 /// <summary>
 /// Compiled bindings in the XAML expect an FtpConfigViewModel DataContext.
 /// </summary>
-public class FtpConfigView : UserControl
+public partial class FtpConfigView : UserControl
 {
     public FtpConfigView()
     {

@@ -37,6 +37,15 @@ namespace ZalviDex.Common
             }
         }
 
+        public static void Remove(string key)
+        {
+            lock (SyncRoot)
+            {
+                var secrets = Read();
+                if (secrets.Remove(key)) Write(secrets);
+            }
+        }
+
         /// <summary>
         /// The store's state for the Debug page: whether the file exists, can be read, and is kept from other users.
         /// </summary>

@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace ZalviDex.Common
 {
     /// <summary>
-    /// Hands folders to the operating system's file manager.
+    /// Hands folders to the operating system's file manager and URLs to its browser.
     /// </summary>
     public static class ShellHelper
     {
@@ -24,6 +24,19 @@ namespace ZalviDex.Common
             catch (System.ComponentModel.Win32Exception ex)
             {
                 DebugHelper.WriteException(ex, $"Could not open folder {folderPath}");
+            }
+        }
+
+        public static void OpenUrl(string url)
+        {
+            DebugHelper.WriteLine($"Opening URL: {url}");
+            try
+            {
+                Process.Start(OperatingSystem.IsWindows() ? new ProcessStartInfo(url) { UseShellExecute = true } : new ProcessStartInfo(OperatingSystem.IsMacOS() ? "open" : "xdg-open", url))?.Dispose();
+            }
+            catch (System.ComponentModel.Win32Exception ex)
+            {
+                DebugHelper.WriteException(ex, $"Could not open URL {url}");
             }
         }
     }

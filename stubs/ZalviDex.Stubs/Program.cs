@@ -24,6 +24,7 @@ namespace ZalviDex.Stubs
             var app = builder.Build();
             var dataFolder = app.Configuration["data"] ?? Path.Combine(Path.GetTempPath(), "zalvidex-stubs");
             new ImmichStub(Path.Combine(dataFolder, "immich"), app.Configuration.GetSection("immich")).Map(app);
+            new NextcloudStub(Path.Combine(dataFolder, "nextcloud"), app.Configuration.GetSection("nextcloud")).Map(app);
             return app;
         }
     }

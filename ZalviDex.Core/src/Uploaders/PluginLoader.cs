@@ -29,6 +29,11 @@ namespace ZalviDex.Core.Uploaders
                 return providers;
             }
 
+            // A plugin's own dependencies (FTP: FluentFTP, SSH.NET, ...) are found in the plugin folders whatever the load order.
+            AssemblyLoadContext.Default.Resolving += (context, name) =>
+                Directory.Exists(pluginsFolder) && Directory.GetFiles(pluginsFolder, name.Name + ".dll", SearchOption.AllDirectories).FirstOrDefault() is { } path
+                    ? context.LoadFromAssemblyPath(Path.GetFullPath(path))
+                    : null;
             foreach (var folder in Directory.GetDirectories(pluginsFolder))
             {
                 foreach (var path in Directory.GetFiles(folder, "*.dll"))
