@@ -1,16 +1,25 @@
+using System.Text.RegularExpressions;
+
 namespace ZalviDex.Common
 {
     /// <summary>
-    /// Expands the variables of upload paths and names: %y, %mo, %d, %h, %mi, %s (now) and %fn (file name without extension).
+    /// Expands the name-pattern variables of remote paths: %y %mo %d %h %mi %s (now) and %fn (file name without extension).
     /// </summary>
     public static class NamePattern
     {
         public static string Expand(string pattern, string fileName)
         {
             var now = DateTime.Now;
-            return pattern.Replace("%y", now.ToString("yyyy")).Replace("%mo", now.ToString("MM")).Replace("%d", now.ToString("dd"))
-                .Replace("%h", now.ToString("HH")).Replace("%mi", now.ToString("mm")).Replace("%s", now.ToString("ss"))
-                .Replace("%fn", Path.GetFileNameWithoutExtension(fileName));
+            return Regex.Replace(pattern, "%(y|mo|d|h|mi|s|fn)", match => match.Groups[1].Value switch
+            {
+                "y" => now.ToString("yyyy"),
+                "mo" => now.ToString("MM"),
+                "d" => now.ToString("dd"),
+                "h" => now.ToString("HH"),
+                "mi" => now.ToString("mm"),
+                "s" => now.ToString("ss"),
+                _ => Path.GetFileNameWithoutExtension(fileName),
+            });
         }
     }
 }

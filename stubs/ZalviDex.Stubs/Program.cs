@@ -31,6 +31,7 @@ namespace ZalviDex.Stubs
             new PastebinStub(app.Configuration.GetSection("pastebin")).Map(app);
             new BitlyStub(app.Configuration.GetSection("bitly")).Map(app);
             new PluginRegistryStub(Path.Combine(dataFolder, "plugins")).Map(app);
+            new NextcloudStub(Path.Combine(dataFolder, "nextcloud"), app.Configuration.GetSection("nextcloud")).Map(app);
             return app;
         }
     }
