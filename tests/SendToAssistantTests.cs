@@ -91,6 +91,10 @@ namespace ZalviDex.Tests
             Assert.Equal(shot + ";/old.png", dialogs.ClipboardText);
             await vm.ApplySuggestionCommand.ExecuteAsync(vm.Items[0].Items.Single(action => action.Prompt.StartsWith("Read")));
             Assert.Contains("Invoice total", vm.ResultPreviewText);
+            HistoryManager.Instance.AddHistoryItem(new HistoryItem { FilePath = "/rec.mp4", DateTime = DateTime.Now });
+            vm.Prompt = "Read the text of the last capture";
+            await vm.SubmitCommand.ExecuteAsync(null);
+            Assert.Contains("Invoice total", vm.ResultPreviewText);
 
             vm.Prompt = "upload invoice";
             await vm.SubmitCommand.ExecuteAsync(null);

@@ -3,6 +3,7 @@ using ZalviDex.Assistant.Models;
 using ZalviDex.Core.Uploaders;
 using ZalviDex.History;
 using ZalviDex.Platform.Abstractions;
+using ZalviDex.Uploaders.PluginSdk;
 
 namespace ZalviDex.Assistant
 {
@@ -74,7 +75,7 @@ namespace ZalviDex.Assistant
             }
             if (tokens.Contains("read") || tokens.Contains("ocr") || tokens.Contains("text"))
             {
-                return await ReadTextAsync(first);
+                return await ReadTextAsync(matches.FirstOrDefault(item => UploadService.GetCategory(item.FilePath) == UploaderCategory.Image) ?? first);
             }
             if (tokens.Contains("open"))
             {
