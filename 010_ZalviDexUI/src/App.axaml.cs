@@ -33,6 +33,7 @@ namespace ZalviDex.UI
                 var mainWindow = new MainWindow();
                 desktop.MainWindow = mainWindow;
                 mainWindow.StartHotkeys();
+                if (!SettingsManager.Settings.OnboardingCompleted) mainWindow.Opened += (_, _) => mainWindow.ShowOnboarding();
                 var sent = desktop.Args?.Where(path => File.Exists(path) || Directory.Exists(path)).Select(path => Path.TrimEndingDirectorySeparator(Path.GetFullPath(path))).ToList();
                 if (sent is { Count: > 0 })
                 {

@@ -69,7 +69,7 @@ namespace ZalviDex.UI
         public void ShowAssistant()
         {
             var window = new AssistantOverlayWindow { Position = Position + new PixelPoint(80, 40), Height = 720 };
-            window.Initialize(new AssistantViewModel(new AssistantEngine(new TesseractOcrService()), new DialogService()));
+            window.Initialize(new AssistantViewModel(new AssistantEngine(OcrLanguageData.CreateService()), new DialogService()));
             window.Show();
         }
 

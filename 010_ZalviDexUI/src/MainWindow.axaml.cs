@@ -61,6 +61,7 @@ namespace ZalviDex.UI
                 return Task.CompletedTask;
             });
             AddMediaCommands();
+            AddCommand("Onboarding wizard...", ShowOnboarding);
             PageList.SelectedIndex = 0;
         }
 

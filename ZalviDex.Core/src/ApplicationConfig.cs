@@ -77,6 +77,14 @@ namespace ZalviDex.Core
 
         [ObservableProperty] private TaskSettings _defaultTaskSettings = new();
 
+        [ObservableProperty] private bool _onboardingCompleted;
+        [ObservableProperty] private bool _showTipsOnStartup = true;
+
+        /// <summary>
+        /// Where the OCR language data ("eng.traineddata") is downloaded from.
+        /// </summary>
+        [ObservableProperty] private string _ocrLanguageDataUrl = "https://github.com/tesseract-ocr/tessdata/raw/main/";
+
         /// <summary>
         /// Copies every setting of source into this instance; each changed value raises PropertyChanged.
         /// </summary>

@@ -27,6 +27,7 @@ namespace ZalviDex.Stubs
             new DropboxStub(Path.Combine(dataFolder, "dropbox"), app.Configuration.GetSection("dropbox")).Map(app);
             new ImgurStub(Path.Combine(dataFolder, "imgur"), app.Configuration.GetSection("imgur")).Map(app);
             new UpdatesStub(Path.Combine(dataFolder, "updates")).Map(app);
+            new TessdataStub(Path.Combine(dataFolder, "tessdata")).Map(app);
             return app;
         }
     }

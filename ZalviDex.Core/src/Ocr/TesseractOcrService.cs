@@ -50,7 +50,7 @@ namespace ZalviDex.Core
         {
             try
             {
-                var (exitCode, output, _) = RunAsync("--list-langs").GetAwaiter().GetResult();
+                var (exitCode, output, _) = Task.Run(() => RunAsync("--list-langs")).GetAwaiter().GetResult();
                 return exitCode != 0 ? [] : output.Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
                     .Skip(1).Where(code => code != "osd").Select(code => new OcrLanguage { Code = code, DisplayName = code }).ToArray();
             }

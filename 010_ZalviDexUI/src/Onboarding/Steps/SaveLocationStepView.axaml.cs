@@ -27,7 +27,7 @@ public partial class SaveLocationStepView : UserControl
         {
             vm.BrowseFolderCallback = async () =>
             {
-                var topLevel = VisualRoot as TopLevel;
+                var topLevel = TopLevel.GetTopLevel(this);
                 if (topLevel?.StorageProvider == null) return null;
 
                 var options = new FolderPickerOpenOptions

@@ -1,6 +1,6 @@
 namespace ZalviDex.UI.Onboarding.ViewModels.Steps;
 
 /// <summary>
-/// Record equality compares Code, DisplayName and NativeName together, not Code alone.
+/// Record equality compares Code, DisplayName, NativeName and Category together, not Code alone.
 /// </summary>
-public record LanguageOption(string Code, string DisplayName, string NativeName);
+public record LanguageOption(string Code, string DisplayName, string NativeName, string Category = "");

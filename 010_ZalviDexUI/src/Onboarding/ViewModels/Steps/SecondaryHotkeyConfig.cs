@@ -4,10 +4,8 @@ using ZalviDex.Common;
 using ZalviDex.Core;
 using ZalviDex.History;
 using ZalviDex.Indexer;
-using ZalviDex.Indexer.Models;
 using ZalviDex.Media;
 using ZalviDex.Platform.Abstractions;
-using ZalviDex.Services.Abstractions;
 using ZalviDex.UI.Services;
 
 namespace ZalviDex.UI.Onboarding.ViewModels.Steps;
