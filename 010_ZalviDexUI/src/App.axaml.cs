@@ -38,6 +38,7 @@ namespace ZalviDex.UI
                 desktop.MainWindow = mainWindow;
                 mainWindow.StartHotkeys();
                 _ = WatchFolderDaemonService.Instance.StartAsync(WatchFolderDaemonScope.User, SettingsManager.PersonalFolder, false);
+                if (!SettingsManager.Settings.OnboardingCompleted) mainWindow.Opened += (_, _) => mainWindow.ShowOnboarding();
                 var sent = desktop.Args?.Where(path => File.Exists(path) || Directory.Exists(path)).Select(path => Path.TrimEndingDirectorySeparator(Path.GetFullPath(path))).ToList();
                 if (sent is { Count: > 0 })
                 {

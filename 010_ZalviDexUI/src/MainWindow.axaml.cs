@@ -64,6 +64,7 @@ namespace ZalviDex.UI
             AddMediaCommands();
             AddCaptureCommands();
             AddPickerCommands();
+            AddCommand("Onboarding wizard...", ShowOnboarding);
             PageList.SelectedIndex = 0;
         }
 

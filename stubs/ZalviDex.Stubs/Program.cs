@@ -32,6 +32,7 @@ namespace ZalviDex.Stubs
             new BitlyStub(app.Configuration.GetSection("bitly")).Map(app);
             new PluginRegistryStub(Path.Combine(dataFolder, "plugins")).Map(app);
             new NextcloudStub(Path.Combine(dataFolder, "nextcloud"), app.Configuration.GetSection("nextcloud")).Map(app);
+            new TessdataStub(Path.Combine(dataFolder, "tessdata")).Map(app);
             return app;
         }
     }
