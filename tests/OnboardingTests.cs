@@ -95,7 +95,6 @@ namespace ZalviDex.Tests
             var app = Stubs.Program.Create(new[] { "--urls", "http://127.0.0.1:0", "--data", data });
             await app.StartAsync();
             File.WriteAllText(Path.Combine(data, "tessdata", "deu.traineddata"), "not real data");
-            File.Copy("/usr/share/tesseract-ocr/5/tessdata/eng.traineddata", Path.Combine(data, "tessdata", "eng.traineddata"));
             SettingsManager.Settings.OcrLanguageDataUrl = app.Urls.First() + "/tessdata/";
             var (vm, window) = Open();
             vm.StepIndex = 2;

@@ -22,5 +22,14 @@ namespace ZalviDex.Core
             await File.WriteAllBytesAsync(Path.Combine(Folder, $"{code}.traineddata"), data);
             DebugHelper.WriteLine($"OCR language data {code} downloaded from {url}");
         }
+
+        /// <summary>
+        /// Copies the installed "{code}.traineddata" from tesseract's own folder into <see cref="Folder"/>.
+        /// </summary>
+        public static void CopyInstalled(string code)
+        {
+            Directory.CreateDirectory(Folder);
+            File.Copy(Path.Combine(new TesseractOcrService().GetDataFolder(), $"{code}.traineddata"), Path.Combine(Folder, $"{code}.traineddata"), true);
+        }
     }
 }

@@ -61,6 +61,11 @@ namespace ZalviDex.Core
         }
 
         /// <summary>
+        /// The folder tesseract reads its language data from, as the first line of its language list names it.
+        /// </summary>
+        public string GetDataFolder() => Task.Run(() => RunAsync("--list-langs")).GetAwaiter().GetResult().Output.Split('"')[1];
+
+        /// <summary>
         /// Tesseract names its data by three-letter codes ("eng"); a two-letter code ("en") is turned into one.
         /// </summary>
         public static string ToTesseractLanguage(string code)

@@ -69,8 +69,8 @@ public partial class OcrStepViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Downloads the chosen languages that are not installed; the first download also fetches the installed chosen
-    /// ones, because OCR then reads only the downloaded folder.
+    /// Downloads the chosen languages that are not installed; the first download also copies the installed chosen
+    /// ones from tesseract's folder, because OCR then reads only the downloaded folder.
     /// </summary>
     public async Task DownloadAsync()
     {
@@ -80,9 +80,10 @@ public partial class OcrStepViewModel : ViewModelBase
         {
             try
             {
-                await OcrLanguageData.DownloadAsync(option.Lang.Code);
+                if (option.IsInstalled) OcrLanguageData.CopyInstalled(option.Lang.Code);
+                else await OcrLanguageData.DownloadAsync(option.Lang.Code);
             }
-            catch (HttpRequestException ex)
+            catch (Exception ex) when (ex is HttpRequestException or IOException)
             {
                 DebugHelper.WriteException(ex, $"OCR language data {option.Lang.Code} could not be downloaded");
             }
