@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using ZalviDex.Common;
@@ -14,6 +15,11 @@ namespace ZalviDex.UI
 {
     public partial class App : Application
     {
+        /// <summary>
+        /// The main window, the owner of the program's dialogs; null before it is shown (and in headless tests).
+        /// </summary>
+        internal static Window? MainWindow => (Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
+
         public override void Initialize()
         {
             AvaloniaXamlLoader.Load(this);

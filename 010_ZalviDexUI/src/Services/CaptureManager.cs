@@ -1,6 +1,4 @@
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using SkiaSharp;
 using ZalviDex.Common;
 using ZalviDex.Core;
@@ -30,8 +28,6 @@ namespace ZalviDex.UI.Services
         /// What the last capture did (saved file, URL, cancel, error), for the main window's status line.
         /// </summary>
         public static event Action<string>? StatusReported;
-
-        private static Window? MainWindow => (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
 
         /// <summary>
         /// Captures, shows the after-capture window when the task settings ask for it, then runs the chosen tasks.
@@ -63,7 +59,7 @@ namespace ZalviDex.UI.Services
             {
                 var job = taskSettings.AfterCaptureJob;
                 var uploadJob = taskSettings.AfterUploadJob;
-                if (taskSettings.ShowAfterCaptureWindow && MainWindow is { } owner)
+                if (taskSettings.ShowAfterCaptureWindow && App.MainWindow is { } owner)
                 {
                     var viewModel = new AfterCaptureViewModel(RegionSelectorOverlay.ToBitmap(bitmap), taskSettings);
                     if (!await new AfterCaptureWindow { DataContext = viewModel }.ShowDialog<bool>(owner))
@@ -92,7 +88,7 @@ namespace ZalviDex.UI.Services
                 Content = new WindowSelectorDialog { DataContext = viewModel }
             };
             viewModel.CloseRequested += window => dialog.Close(window);
-            var chosen = await dialog.ShowDialog<WindowInfo?>(MainWindow!);
+            var chosen = await dialog.ShowDialog<WindowInfo?>(App.MainWindow!);
             if (chosen == null)
             {
                 return null;

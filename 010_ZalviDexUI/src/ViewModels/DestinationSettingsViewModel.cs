@@ -1,9 +1,7 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Text.RegularExpressions;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -119,8 +117,6 @@ namespace ZalviDex.UI.ViewModels
         [RelayCommand]
         private void OpenPluginsFolder() => ShellHelper.OpenFolder(UploadService.Instance.PluginsFolder);
 
-        internal static Window? MainWindow => (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
-
         [RelayCommand]
         private void ImportVelveVikConfig()
         {
@@ -138,7 +134,7 @@ namespace ZalviDex.UI.ViewModels
         }
 
         [RelayCommand]
-        private Task InstallPlugin() => PluginInstallerDialog.ShowAsync(MainWindow!, UploadService.Instance.PluginsFolder);
+        private Task InstallPlugin() => PluginInstallerDialog.ShowAsync(App.MainWindow!, UploadService.Instance.PluginsFolder);
 
         [RelayCommand]
         private void AddCustomUploader() => CustomUploaderEditorRequested?.Invoke(new CustomUploaderEditorViewModel(definition =>
@@ -358,7 +354,7 @@ namespace ZalviDex.UI.ViewModels
         }
 
         [RelayCommand]
-        private void OpenMediaExplorer() => ProviderExplorerWindow.Open(Provider!, Instance, DestinationSettingsViewModel.MainWindow);
+        private void OpenMediaExplorer() => ProviderExplorerWindow.Open(Provider!, Instance, App.MainWindow);
     }
 
     public class DestinationMethodItemViewModel
