@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -119,8 +120,13 @@ namespace ZalviDex.Tests
             var reports = new List<string>();
             CaptureManager.StatusReported += reports.Add;
             await CaptureManager.RunAfterCaptureTasksAsync(bitmap, taskSettings, viewModel.AfterCaptureJob, viewModel.AfterUploadJob);
-            await AfterUploadTasksRunner.RunAsync([new() { IsSuccess = true, URL = "http://127.0.0.1/x.png" }], AfterUploadTasks.UseURLShortener, new DialogService());
+            var opened = new List<Window>();
+            using (Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => opened.Add(window)))
+            {
+                await AfterUploadTasksRunner.RunAsync([new() { IsSuccess = true, URL = "http://127.0.0.1/x.png" }], AfterUploadTasks.UseURLShortener | AfterUploadTasks.ShowQRCode, new DialogService());
+            }
             CaptureManager.StatusReported -= reports.Add;
+            Assert.Equal("http://127.0.0.1/x.png", ((QrCodeGeneratorViewModel)Assert.IsType<QrCodeGeneratorDialog>(Assert.Single(opened)).DataContext!).InputText);
 
             string saved = Directory.GetFiles(SettingsManager.Settings.DefaultFolderDestinationPath).Single();
             using (var png = SKBitmap.Decode(saved))
@@ -130,6 +136,17 @@ namespace ZalviDex.Tests
             Assert.Contains(saved, File.ReadAllText(Path.Combine(SettingsManager.PersonalFolder, "History.json")));
             Assert.Contains(reports, line => line.StartsWith("Saved "));
             Assert.Contains(DebugHelper.Lines, line => line.Contains("URL not shortened"));
+        }
+
+        [AvaloniaFact]
+        public async Task Capture_IntoAFolderThatCannotBeWritten_IsReportedAndTheProgramGoesOn()
+        {
+            SettingsManager.Settings.DefaultFolderDestinationPath = "/proc/x";
+            var reports = new List<string>();
+            CaptureManager.StatusReported += reports.Add;
+            await CaptureManager.CaptureAsync(CaptureKind.FullScreen, new TaskSettings { ShowAfterCaptureWindow = false });
+            CaptureManager.StatusReported -= reports.Add;
+            Assert.StartsWith("Capture not saved: ", Assert.Single(reports));
         }
 
         [AvaloniaFact]

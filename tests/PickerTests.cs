@@ -30,6 +30,15 @@ namespace ZalviDex.Tests
             Assert.Equal("#FF66CC", vm.HexCode);
             vm.KeyValue = "100";
             Assert.Equal("#000000", vm.HexCode);
+            Type(v => vm.HueValue = v, "120");
+            Type(v => vm.SaturationValue = v, "50");
+            Type(v => vm.BrightnessValue = v, "50");
+            Assert.Equal("#408040", vm.HexCode);
+            Type(v => vm.CyanValue = v, "20");
+            Type(v => vm.MagentaValue = v, "40");
+            Type(v => vm.YellowValue = v, "60");
+            Type(v => vm.KeyValue = v, "10");
+            Assert.Equal("#B88A5C", vm.HexCode);
             vm.SelectColorCommand.Execute(Colors.Red);
 
             string[] copies = new string[4];
@@ -45,6 +54,14 @@ namespace ZalviDex.Tests
             var names = new ColorToNameConverter();
             Assert.Equal("Red", names.Convert(Colors.Red, typeof(string), null, CultureInfo.InvariantCulture));
             Assert.Equal("#123456", names.Convert(Color.Parse("#123456"), typeof(string), null, CultureInfo.InvariantCulture));
+        }
+
+        /// <summary>
+        /// Types the text into a field one key at a time, as a user does.
+        /// </summary>
+        private static void Type(Action<string> field, string text)
+        {
+            for (int i = 1; i <= text.Length; i++) field(text[..i]);
         }
 
         [AvaloniaFact]

@@ -27,10 +27,15 @@ namespace ZalviDex.UI
             AddCommand("Decode QR code from file...", async () =>
             {
                 var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions { Title = "Decode QR code", FileTypeFilter = [FilePickerFileTypes.ImageAll] });
-                using var picture = files.Count > 0 && files[0].TryGetLocalPath() is { } path ? SKBitmap.Decode(path) : null;
+                var path = files.Count > 0 ? files[0].TryGetLocalPath() : null;
+                using var picture = path != null ? SKBitmap.Decode(path) : null;
                 if (picture != null)
                 {
                     await ShowQrCodeResults(picture);
+                }
+                else if (path != null)
+                {
+                    CaptureManager.Report($"Error: {Path.GetFileName(path)} is not a readable image.");
                 }
             });
         }

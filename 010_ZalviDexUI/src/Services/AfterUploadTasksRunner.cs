@@ -2,13 +2,14 @@ using Avalonia.Controls;
 using ZalviDex.Common;
 using ZalviDex.Core;
 using ZalviDex.Core.Uploaders;
+using ZalviDex.UI.Views;
 using ZalviDex.Uploaders.PluginSdk;
 
 namespace ZalviDex.UI.Services
 {
     /// <summary>
-    /// The after-upload tasks in their plainest form: copy the URLs, open or share them (a mailto: link), or show them in
-    /// a window with Copy and Open. The shortener task shortens them through the default URL shortener destination first.
+    /// The after-upload tasks in their plainest form: copy the URLs, open or share them (a mailto: link), show each as a
+    /// QR code, or show them in a window with Copy and Open. The shortener task shortens them through the default URL shortener destination first.
     /// </summary>
     public static class AfterUploadTasksRunner
     {
@@ -45,6 +46,15 @@ namespace ZalviDex.UI.Services
             if (tasks.HasFlag(AfterUploadTasks.ShareURL))
             {
                 urls.ForEach(url => ShellHelper.Open("mailto:?body=" + Uri.EscapeDataString(url)));
+            }
+            if (tasks.HasFlag(AfterUploadTasks.ShowQRCode))
+            {
+                foreach (var url in urls)
+                {
+                    var viewModel = UiViewModelFactoryAccessor.GetRequired().CreateQrCodeGeneratorViewModel();
+                    viewModel.InputText = url;
+                    new QrCodeGeneratorDialog { DataContext = viewModel }.Show();
+                }
             }
             if (tasks.HasFlag(AfterUploadTasks.ShowAfterUploadWindow))
             {

@@ -121,14 +121,22 @@ namespace ZalviDex.UI.Services
         public static async Task RunAfterCaptureTasksAsync(SKBitmap bitmap, TaskSettings taskSettings, AfterCaptureTasks job, AfterUploadTasks uploadJob)
         {
             string? filePath = null;
-            if (job.HasFlag(AfterCaptureTasks.SaveImageToFile))
+            try
             {
-                filePath = SaveImage(bitmap, taskSettings);
-                Report($"Saved {filePath}");
+                if (job.HasFlag(AfterCaptureTasks.SaveImageToFile))
+                {
+                    filePath = SaveImage(bitmap, taskSettings);
+                    Report($"Saved {filePath}");
+                }
+                else if ((job & (AfterCaptureTasks.CopyFilePathToClipboard | AfterCaptureTasks.AnnotateImage | AfterCaptureTasks.UploadImageToHost)) != 0)
+                {
+                    filePath = SaveImage(bitmap, taskSettings, Path.Combine(Path.GetTempPath(), AppResources.AppName));
+                }
             }
-            else if ((job & (AfterCaptureTasks.CopyFilePathToClipboard | AfterCaptureTasks.AnnotateImage | AfterCaptureTasks.UploadImageToHost)) != 0)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                filePath = SaveImage(bitmap, taskSettings, Path.Combine(Path.GetTempPath(), AppResources.AppName));
+                Report($"Capture not saved: {ex.Message}");
+                return;
             }
             if (job.HasFlag(AfterCaptureTasks.CopyImageToClipboard))
             {
@@ -160,7 +168,10 @@ namespace ZalviDex.UI.Services
             }
         }
 
-        private static void Report(string text)
+        /// <summary>
+        /// Writes the text to the log and the main window's status line.
+        /// </summary>
+        public static void Report(string text)
         {
             DebugHelper.WriteLine(text);
             StatusReported?.Invoke(text);
