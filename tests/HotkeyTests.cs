@@ -9,6 +9,8 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using SkiaSharp;
 using ZalviDex.Core;
+using ZalviDex.Indexer;
+using ZalviDex.Media;
 using ZalviDex.Platform.Abstractions;
 using ZalviDex.RegionCapture.ScreenRecording;
 using ZalviDex.UI;
@@ -92,6 +94,9 @@ namespace ZalviDex.Tests
             view.Show();
             var button = view.FindControl<Button>("HotkeyButton")!;
             button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            view.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Print });
+            Assert.Equal(Key.PrintScreen, vm.SelectedKey);
+            button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             view.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.F5, KeyModifiers = KeyModifiers.Alt });
             Assert.Equal("Alt+F5", vm.HotkeyText);
             Assert.Equal("Capture region", workflow.Job);
@@ -129,6 +134,42 @@ namespace ZalviDex.Tests
             var pixel = result.GetPixel(60, 50);
             Assert.True(Math.Abs(pixel.Red - pixel.Green) < 8 && pixel.Red > 40);
             Assert.True(File.Exists(Path.Combine(TestApp.TempRoot, "capture-thumbnail.jpg")));
+
+            File.WriteAllText(path, "not a preset");
+            await effects.ImportPresetCommand.ExecuteAsync(null);
+            Assert.Equal("preset.json holds no effects preset.", effects.StatusMessage);
+            Assert.Equal(2, effects.OrderedEffects.Count);
+        }
+
+        [AvaloniaFact]
+        public async Task Workflows_AutoCaptureIndexFolderAndRecording_RunWithTheirOwnSettings()
+        {
+            var window = new MainWindow();
+            window.Show();
+            await window.RunWorkflow(new HotkeySettings { Job = WorkflowJobs.IndexFolder, IndexFolderSettings = { Output = IndexerOutput.Json, MaxDepthLevel = 2, SkipHiddenFolders = false } });
+            var index = (IndexFolderViewModel)Assert.IsType<IndexFolderView>(Assert.Single(window.OwnedWindows)).DataContext!;
+            Assert.Equal((IndexerOutput.Json, 2, false), (index.SelectedOutputFormat, index.MaxDepthLevel, index.SkipHiddenFolders));
+
+            var folder = SettingsManager.Settings.DefaultFolderDestinationPath = Directory.CreateDirectory(Path.Combine(TestApp.TempRoot, "WorkflowRuns")).FullName;
+            await window.RunWorkflow(new HotkeySettings { Job = "Auto capture", TaskSettings = { ImageFormat = ImageFileFormat.JPEG, ShowAfterCaptureWindow = false } });
+            var auto = (AutoCaptureViewModel)window.OwnedWindows.OfType<AutoCaptureWindow>().Single().DataContext!;
+            auto.RepeatTime = 1;
+            auto.StartStopCommand.Execute(null);
+            for (int i = 0; i < 50 && auto.CaptureCount < 1; i++) await Task.Delay(100);
+            auto.StopCapture();
+            Assert.EndsWith(".jpg", Assert.Single(Directory.GetFiles(folder)));
+
+            SettingsManager.Settings.FFmpegOptions = new FFmpegOptions();
+            await window.RunWorkflow(new HotkeySettings { Job = "Recording", TaskSettings = { VideoFPS = 10, VideoCodec = "libvpx-vp9", VideoDuration = 2 } });
+            var (codec, fps, duration) = MediaTests.Probe(Directory.GetFiles(folder, "*.webm").Single());
+            Assert.Equal(("vp9", "10/1"), (codec, fps));
+            Assert.InRange(duration, 1.5, 3);
+            var endless = new HotkeySettings { Job = "Recording", TaskSettings = { VideoCodec = "gif", VideoDuration = 0 } };
+            var recording = window.RunWorkflow(endless);
+            await Task.Delay(1500);
+            await window.RunWorkflow(endless);
+            await recording;
+            Assert.Single(Directory.GetFiles(folder, "*.gif"));
         }
 
         [AvaloniaFact]

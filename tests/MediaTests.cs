@@ -33,7 +33,7 @@ namespace ZalviDex.Tests
             await vm.StopRecordingCommand.ExecuteAsync(null);
 
             Assert.Null(vm.ErrorMessage);
-            var (codec, duration) = Probe(vm.OutputFilePath!);
+            var (codec, _, duration) = Probe(vm.OutputFilePath!);
             Assert.Equal("h264", codec);
             Assert.InRange(duration, 2, 4.5);
             Assert.Single(Directory.GetFiles(folder));
@@ -77,7 +77,8 @@ namespace ZalviDex.Tests
             await vm.ConvertCommand.ExecuteAsync(null);
 
             Assert.Equal(100, vm.Progress);
-            Assert.Equal(("vp9", 2d), Probe(Path.Combine(folder, "in_vp9.webm")));
+            var (codec, _, duration) = Probe(Path.Combine(folder, "in_vp9.webm"));
+            Assert.Equal(("vp9", 2d), (codec, duration));
         }
 
         [AvaloniaFact]
@@ -114,11 +115,11 @@ namespace ZalviDex.Tests
             await app.StopAsync();
         }
 
-        private static (string Codec, double Duration) Probe(string path)
+        internal static (string Codec, string FrameRate, double Duration) Probe(string path)
         {
-            using var probe = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -select_streams v:0 -show_entries stream=codec_name:format=duration -of default=nw=1:nk=1 \"{path}\"") { RedirectStandardOutput = true })!;
+            using var probe = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -select_streams v:0 -show_entries stream=codec_name,r_frame_rate:format=duration -of default=nw=1:nk=1 \"{path}\"") { RedirectStandardOutput = true })!;
             var lines = probe.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
-            return (lines[0], Math.Round(double.Parse(lines[1], System.Globalization.CultureInfo.InvariantCulture), 1));
+            return (lines[0], lines[1], Math.Round(double.Parse(lines[2], System.Globalization.CultureInfo.InvariantCulture), 1));
         }
     }
 }

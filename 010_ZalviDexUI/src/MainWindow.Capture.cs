@@ -30,15 +30,17 @@ namespace ZalviDex.UI
             {
                 AddCommand(title, () => CaptureManager.CaptureAsync(kind, SettingsManager.Settings.DefaultTaskSettings));
             }
-            AddCommand("Auto capture", () =>
-            {
-                var window = new AutoCaptureWindow();
-                window.Initialize(new AutoCaptureViewModel(PlatformServices.ScreenCapture, SettingsManager.Settings.DefaultTaskSettings));
-                return ShowTool(window);
-            });
+            AddCommand("Auto capture", () => ShowAutoCapture(SettingsManager.Settings.DefaultTaskSettings));
             var status = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(8, 0) };
             CommandPanel.Children.Add(status);
             CaptureManager.StatusReported += text => status.Text = text;
+        }
+
+        private Task ShowAutoCapture(TaskSettings taskSettings)
+        {
+            var window = new AutoCaptureWindow();
+            window.Initialize(new AutoCaptureViewModel(PlatformServices.ScreenCapture, taskSettings));
+            return ShowTool(window);
         }
     }
 }

@@ -1,7 +1,10 @@
+using Avalonia.Controls;
 using Avalonia.Threading;
 using ZalviDex.Common;
 using ZalviDex.Core;
 using ZalviDex.UI.Services;
+using ZalviDex.UI.ViewModels;
+using ZalviDex.UI.Views;
 
 namespace ZalviDex.UI
 {
@@ -22,11 +25,28 @@ namespace ZalviDex.UI
         }
 
         /// <summary>
-        /// Runs a workflow's job; a capture job captures with the workflow's task settings.
+        /// Runs a workflow's job; the capture, auto capture, index folder and recording jobs run with the workflow's own settings.
         /// </summary>
-        public Task RunWorkflow(HotkeySettings workflow) => CaptureJobs.TryGetValue(workflow.Job, out var kind)
-            ? CaptureManager.CaptureAsync(kind, workflow.TaskSettings)
-            : RunCommand(workflow.Job);
+        public Task RunWorkflow(HotkeySettings workflow) => workflow.Job switch
+        {
+            _ when CaptureJobs.TryGetValue(workflow.Job, out var kind) => CaptureManager.CaptureAsync(kind, workflow.TaskSettings),
+            "Auto capture" => ShowAutoCapture(workflow.TaskSettings),
+            WorkflowJobs.IndexFolder => ShowTool(new IndexFolderView
+            {
+                DataContext = UiViewModelFactoryAccessor.GetRequired().CreateIndexFolderViewModel(workflow.Clone().IndexFolderSettings, false)
+            }),
+            "Recording" => ToggleRecording(workflow.TaskSettings),
+            _ => RunCommand(workflow.Job)
+        };
+
+        /// <summary>
+        /// Shows the Recording page and starts a recording with the task's video settings, or stops the one that runs.
+        /// </summary>
+        private Task ToggleRecording(TaskSettings taskSettings)
+        {
+            RunCommand("Recording");
+            return ((RecordingViewModel)((Control)PageHost.Content!).DataContext!).ToggleRecordingAsync(taskSettings);
+        }
 
         /// <summary>
         /// Loads the workflows, registers their hotkeys, and runs a workflow's job when its hotkey is pressed.

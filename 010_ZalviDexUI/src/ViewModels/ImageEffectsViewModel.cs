@@ -28,6 +28,7 @@ namespace ZalviDex.UI.ViewModels
 
         [ObservableProperty] private ImageEffect? _selectedEffect;
         [ObservableProperty] private Bitmap? _previewImage;
+        [ObservableProperty] private string? _statusMessage;
 
         public ImageEffectsViewModel(TaskSettings task, IDialogService? dialogs = null)
         {
@@ -100,12 +101,25 @@ namespace ZalviDex.UI.ViewModels
         {
             string? path = await _dialogs.OpenFilePickerAsync("Import effects preset", JsonFiles);
             if (path == null) return;
-            var preset = JsonSerializer.Deserialize<ImageEffectPreset>(await File.ReadAllTextAsync(path), SettingsManager.JsonOptions);
-            if (preset == null || string.IsNullOrEmpty(preset.Name)) return;
+            ImageEffectPreset? preset;
+            try
+            {
+                preset = JsonSerializer.Deserialize<ImageEffectPreset>(await File.ReadAllTextAsync(path), SettingsManager.JsonOptions);
+            }
+            catch (JsonException)
+            {
+                preset = null;
+            }
+            if (preset == null || string.IsNullOrEmpty(preset.Name))
+            {
+                StatusMessage = $"{Path.GetFileName(path)} holds no effects preset.";
+                return;
+            }
             Presets.RemoveAll(p => p.Name == preset.Name);
             Presets.Add(preset);
             OnPropertyChanged(nameof(PresetNames));
             SelectedPreset = preset.Name;
+            StatusMessage = $"Imported {preset.Name}.";
         }
 
         [RelayCommand]

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZalviDex.Core;
@@ -15,6 +16,8 @@ public partial class RecordingViewModel : RecordingToolbarViewModel
 {
     private readonly IDiagnosticService _diagnostics;
     private List<string>? _audioSources;
+    private TaskSettings? _task;
+    private ScreenRecorder? _lastRecorder;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(SettingsWarning))] private bool _captureSystemAudio;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(SettingsWarning))] private bool _captureMicrophone;
@@ -106,15 +109,44 @@ public partial class RecordingViewModel : RecordingToolbarViewModel
         OnPropertyChanged(string.Empty);
     }
 
+    /// <summary>
+    /// A recording workflow's hotkey: stops the recording that runs; else, after the task's start delay, records with its
+    /// frame rate and codec (GIF records a gif) and stops by itself after its duration when that is not 0.
+    /// </summary>
+    public async Task ToggleRecordingAsync(TaskSettings task)
+    {
+        if (IsRecording)
+        {
+            await StopRecordingCommand.ExecuteAsync(null);
+            return;
+        }
+        await Task.Delay(TimeSpan.FromSeconds(task.VideoStartDelay));
+        _task = task;
+        StartRecordingCommand.Execute(null);
+        _task = null;
+        var recorder = _lastRecorder;
+        if (task.VideoDuration > 0 && IsRecording)
+        {
+            await Task.Delay(TimeSpan.FromSeconds(task.VideoDuration));
+            if (IsRecording && _lastRecorder == recorder) await StopRecordingCommand.ExecuteAsync(null);
+        }
+    }
+
     protected override ScreenRecorder CreateRecorder()
     {
         var folder = SettingsManager.Settings.DefaultFolderDestinationPath;
         Directory.CreateDirectory(folder);
+        var options = Options;
+        if (_task != null)
+        {
+            options = JsonSerializer.Deserialize<FFmpegOptions>(JsonSerializer.Serialize(Options))!;
+            options.VideoCodec = _task.RecordingIntent == "GIF" ? "gif" : _task.VideoCodec;
+        }
         var audio = new List<string>();
-        if (Options.SupportsAudio && CaptureSystemAudio && SystemAudioSource is { } system) audio.Add(system);
-        if (Options.SupportsAudio && CaptureMicrophone && MicrophoneSource is { } microphone) audio.Add(microphone);
-        return new ScreenRecorder(Options, Path.Combine(folder, $"Recording_{DateTime.Now:yyyyMMdd_HHmmss}.{Options.Extension}"),
-            SelectedFrameRate, ShowCursor, audio, SelectedIntent);
+        if (options.SupportsAudio && CaptureSystemAudio && SystemAudioSource is { } system) audio.Add(system);
+        if (options.SupportsAudio && CaptureMicrophone && MicrophoneSource is { } microphone) audio.Add(microphone);
+        return _lastRecorder = new ScreenRecorder(options, Path.Combine(folder, $"Recording_{DateTime.Now:yyyyMMdd_HHmmss}.{options.Extension}"),
+            _task?.VideoFPS ?? SelectedFrameRate, ShowCursor, audio, SelectedIntent);
     }
 
     [RelayCommand]

@@ -47,7 +47,8 @@ namespace ZalviDex.UI.Views
 
             if (DataContext is WorkflowEditorViewModel vm)
             {
-                vm.SelectedKey = e.Key;
+                // X11 gives the Print Screen key as Key.Print.
+                vm.SelectedKey = e.Key == Key.Print ? Key.PrintScreen : e.Key;
                 // Modifiers come from the same event as the main key, e.g. Ctrl+Shift+A gives
                 // Key.A with Control and Shift.
                 vm.SelectedModifiers = e.KeyModifiers;
