@@ -95,6 +95,12 @@ namespace ZalviDex.Tests
             await vm.DeleteItemCommand.ExecuteAsync(notes);
             Assert.Empty(vm.Items);
             Assert.Equal(System.Net.HttpStatusCode.NotFound, (await http.GetAsync(notes.Item.Url)).StatusCode);
+
+            vm.SearchText = string.Empty;
+            await vm.RefreshCommand.ExecuteAsync(null);
+            await vm.DeleteItemCommand.ExecuteAsync(vm.Items.Single(item => item.Item.IsFolder));
+            await vm.RefreshCommand.ExecuteAsync(null);
+            Assert.Equal("dot.png", Assert.Single(vm.Items).Item.Name);
         }
 
         private static string WritePackage(string path, string id, string apiVersion)

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.RegularExpressions;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using VelveVik.Bitly.Plugin;
@@ -12,6 +13,9 @@ using ZalviDex.Common;
 using ZalviDex.Core;
 using ZalviDex.Core.Uploaders;
 using ZalviDex.UI.Services;
+using ZalviDex.UI.ViewModels;
+using ZalviDex.UI.Views;
+using ZalviDex.Uploaders.PluginSdk;
 using ZalviDex.Uploaders.PluginSdk.Platform;
 
 namespace ZalviDex.Tests
@@ -70,6 +74,22 @@ namespace ZalviDex.Tests
             Assert.False(result.IsSuccess);
             Dispatcher.UIThread.RunJobs();
             Assert.Equal("Pastebin upload failed: 200 Bad API request, invalid api_dev_key", vm.StatusMessage);
+        }
+
+        [AvaloniaFact]
+        public async Task Pastebin_AWindowEditAfterTheDestinationsPageShowedAndLeftThePlugin_IsUploadedAndExported()
+        {
+            var vm = await OpenSettingsAsync<PastebinConfigViewModel>(typeof(PastebinUploader), "/pastebin");
+            vm.ApiKey = "zalvidex-dev-key";
+            var page = new DestinationSettingsViewModel(new ToolsTests.FakeDialogService());
+            page.SelectedCategory = page.RootCategories.Single(category => category.Category == UploaderCategory.Text);
+            new Window { Content = new DestinationSettingsView { DataContext = page } }.Show();
+            page.SetPageShown(false);
+
+            vm.RawUrl = true;
+            var (text, result) = await UploadAsync();
+            Assert.Equal(text, await UploaderTests.Http.GetStringAsync(result.URL));
+            Assert.Contains("\"RawUrl\":true", UploadService.Instance.GetDefaultInstance(UploaderCategory.Text)!.SettingsJson);
         }
 
         [AvaloniaFact]

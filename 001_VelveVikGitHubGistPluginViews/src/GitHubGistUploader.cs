@@ -23,6 +23,7 @@ public sealed class GitHubGistUploader : Uploader, IUploaderConfigView, IUploade
     public Control CreateConfigView()
     {
         var view = new GitHubGistConfigView { DataContext = _viewModel = new GitHubGistConfigViewModel(_settings) };
+        _viewModel.PropertyChanged += (sender, _) => _viewModel = (GitHubGistConfigViewModel)sender!;
         view.DetachedFromLogicalTree += (_, _) => _viewModel = _viewModel == view.DataContext ? null : _viewModel;
         return view;
     }

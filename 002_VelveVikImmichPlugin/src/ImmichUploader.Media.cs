@@ -50,6 +50,7 @@ public sealed partial class ImmichUploader : IUploaderMediaBrowser
         await destination.WriteAsync(bytes, cancellationToken);
     }
 
-    public Task DeleteAsync(MediaEntry entry, CancellationToken cancellationToken) =>
-        new ImmichHttpClient(_settings).DeleteAssetsAsync(new[] { entry.Id });
+    public Task DeleteAsync(MediaEntry entry, CancellationToken cancellationToken) => entry.IsFolder
+        ? new ImmichHttpClient(_settings).DeleteAlbumAsync(entry.Id)
+        : new ImmichHttpClient(_settings).DeleteAssetsAsync(new[] { entry.Id });
 }

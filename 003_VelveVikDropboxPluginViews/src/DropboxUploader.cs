@@ -26,6 +26,7 @@ public sealed class DropboxUploader : Uploader, IUploaderConfigView, IUploaderCo
     public Control CreateConfigView()
     {
         var viewModel = _viewModel = new DropboxConfigViewModel(_settings);
+        viewModel.PropertyChanged += (_, _) => _settings = (_viewModel = viewModel).ToSettings();
         var view = new DropboxConfigView { DataContext = viewModel };
         view.DetachedFromLogicalTree += (_, _) =>
         {

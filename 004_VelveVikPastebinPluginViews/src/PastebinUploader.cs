@@ -22,6 +22,7 @@ public sealed class PastebinUploader : Uploader, IUploaderConfigView, IUploaderC
     public Control CreateConfigView()
     {
         var view = new PastebinConfigView { DataContext = _viewModel = new PastebinConfigViewModel(_settings) };
+        _viewModel.PropertyChanged += (sender, _) => _viewModel = (PastebinConfigViewModel)sender!;
         view.DetachedFromLogicalTree += (_, _) => _viewModel = _viewModel == view.DataContext ? null : _viewModel;
         return view;
     }

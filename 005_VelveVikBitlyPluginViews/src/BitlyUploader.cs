@@ -24,6 +24,7 @@ public sealed class BitlyUploader : URLShortener, IUploaderConfigView, IUploader
     public Control CreateConfigView()
     {
         var view = new BitlyConfigView { DataContext = _viewModel = new BitlyConfigViewModel(_settings) };
+        _viewModel.PropertyChanged += (sender, _) => _viewModel = (BitlyConfigViewModel)sender!;
         view.DetachedFromLogicalTree += (_, _) => _viewModel = _viewModel == view.DataContext ? null : _viewModel;
         return view;
     }

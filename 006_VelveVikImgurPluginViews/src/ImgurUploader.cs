@@ -30,6 +30,7 @@ public sealed class ImgurUploader : Uploader, IUploaderConfigView, IUploaderConf
     public Control CreateConfigView()
     {
         var viewModel = _viewModel = new ImgurConfigViewModel(_settings);
+        viewModel.PropertyChanged += (_, _) => _settings = (_viewModel = viewModel).ToSettings();
         var view = new ImgurConfigView { DataContext = viewModel };
         view.DetachedFromLogicalTree += (_, _) =>
         {

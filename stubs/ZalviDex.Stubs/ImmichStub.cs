@@ -114,6 +114,11 @@ namespace ZalviDex.Stubs
                 }
             }));
 
+            api.MapDelete("/albums/{id:guid}", (HttpRequest request, Guid id) => Authorized(request, "album.delete", _ =>
+            {
+                lock (_lock) return _albums.Remove(id) ? Results.NoContent() : Error(HttpStatusCode.BadRequest, "Album not found");
+            }));
+
             api.MapPut("/albums/{id:guid}/assets", (HttpRequest request, Guid id, IdsBody body) => Authorized(request, "albumAsset.create", _ =>
             {
                 lock (_lock)

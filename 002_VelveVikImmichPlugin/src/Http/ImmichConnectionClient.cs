@@ -15,7 +15,7 @@ internal sealed class ImmichConnectionClient
     internal static readonly string[] UploaderPermissions =
     {
         "asset.upload", "asset.read", "album.create", "album.read", "album.update",
-        "albumAsset.create", "sharedLink.create", "apiKey.read", "user.read", "asset.view", "asset.download", "asset.delete"
+        "albumAsset.create", "sharedLink.create", "apiKey.read", "user.read", "asset.view", "asset.download", "asset.delete", "album.delete"
     };
 
     private readonly string _serverUrl;

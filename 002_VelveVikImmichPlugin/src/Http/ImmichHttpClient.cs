@@ -230,6 +230,11 @@ internal sealed class ImmichHttpClient
         await SendAsync(CreateJsonRequest(HttpMethod.Delete, "assets", new { ids, force = true })).ConfigureAwait(false);
     }
 
+    public async Task DeleteAlbumAsync(string id)
+    {
+        await SendAsync(CreateRequest(HttpMethod.Delete, $"albums/{Uri.EscapeDataString(id)}")).ConfigureAwait(false);
+    }
+
     /// <summary>
     /// Bulk check if asset exists
     /// </summary>
