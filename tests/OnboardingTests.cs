@@ -5,6 +5,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using SkiaSharp;
+using ZalviDex.Common;
 using ZalviDex.Core;
 using ZalviDex.Core.Uploaders;
 using ZalviDex.Platform.Abstractions;
@@ -12,6 +13,7 @@ using ZalviDex.UI;
 using ZalviDex.UI.Onboarding;
 using ZalviDex.UI.Onboarding.Controls;
 using ZalviDex.UI.Onboarding.Steps;
+using ZalviDex.UI.Services;
 using ZalviDex.UI.Views.Controls;
 
 namespace ZalviDex.Tests
@@ -106,11 +108,15 @@ namespace ZalviDex.Tests
                 box.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             }
             Assert.True(vm.Ocr.IsOverSizeThreshold);
-            foreach (var option in vm.Ocr.AvailableLanguages) option.IsSelected = option.Lang.Code is "eng" or "deu";
+            foreach (var option in vm.Ocr.AvailableLanguages) option.IsSelected = option.Lang.Code is "eng" or "deu" or "fra";
             vm.Ocr.ToggleLanguageCommand.Execute("deu");
-            Assert.Equal(15, vm.Ocr.TotalSizeFormatted);
+            Assert.Equal(29, vm.Ocr.TotalSizeFormatted);
 
+            var reports = new List<string>();
+            CaptureManager.StatusReported += reports.Add;
             await vm.Ocr.DownloadAsync();
+            CaptureManager.StatusReported -= reports.Add;
+            Assert.Equal("OCR languages could not be downloaded: French", Assert.Single(reports));
             Assert.Equal("not real data", File.ReadAllText(Path.Combine(OcrLanguageData.Folder, "deu.traineddata")));
             using var bitmap = new SKBitmap(420, 90);
             using (var canvas = new SKCanvas(bitmap))
@@ -118,6 +124,15 @@ namespace ZalviDex.Tests
                 canvas.Clear(SKColors.White);
                 canvas.DrawText("Onboarding", 16, 60, new SKFont(SKTypeface.Default, 40), new SKPaint { Color = SKColors.Black });
             }
+            File.WriteAllText(Path.Combine(OcrLanguageData.Folder, "eng.traineddata"), "not real data");
+            Assert.False((await OcrLanguageData.CreateService().RecognizeAsync(bitmap, new OcrOptions())).Success);
+            Assert.Contains(DebugHelper.Lines, line => line.Contains("-l deu+eng"));
+
+            // Only German chosen (English data under its name): OCR reads with it alone.
+            Directory.Delete(OcrLanguageData.Folder, true);
+            File.Copy(Path.Combine(new TesseractOcrService().GetDataFolder(), "eng.traineddata"), Path.Combine(data, "tessdata", "deu.traineddata"), true);
+            foreach (var option in vm.Ocr.AvailableLanguages) option.IsSelected = option.Lang.Code == "deu";
+            await vm.Ocr.DownloadAsync();
             Assert.Contains("Onboarding", (await OcrLanguageData.CreateService().RecognizeAsync(bitmap, new OcrOptions())).Text);
         }
 

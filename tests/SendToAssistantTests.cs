@@ -119,6 +119,14 @@ namespace ZalviDex.Tests
             Assert.Contains("deu", result.ErrorMessage);
         }
 
+        [Fact]
+        public async Task Ocr_SmoothUpscale_ReadsSmallBitmapFont()
+        {
+            // A region capture of `xmessage -fn fixed "INVOICE 4711"`; doubled by nearest neighbour it reads "INVOICE 4714".
+            using var bitmap = SKBitmap.Decode(Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAFAAAAAUCAIAAACVui2AAAAA00lEQVRYw+1X0RKEIAiUm/7/l70HJs5hMaQua9R9IkRlF5UppclAOeenc+jIlujzdA69sQiPjk0sImKDbzXR73qzjR6c1eKRTxVmAjfCxdUK6LEJK0ruTFMUXKcWE62MSkwZOFRD1yMd5WlmX9Y8VFufMNeqpyKh7HG0RdBAhYV/i5AuGcbfVXCxHQ/fVGQ36evEanhvW5IjUD5R11XwCZd74Ese5dAYmXekU0/6AXQfDvEpD7zquqpLmTEo6Dn52Cg3Eo8xa/08DI5FeHRMR3g6fAEaIqsoPQXIZwAAAABJRU5ErkJggg=="));
+            Assert.Equal("INVOICE 4711", (await new TesseractOcrService().RecognizeAsync(bitmap, new OcrOptions())).Text);
+        }
+
         private static string TextImage(string name, string text)
         {
             var path = Path.Combine(Directory.CreateTempSubdirectory("zalvidex-shots-").FullName, name);

@@ -25,7 +25,8 @@ namespace ZalviDex.UI.Services
         private static readonly IDialogService Dialogs = new DialogService();
 
         /// <summary>
-        /// What the last capture did (saved file, URL, cancel, error), for the main window's status line.
+        /// What the last capture did (saved file, URL, cancel, error), or which OCR languages the onboarding wizard
+        /// could not download, for the main window's status line.
         /// </summary>
         public static event Action<string>? StatusReported;
 
@@ -160,7 +161,7 @@ namespace ZalviDex.UI.Services
             }
         }
 
-        private static void Report(string text)
+        internal static void Report(string text)
         {
             DebugHelper.WriteLine(text);
             StatusReported?.Invoke(text);

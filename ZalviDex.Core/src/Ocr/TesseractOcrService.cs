@@ -8,7 +8,7 @@ namespace ZalviDex.Core
 {
     /// <summary>
     /// OCR through the tesseract program (Debian tesseract-ocr); language data from its default folder or from
-    /// <paramref name="tessdataFolder"/>.
+    /// <paramref name="tessdataFolder"/>, whose languages (those chosen in the onboarding wizard) it then reads with.
     /// </summary>
     public class TesseractOcrService(string? tessdataFolder = null) : IOcrService
     {
@@ -19,13 +19,14 @@ namespace ZalviDex.Core
             var file = Path.Combine(Path.GetTempPath(), $"zalvidex-ocr-{Guid.NewGuid():N}.png");
             try
             {
-                using (var scaled = options.Preprocess ? image.Resize(new SKImageInfo(image.Width * 2, image.Height * 2), SKSamplingOptions.Default) : null)
+                using (var scaled = options.Preprocess ? image.Resize(new SKImageInfo(image.Width * 2, image.Height * 2), new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.None)) : null)
                 using (var stream = File.Create(file))
                 {
                     (scaled ?? image).Encode(stream, SKEncodedImageFormat.Png, 100);
                 }
 
-                var (exitCode, output, error) = await RunAsync(file, "stdout", "-l", ToTesseractLanguage(options.Language));
+                var chosen = tessdataFolder == null ? [] : GetAvailableLanguages();
+                var (exitCode, output, error) = await RunAsync(file, "stdout", "-l", chosen.Length > 0 ? string.Join('+', chosen.Select(l => l.Code)) : ToTesseractLanguage(options.Language));
                 var text = output.Trim();
                 return exitCode == 0
                     ? new OcrResult

@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZalviDex.Common;
 using ZalviDex.Core;
+using ZalviDex.UI.Services;
 using ZalviDex.UI.ViewModels;
 
 namespace ZalviDex.UI.Onboarding.ViewModels.Steps;
@@ -70,12 +71,14 @@ public partial class OcrStepViewModel : ViewModelBase
 
     /// <summary>
     /// Downloads the chosen languages that are not installed; the first download also copies the installed chosen
-    /// ones from tesseract's folder, because OCR then reads only the downloaded folder.
+    /// ones from tesseract's folder, because OCR then reads only the downloaded folder. The main window's status line
+    /// names the languages that could not be downloaded.
     /// </summary>
     public async Task DownloadAsync()
     {
         var codes = Selected.Where(o => !o.IsInstalled).ToList();
         if (codes.Count > 0 && !Directory.Exists(OcrLanguageData.Folder)) codes = Selected.ToList();
+        var failed = new List<string>();
         foreach (var option in codes)
         {
             try
@@ -86,7 +89,9 @@ public partial class OcrStepViewModel : ViewModelBase
             catch (Exception ex) when (ex is HttpRequestException or IOException)
             {
                 DebugHelper.WriteException(ex, $"OCR language data {option.Lang.Code} could not be downloaded");
+                failed.Add(option.Lang.DisplayName);
             }
         }
+        if (failed.Count > 0) CaptureManager.Report($"OCR languages could not be downloaded: {string.Join(", ", failed)}");
     }
 }
