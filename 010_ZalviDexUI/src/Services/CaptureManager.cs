@@ -25,7 +25,8 @@ namespace ZalviDex.UI.Services
         private static readonly IDialogService Dialogs = new DialogService();
 
         /// <summary>
-        /// What the last capture did (saved file, URL, cancel, error), for the main window's status line.
+        /// What the last capture did (saved file, URL, cancel, error), a QR code file that is no image, or which OCR
+        /// languages the onboarding wizard could not download, for the main window's status line.
         /// </summary>
         public static event Action<string>? StatusReported;
 
