@@ -141,12 +141,18 @@ namespace ZalviDex.Tests
         [AvaloniaFact]
         public async Task Capture_IntoAFolderThatCannotBeWritten_IsReportedAndTheProgramGoesOn()
         {
-            SettingsManager.Settings.DefaultFolderDestinationPath = "/proc/x";
             var reports = new List<string>();
             CaptureManager.StatusReported += reports.Add;
-            await CaptureManager.CaptureAsync(CaptureKind.FullScreen, new TaskSettings { ShowAfterCaptureWindow = false });
+            foreach (var folder in new[] { "/proc/x", "" })
+            {
+                SettingsManager.Settings.DefaultFolderDestinationPath = folder;
+                await CaptureManager.CaptureAsync(CaptureKind.FullScreen, new TaskSettings { ShowAfterCaptureWindow = false });
+                var recording = UiViewModelFactoryAccessor.GetRequired().CreateRecordingViewModel();
+                recording.StartRecordingCommand.Execute(null);
+                Assert.StartsWith("Could not use the save folder: ", recording.ErrorMessage);
+            }
             CaptureManager.StatusReported -= reports.Add;
-            Assert.StartsWith("Capture not saved: ", Assert.Single(reports));
+            Assert.Equal(2, reports.Count(report => report.StartsWith("Capture not saved: ")));
         }
 
         [AvaloniaFact]

@@ -164,12 +164,14 @@ namespace ZalviDex.Tests
             var (codec, fps, duration) = MediaTests.Probe(Directory.GetFiles(folder, "*.webm").Single());
             Assert.Equal(("vp9", "10/1"), (codec, fps));
             Assert.InRange(duration, 1.5, 3);
-            var endless = new HotkeySettings { Job = "Recording", TaskSettings = { VideoCodec = "gif", VideoDuration = 0 } };
+            // Two presses within the start delay start one recording, which the next press stops.
+            var endless = new HotkeySettings { Job = "Recording", TaskSettings = { RecordingIntent = "GIF", VideoStartDelay = 1, VideoDuration = 0 } };
             var recording = window.RunWorkflow(endless);
+            await Task.WhenAll(recording, window.RunWorkflow(endless));
             await Task.Delay(1500);
             await window.RunWorkflow(endless);
-            await recording;
-            Assert.Single(Directory.GetFiles(folder, "*.gif"));
+            Assert.Empty(System.Diagnostics.Process.GetProcessesByName("ffmpeg"));
+            Assert.Equal("gif", MediaTests.Probe(Assert.Single(Directory.GetFiles(folder, "*.gif"))).Codec);
         }
 
         [AvaloniaFact]

@@ -43,6 +43,20 @@ namespace ZalviDex.Tests
             await Task.Delay(1000);
             await vm.AbortRecordingCommand.ExecuteAsync(null);
             Assert.Single(Directory.GetFiles(folder));
+
+            // A GIF's palette is made at Stop from all its parts; a paused GIF recording is one file.
+            SettingsManager.Settings.FFmpegOptions.VideoCodec = "gif";
+            vm.StartRecordingCommand.Execute(null);
+            await Task.Delay(1500);
+            await vm.TogglePauseCommand.ExecuteAsync(null);
+            await vm.TogglePauseCommand.ExecuteAsync(null);
+            await Task.Delay(1500);
+            await vm.StopRecordingCommand.ExecuteAsync(null);
+            Assert.Null(vm.ErrorMessage);
+            var (gifCodec, _, gifDuration) = Probe(vm.OutputFilePath!);
+            Assert.Equal("gif", gifCodec);
+            Assert.InRange(gifDuration, 2, 4.5);
+            Assert.Equal(2, Directory.GetFiles(folder).Length);
         }
 
         [AvaloniaFact]

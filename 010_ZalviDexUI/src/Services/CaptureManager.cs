@@ -134,7 +134,7 @@ namespace ZalviDex.UI.Services
                     filePath = SaveImage(bitmap, taskSettings, Path.Combine(Path.GetTempPath(), AppResources.AppName));
                 }
             }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
             {
                 Report($"Capture not saved: {ex.Message}");
                 return;

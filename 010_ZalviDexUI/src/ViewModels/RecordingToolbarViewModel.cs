@@ -38,7 +38,16 @@ public abstract partial class RecordingToolbarViewModel : ViewModelBase
     {
         ErrorMessage = null;
         OutputFilePath = null;
-        var recorder = CreateRecorder();
+        ScreenRecorder recorder;
+        try
+        {
+            recorder = CreateRecorder();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
+        {
+            ErrorMessage = "Could not use the save folder: " + ex.Message;
+            return;
+        }
         recorder.Failed += output => Dispatcher.UIThread.Post(async () =>
         {
             if (_recorder == recorder)

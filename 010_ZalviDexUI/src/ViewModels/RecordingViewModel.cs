@@ -111,7 +111,8 @@ public partial class RecordingViewModel : RecordingToolbarViewModel
 
     /// <summary>
     /// A recording workflow's hotkey: stops the recording that runs; else, after the task's start delay, records with its
-    /// frame rate and codec (GIF records a gif) and stops by itself after its duration when that is not 0.
+    /// frame rate and codec (GIF records a gif), unless a press during the delay started one, and stops by itself after
+    /// its duration when that is not 0.
     /// </summary>
     public async Task ToggleRecordingAsync(TaskSettings task)
     {
@@ -121,6 +122,7 @@ public partial class RecordingViewModel : RecordingToolbarViewModel
             return;
         }
         await Task.Delay(TimeSpan.FromSeconds(task.VideoStartDelay));
+        if (IsRecording) return;
         _task = task;
         StartRecordingCommand.Execute(null);
         _task = null;

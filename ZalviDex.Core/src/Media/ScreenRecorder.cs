@@ -13,13 +13,15 @@ public enum RecordingIntent
 
 /// <summary>
 /// Records the X screen with ffmpeg (x11grab). Each pause ends one part file and each resume starts the next;
-/// Stop joins the parts into the output file, so it holds no paused time; Abort deletes them.
+/// Stop joins the parts into the output file, so it holds no paused time; Abort deletes them. A GIF's parts are
+/// lossless H.264 videos that Stop makes the GIF of: its palette is made only when its input ends.
 /// </summary>
 public sealed class ScreenRecorder
 {
     private readonly FFmpegOptions _options;
     private readonly string _inputArgs;
     private readonly string _outputArgs;
+    private readonly bool _toGif;
     private readonly List<string> _parts = new();
     private readonly List<string> _output = new();
     private Process? _process;
@@ -29,6 +31,7 @@ public sealed class ScreenRecorder
     {
         _options = options;
         OutputPath = outputPath;
+        _toGif = options.VideoCodec == "gif" && !options.UseCustomCommands;
         var display = string.IsNullOrEmpty(options.VideoSource) ? Environment.GetEnvironmentVariable("DISPLAY") : options.VideoSource;
         // A selected region would add "-video_size WxH" here and "+X,Y" after the display.
         _inputArgs = $"-y -f x11grab -framerate {fps} -draw_mouse {(showCursor ? 1 : 0)} -i {display} " +
@@ -38,7 +41,8 @@ public sealed class ScreenRecorder
             0 => string.Empty,
             1 => "-map 0:v -map 1:a ",
             _ => $"-filter_complex \"{string.Concat(audioSources.Select((_, i) => $"[{i + 1}:a]"))}amix=inputs={audioSources.Count}[a]\" -map 0:v -map \"[a]\" "
-        }) + options.GetVideoArgs(intent == RecordingIntent.Presentation ? "mpdecimate" : null) +
+        }) + (_toGif ? (intent == RecordingIntent.Presentation ? "-vf mpdecimate " : string.Empty) + "-c:v libx264rgb -preset ultrafast -qp 0"
+            : options.GetVideoArgs(intent == RecordingIntent.Presentation ? "mpdecimate" : null)) +
             (intent == RecordingIntent.Presentation ? " -fps_mode vfr" : string.Empty) +
             (audioSources.Count > 0 ? " " + options.GetAudioArgs() : string.Empty) + " " + options.UserArgs;
     }
@@ -57,7 +61,7 @@ public sealed class ScreenRecorder
 
     public void Start()
     {
-        var part = $"{OutputPath}.part{_parts.Count}.{_options.Extension}";
+        var part = $"{OutputPath}.part{_parts.Count}.{(_toGif ? "mkv" : _options.Extension)}";
         var arguments = _options.UseCustomCommands
             ? _options.CustomCommands.Replace("$output$", $"\"{part}\"")
             : $"{_inputArgs}{_outputArgs.TrimEnd()} \"{part}\"";
@@ -84,14 +88,14 @@ public sealed class ScreenRecorder
         {
             throw new InvalidOperationException("ffmpeg wrote no video." + Environment.NewLine + LastOutput);
         }
-        if (parts.Count == 1)
+        if (parts.Count == 1 && !_toGif)
         {
             File.Move(parts[0], OutputPath, true);
             return;
         }
         var list = OutputPath + ".parts.txt";
         File.WriteAllLines(list, parts.Select(part => $"file '{part.Replace("'", @"'\''")}'"));
-        int exitCode = await FFmpeg.RunAsync(_options.FFmpegPath, $"-y -f concat -safe 0 -i \"{list}\" -c copy \"{OutputPath}\"", line => { lock (_output) _output.Add(line); });
+        int exitCode = await FFmpeg.RunAsync(_options.FFmpegPath, $"-y -f concat -safe 0 -i \"{list}\" {(_toGif ? _options.GetVideoArgs(null) : "-c copy")} \"{OutputPath}\"", line => { lock (_output) _output.Add(line); });
         DeleteParts();
         File.Delete(list);
         if (exitCode != 0)
