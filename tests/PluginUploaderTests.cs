@@ -12,11 +12,11 @@ using VelveVik.Pastebin.Plugin.ViewModels;
 using ZalviDex.Common;
 using ZalviDex.Core;
 using ZalviDex.Core.Uploaders;
+using ZalviDex.UI;
 using ZalviDex.UI.Services;
 using ZalviDex.UI.ViewModels;
 using ZalviDex.UI.Views;
 using ZalviDex.Uploaders.PluginSdk;
-using ZalviDex.Uploaders.PluginSdk.Platform;
 
 namespace ZalviDex.Tests
 {
@@ -36,7 +36,7 @@ namespace ZalviDex.Tests
         [AvaloniaFact]
         public async Task GitHubGist_LogsInInTwoSteps_UploadsPublicAndSecretGists_AndForgetsTheLogin()
         {
-            var vm = await OpenSettingsAsync<GitHubGistConfigViewModel>(typeof(GitHubGistUploader), null);
+            var (vm, _) = await OpenSettingsAsync<GitHubGistConfigViewModel>(typeof(GitHubGistUploader), null);
             (vm.ClientId, vm.ClientSecret, vm.CustomApiUrl) = ("zalvidex-client", "zalvidex-secret", await StandIn.Value + "/github/api/v3");
             await vm.OpenLoginUrlCommand.ExecuteAsync(null);
             var page = await UploaderTests.Http.GetStringAsync(vm.StatusMessage!.Split(": ")[1]);
@@ -60,7 +60,7 @@ namespace ZalviDex.Tests
         [AvaloniaFact]
         public async Task Pastebin_UploadsWithAndWithoutAUser_AndReportsAnErrorAnsweredWith200()
         {
-            var vm = await OpenSettingsAsync<PastebinConfigViewModel>(typeof(PastebinUploader), "/pastebin");
+            var (vm, _) = await OpenSettingsAsync<PastebinConfigViewModel>(typeof(PastebinUploader), "/pastebin");
             (vm.ApiKey, vm.Title) = ("zalvidex-dev-key", "Notes");
             var (text, result) = await UploadAsync();
             Assert.Contains(WebUtility.HtmlEncode(text), await UploaderTests.Http.GetStringAsync(result.URL));
@@ -79,7 +79,7 @@ namespace ZalviDex.Tests
         [AvaloniaFact]
         public async Task Pastebin_AWindowEditAfterTheDestinationsPageShowedAndLeftThePlugin_IsUploadedAndExported()
         {
-            var vm = await OpenSettingsAsync<PastebinConfigViewModel>(typeof(PastebinUploader), "/pastebin");
+            var (vm, window) = await OpenSettingsAsync<PastebinConfigViewModel>(typeof(PastebinUploader), "/pastebin");
             vm.ApiKey = "zalvidex-dev-key";
             var page = new DestinationSettingsViewModel(new ToolsTests.FakeDialogService());
             page.SelectedCategory = page.RootCategories.Single(category => category.Category == UploaderCategory.Text);
@@ -89,13 +89,40 @@ namespace ZalviDex.Tests
             vm.RawUrl = true;
             var (text, result) = await UploadAsync();
             Assert.Equal(text, await UploaderTests.Http.GetStringAsync(result.URL));
-            Assert.Contains("\"RawUrl\":true", UploadService.Instance.GetDefaultInstance(UploaderCategory.Text)!.SettingsJson);
+            var original = UploadService.Instance.GetDefaultInstance(UploaderCategory.Text)!;
+            Assert.Contains("\"RawUrl\":true", original.SettingsJson);
+
+            // The window and the page's pane show one set of values: a field typed in each is shown, uploaded and stored.
+            vm.Title = "From the window";
+            page.SetPageShown(true);
+            var category = page.SelectedCategory;
+            PastebinConfigViewModel Pane() => (PastebinConfigViewModel)category.SelectedInstance!.ConfigView!.DataContext!;
+            Assert.Equal("From the window", Pane().Title);
+            Pane().RawUrl = false;
+            Assert.False(vm.RawUrl);
+            (_, result) = await UploadAsync();
+            Assert.Contains("<h1>From the window</h1>", await UploaderTests.Http.GetStringAsync(result.URL));
+            window.Close();
+            Assert.Contains("\"Title\":\"From the window\"", original.SettingsJson);
+            Assert.Contains("\"RawUrl\":false", original.SettingsJson);
+
+            // Two destinations of the plugin each show and upload with their own settings.
+            page.DuplicateInstanceCommand.Execute(category.SelectedInstance!);
+            Pane().Title = "From the copy";
+            var copy = category.SelectedInstance!;
+            category.SelectedInstance = category.Instances.Single(item => item.Instance == original);
+            Assert.Equal("From the window", Pane().Title);
+            page.SetDefaultCommand.Execute(copy);
+            (_, result) = await UploadAsync();
+            Assert.Contains("<h1>From the copy</h1>", await UploaderTests.Http.GetStringAsync(result.URL));
+            Assert.Equal("From the window", Pane().Title);
+            Assert.Contains("\"Title\":\"From the copy\"", copy.Instance.SettingsJson);
         }
 
         [AvaloniaFact]
         public async Task Bitly_ShortensAUrlThatRedirectsToIt_AndReportsAMissingToken()
         {
-            var vm = await OpenSettingsAsync<BitlyConfigViewModel>(typeof(BitlyUploader), "/bitly");
+            var (vm, _) = await OpenSettingsAsync<BitlyConfigViewModel>(typeof(BitlyUploader), "/bitly");
             vm.AccessToken = "zalvidex-token";
             var result = await UploadService.Instance.ShortenUrlAsync("https://example.com/a/long/path?x=1");
             using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
@@ -112,9 +139,9 @@ namespace ZalviDex.Tests
 
         /// <summary>
         /// A new host with only this plugin, its destination the default, its service address the stand-in, and its
-        /// settings view open as the main window opens it.
+        /// settings view open in a window as the main window opens it.
         /// </summary>
-        private static async Task<T> OpenSettingsAsync<T>(Type uploaderType, string? servicePath)
+        private static async Task<(T ViewModel, Window Window)> OpenSettingsAsync<T>(Type uploaderType, string? servicePath)
         {
             var root = Directory.CreateTempSubdirectory("zalvidex-plugins-").FullName;
             SecretStore.Folder = SettingsManager.PersonalFolder = Path.Combine(root, "Personal");
@@ -124,10 +151,12 @@ namespace ZalviDex.Tests
             File.Copy(uploaderType.Assembly.Location, Path.Combine(folder, Path.GetFileName(uploaderType.Assembly.Location)));
             UploadService.Instance.Load(Path.Combine(root, "Plugins"));
             var provider = Assert.Single(UploadService.Instance.Providers);
-            var instance = UploadService.Instance.GetOrAddInstance(provider);
-            instance.SettingsJson = servicePath == null ? null : $"{{\"ServiceUrl\":\"{await StandIn.Value}{servicePath}\"}}";
-            UploadService.Instance.ImportInstanceSettings(instance);
-            return (T)((IUploaderConfigView)provider.Uploader).CreateConfigView().DataContext!;
+            UploadService.Instance.GetOrAddInstance(provider).SettingsJson = servicePath == null ? null : $"{{\"ServiceUrl\":\"{await StandIn.Value}{servicePath}\"}}";
+            var main = new MainWindow();
+            main.Show();
+            await main.RunCommand(provider.Name + " settings...");
+            var window = Assert.Single(main.OwnedWindows);
+            return ((T)((Control)((ScrollViewer)window.Content!).Content!).DataContext!, window);
         }
 
         private static async Task<(string Text, Uploaders.PluginSdk.UploadResult Result)> UploadAsync()

@@ -19,12 +19,17 @@ public sealed class GitHubGistUploader : Uploader, IUploaderConfigView, IUploade
 {
     private GitHubGistSettings _settings = GitHubGistSettings.Load();
     private GitHubGistConfigViewModel? _viewModel;
+    private int _views;
 
+    /// <summary>
+    /// Every open view of the uploader shows one view model, dropped when its last view closes; an import shows its
+    /// settings in it.
+    /// </summary>
     public Control CreateConfigView()
     {
-        var view = new GitHubGistConfigView { DataContext = _viewModel = new GitHubGistConfigViewModel(_settings) };
-        _viewModel.PropertyChanged += (sender, _) => _viewModel = (GitHubGistConfigViewModel)sender!;
-        view.DetachedFromLogicalTree += (_, _) => _viewModel = _viewModel == view.DataContext ? null : _viewModel;
+        var view = new GitHubGistConfigView { DataContext = _viewModel ??= new GitHubGistConfigViewModel(_settings) };
+        view.AttachedToLogicalTree += (_, _) => _views++;
+        view.DetachedFromLogicalTree += (_, _) => _viewModel = --_views == 0 ? null : _viewModel;
         return view;
     }
 
@@ -35,6 +40,7 @@ public sealed class GitHubGistUploader : Uploader, IUploaderConfigView, IUploade
         try
         {
             _settings = JsonConvert.DeserializeObject<GitHubGistSettings>(json ?? string.Empty) ?? _settings;
+            _viewModel?.Load(_settings);
             _ = _settings.SaveAsync();
         }
         catch (JsonException)

@@ -22,16 +22,22 @@ public sealed class DropboxUploader : Uploader, IUploaderConfigView, IUploaderCo
     private const string SettingsName = "Dropbox";
     private DropboxSettings _settings = PluginSettingsManager.Load<DropboxSettings>(SettingsName);
     private DropboxConfigViewModel? _viewModel;
+    private int _views;
 
+    /// <summary>
+    /// Every open view of the uploader shows one view model, dropped when its last view closes; an import shows its
+    /// settings in it.
+    /// </summary>
     public Control CreateConfigView()
     {
-        var viewModel = _viewModel = new DropboxConfigViewModel(_settings);
-        viewModel.PropertyChanged += (_, _) => _settings = (_viewModel = viewModel).ToSettings();
-        var view = new DropboxConfigView { DataContext = viewModel };
-        view.DetachedFromLogicalTree += (_, _) =>
+        if (_viewModel == null)
         {
-            if (_viewModel == viewModel) _viewModel = null;
-        };
+            var viewModel = _viewModel = new DropboxConfigViewModel(_settings);
+            viewModel.PropertyChanged += (_, _) => _settings = viewModel.ToSettings();
+        }
+        var view = new DropboxConfigView { DataContext = _viewModel };
+        view.AttachedToLogicalTree += (_, _) => _views++;
+        view.DetachedFromLogicalTree += (_, _) => _viewModel = --_views == 0 ? null : _viewModel;
         return view;
     }
 
@@ -41,6 +47,7 @@ public sealed class DropboxUploader : Uploader, IUploaderConfigView, IUploaderCo
     {
         if (string.IsNullOrWhiteSpace(json)) return;
         _settings = JsonSerializer.Deserialize<DropboxSettings>(json) ?? _settings;
+        _viewModel?.Load(_settings);
         _ = PluginSettingsManager.SaveAsync(SettingsName, _settings);
     }
 

@@ -18,12 +18,17 @@ public sealed class PastebinUploader : Uploader, IUploaderConfigView, IUploaderC
 {
     private PastebinSettings _settings = PastebinSettings.Load();
     private PastebinConfigViewModel? _viewModel;
+    private int _views;
 
+    /// <summary>
+    /// Every open view of the uploader shows one view model, dropped when its last view closes; an import shows its
+    /// settings in it.
+    /// </summary>
     public Control CreateConfigView()
     {
-        var view = new PastebinConfigView { DataContext = _viewModel = new PastebinConfigViewModel(_settings) };
-        _viewModel.PropertyChanged += (sender, _) => _viewModel = (PastebinConfigViewModel)sender!;
-        view.DetachedFromLogicalTree += (_, _) => _viewModel = _viewModel == view.DataContext ? null : _viewModel;
+        var view = new PastebinConfigView { DataContext = _viewModel ??= new PastebinConfigViewModel(_settings) };
+        view.AttachedToLogicalTree += (_, _) => _views++;
+        view.DetachedFromLogicalTree += (_, _) => _viewModel = --_views == 0 ? null : _viewModel;
         return view;
     }
 
@@ -34,6 +39,7 @@ public sealed class PastebinUploader : Uploader, IUploaderConfigView, IUploaderC
         try
         {
             _settings = JsonConvert.DeserializeObject<PastebinSettings>(json ?? string.Empty) ?? _settings;
+            _viewModel?.Load(_settings);
             _ = _settings.SaveAsync();
         }
         catch (JsonException)

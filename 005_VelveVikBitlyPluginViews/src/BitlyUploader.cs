@@ -20,12 +20,17 @@ public sealed class BitlyUploader : URLShortener, IUploaderConfigView, IUploader
 {
     private BitlySettings _settings = BitlySettings.Load();
     private BitlyConfigViewModel? _viewModel;
+    private int _views;
 
+    /// <summary>
+    /// Every open view of the uploader shows one view model, dropped when its last view closes; an import shows its
+    /// settings in it.
+    /// </summary>
     public Control CreateConfigView()
     {
-        var view = new BitlyConfigView { DataContext = _viewModel = new BitlyConfigViewModel(_settings) };
-        _viewModel.PropertyChanged += (sender, _) => _viewModel = (BitlyConfigViewModel)sender!;
-        view.DetachedFromLogicalTree += (_, _) => _viewModel = _viewModel == view.DataContext ? null : _viewModel;
+        var view = new BitlyConfigView { DataContext = _viewModel ??= new BitlyConfigViewModel(_settings) };
+        view.AttachedToLogicalTree += (_, _) => _views++;
+        view.DetachedFromLogicalTree += (_, _) => _viewModel = --_views == 0 ? null : _viewModel;
         return view;
     }
 
@@ -36,6 +41,7 @@ public sealed class BitlyUploader : URLShortener, IUploaderConfigView, IUploader
         try
         {
             _settings = JsonConvert.DeserializeObject<BitlySettings>(json ?? string.Empty) ?? _settings;
+            _viewModel?.Load(_settings);
             _ = _settings.SaveAsync();
         }
         catch (JsonException)

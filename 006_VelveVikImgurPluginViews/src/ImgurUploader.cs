@@ -26,16 +26,22 @@ public sealed class ImgurUploader : Uploader, IUploaderConfigView, IUploaderConf
     private const string SettingsName = "Imgur";
     private ImgurSettings _settings = PluginSettingsManager.Load<ImgurSettings>(SettingsName);
     private ImgurConfigViewModel? _viewModel;
+    private int _views;
 
+    /// <summary>
+    /// Every open view of the uploader shows one view model, dropped when its last view closes; an import shows its
+    /// settings in it.
+    /// </summary>
     public Control CreateConfigView()
     {
-        var viewModel = _viewModel = new ImgurConfigViewModel(_settings);
-        viewModel.PropertyChanged += (_, _) => _settings = (_viewModel = viewModel).ToSettings();
-        var view = new ImgurConfigView { DataContext = viewModel };
-        view.DetachedFromLogicalTree += (_, _) =>
+        if (_viewModel == null)
         {
-            if (_viewModel == viewModel) _viewModel = null;
-        };
+            var viewModel = _viewModel = new ImgurConfigViewModel(_settings);
+            viewModel.PropertyChanged += (_, _) => _settings = viewModel.ToSettings();
+        }
+        var view = new ImgurConfigView { DataContext = _viewModel };
+        view.AttachedToLogicalTree += (_, _) => _views++;
+        view.DetachedFromLogicalTree += (_, _) => _viewModel = --_views == 0 ? null : _viewModel;
         return view;
     }
 
@@ -45,6 +51,7 @@ public sealed class ImgurUploader : Uploader, IUploaderConfigView, IUploaderConf
     {
         if (string.IsNullOrWhiteSpace(json)) return;
         _settings = JsonSerializer.Deserialize<ImgurSettings>(json) ?? _settings;
+        _viewModel?.Load(_settings);
         _ = PluginSettingsManager.SaveAsync(SettingsName, _settings);
     }
 

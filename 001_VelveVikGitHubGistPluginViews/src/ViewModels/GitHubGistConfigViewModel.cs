@@ -32,6 +32,12 @@ public partial class GitHubGistConfigViewModel : ObservableObject
         _customApiUrl = settings.CustomApiUrl;
     }
 
+    /// <summary>
+    /// Shows the settings of an import.
+    /// </summary>
+    public void Load(GitHubGistSettings settings) =>
+        (ClientId, IsPublic, UseRawUrl, CustomApiUrl) = (settings.ClientId, settings.IsPublic, settings.UseRawUrl, settings.CustomApiUrl);
+
     public GitHubGistSettings ToSettings() => new() { ClientId = ClientId, IsPublic = IsPublic, UseRawUrl = UseRawUrl, CustomApiUrl = CustomApiUrl };
 
     partial void OnClientSecretChanged(string value) => SecretStore.Set(GitHubGistSettings.ClientSecretKey, value);

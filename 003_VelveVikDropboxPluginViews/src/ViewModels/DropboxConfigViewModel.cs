@@ -14,7 +14,7 @@ namespace VelveVik.Dropbox.Plugin.ViewModels;
 /// </summary>
 public partial class DropboxConfigViewModel : ObservableObject
 {
-    private readonly DropboxSettings _settings;
+    private DropboxSettings _settings;
     private CancellationTokenSource? _login;
     private string? _verifier;
     private string? _state;
@@ -41,6 +41,13 @@ public partial class DropboxConfigViewModel : ObservableObject
         _autoCreateShareableLink = settings.AutoCreateShareableLink;
         _useDirectLink = settings.UseDirectLink;
     }
+
+    /// <summary>
+    /// Shows the settings of an import.
+    /// </summary>
+    public void Load(DropboxSettings settings) =>
+        (_settings, ClientId, RedirectUri, UploadPath, AutoCreateShareableLink, UseDirectLink) =
+            (settings, settings.ClientId, settings.RedirectUri, settings.UploadPath, settings.AutoCreateShareableLink, settings.UseDirectLink);
 
     public DropboxSettings ToSettings() => _settings with
     {

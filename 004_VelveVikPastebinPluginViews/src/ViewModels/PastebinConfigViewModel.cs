@@ -16,7 +16,7 @@ public sealed record PastebinOption(string Label, string Code)
 /// </summary>
 public partial class PastebinConfigViewModel : ObservableObject
 {
-    private readonly string _serviceUrl;
+    private string _serviceUrl;
 
     [ObservableProperty] private string _apiKey = SecretStore.Get(PastebinSettings.ApiKeyKey) ?? string.Empty;
     [ObservableProperty] private string _username;
@@ -46,6 +46,16 @@ public partial class PastebinConfigViewModel : ObservableObject
         new("Never", "N"), new("10 Minutes", "10M"), new("1 Hour", "1H"), new("1 Day", "1D"), new("1 Week", "1W"),
         new("2 Weeks", "2W"), new("1 Month", "1M"), new("6 Months", "6M"), new("1 Year", "1Y")
     };
+
+    /// <summary>
+    /// Shows the settings of an import.
+    /// </summary>
+    public void Load(PastebinSettings settings)
+    {
+        var loaded = new PastebinConfigViewModel(settings);
+        (_serviceUrl, Username, Title, TextFormat, Exposure, Expiration, RawUrl) =
+            (loaded._serviceUrl, loaded.Username, loaded.Title, loaded.TextFormat, loaded.Exposure, loaded.Expiration, loaded.RawUrl);
+    }
 
     public PastebinSettings ToSettings() => new()
     {

@@ -8,7 +8,7 @@ namespace VelveVik.Bitly.Plugin.ViewModels;
 /// </summary>
 public partial class BitlyConfigViewModel : ObservableObject
 {
-    private readonly string _serviceUrl;
+    private string _serviceUrl;
 
     [ObservableProperty] private string _clientId;
     [ObservableProperty] private string _clientSecret = SecretStore.Get(BitlySettings.ClientSecretKey) ?? string.Empty;
@@ -22,6 +22,11 @@ public partial class BitlyConfigViewModel : ObservableObject
         _clientId = settings.ClientId;
         _domain = settings.Domain;
     }
+
+    /// <summary>
+    /// Shows the settings of an import.
+    /// </summary>
+    public void Load(BitlySettings settings) => (_serviceUrl, ClientId, Domain) = (settings.ServiceUrl, settings.ClientId, settings.Domain);
 
     public BitlySettings ToSettings() => new() { ServiceUrl = _serviceUrl, ClientId = ClientId, Domain = Domain };
 

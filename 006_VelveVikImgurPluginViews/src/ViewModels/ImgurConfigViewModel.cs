@@ -16,7 +16,7 @@ public sealed record ImgurAlbum(string Id, string? Title, string? Description);
 /// </summary>
 public partial class ImgurConfigViewModel : ObservableObject
 {
-    private readonly ImgurSettings _settings;
+    private ImgurSettings _settings;
     private string? _loginInfo;
 
     [ObservableProperty] private string _clientId;
@@ -46,6 +46,14 @@ public partial class ImgurConfigViewModel : ObservableObject
     public string? AnonymousInfo => AccountType == 0
         ? "Anonymous uploads belong to no account: keep the deletion link of each upload to remove it."
         : _loginInfo;
+
+    /// <summary>
+    /// Shows the settings of an import.
+    /// </summary>
+    public void Load(ImgurSettings settings) =>
+        (_settings, ClientId, AccountType, UploadToSelectedAlbum, SelectedAlbum, ThumbnailType, UseDirectLink, UseGifv) =
+            (settings, settings.ClientId, settings.AccountType, settings.UploadToSelectedAlbum, Albums.FirstOrDefault(album => album.Id == settings.SelectedAlbumId),
+                settings.ThumbnailType, settings.UseDirectLink, settings.UseGifv);
 
     public ImgurSettings ToSettings() => _settings with
     {

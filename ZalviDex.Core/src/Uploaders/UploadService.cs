@@ -248,10 +248,16 @@ namespace ZalviDex.Core.Uploaders
         }
 
         /// <summary>
-        /// Gives the instance's settings to its provider.
+        /// Gives the instance's settings to its provider, after the values of its open settings views went into the
+        /// instance it held.
         /// </summary>
         public void ImportInstanceSettings(DestinationInstance instance)
         {
+            if (_held.GetValueOrDefault(instance.ProviderName) is { } held)
+            {
+                ExportInstanceSettings(held);
+            }
+
             _held[instance.ProviderName] = instance;
             (FindProvider(instance.ProviderName)?.Uploader as IUploaderConfigSettings)?.SetConfigSettingsJson(instance.SettingsJson);
         }
@@ -276,10 +282,9 @@ namespace ZalviDex.Core.Uploaders
                 return new UploadResult { IsSuccess = false, Response = $"The uploader '{instance.ProviderName}' of the destination '{instance.Name}' is not loaded." };
             }
 
-            // An open settings view keeps its values: they are exported into its instance before this instance's
+            // An open settings view keeps its values: they are exported into its instance when this instance's
             // settings go in, and that instance's settings go back in after the upload.
             var held = _held.GetValueOrDefault(instance.ProviderName);
-            ExportInstanceSettings(held ?? instance);
             ImportInstanceSettings(instance);
             DebugHelper.WriteLine($"Uploading {filePath} to {instance.Name}.");
             var uploaded = await Task.Run(() =>
@@ -321,7 +326,6 @@ namespace ZalviDex.Core.Uploaders
                 return Task.FromResult(new UploadResult { IsSuccess = false, Response = "No URL shortener destination is set." });
             }
 
-            ExportInstanceSettings(_held.GetValueOrDefault(instance.ProviderName) ?? instance);
             ImportInstanceSettings(instance);
             return Task.Run(() =>
             {
