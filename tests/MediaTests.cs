@@ -22,18 +22,22 @@ namespace ZalviDex.Tests
             SettingsManager.Settings.DefaultFolderDestinationPath = folder;
             SettingsManager.Settings.FFmpegOptions = new FFmpegOptions();
             var vm = UiViewModelFactoryAccessor.GetRequired().CreateRecordingViewModel();
+            async Task<(string Codec, double Duration)> RecordPausedAsync(int pausedMilliseconds)
+            {
+                vm.StartRecordingCommand.Execute(null);
+                await Task.Delay(1500);
+                await vm.TogglePauseCommand.ExecuteAsync(null);
+                Assert.True(vm.IsPaused);
+                await Task.Delay(pausedMilliseconds);
+                await vm.TogglePauseCommand.ExecuteAsync(null);
+                await Task.Delay(1500);
+                await vm.StopRecordingCommand.ExecuteAsync(null);
+                Assert.Null(vm.ErrorMessage);
+                var (codec, _, duration) = Probe(vm.OutputFilePath!);
+                return (codec, duration);
+            }
 
-            vm.StartRecordingCommand.Execute(null);
-            await Task.Delay(1500);
-            await vm.TogglePauseCommand.ExecuteAsync(null);
-            Assert.True(vm.IsPaused);
-            await Task.Delay(2000);
-            await vm.TogglePauseCommand.ExecuteAsync(null);
-            await Task.Delay(1500);
-            await vm.StopRecordingCommand.ExecuteAsync(null);
-
-            Assert.Null(vm.ErrorMessage);
-            var (codec, _, duration) = Probe(vm.OutputFilePath!);
+            var (codec, duration) = await RecordPausedAsync(2000);
             Assert.Equal("h264", codec);
             Assert.InRange(duration, 2, 4.5);
             Assert.Single(Directory.GetFiles(folder));
@@ -46,16 +50,9 @@ namespace ZalviDex.Tests
 
             // A GIF's palette is made at Stop from all its parts; a paused GIF recording is one file.
             SettingsManager.Settings.FFmpegOptions.VideoCodec = "gif";
-            vm.StartRecordingCommand.Execute(null);
-            await Task.Delay(1500);
-            await vm.TogglePauseCommand.ExecuteAsync(null);
-            await vm.TogglePauseCommand.ExecuteAsync(null);
-            await Task.Delay(1500);
-            await vm.StopRecordingCommand.ExecuteAsync(null);
-            Assert.Null(vm.ErrorMessage);
-            var (gifCodec, _, gifDuration) = Probe(vm.OutputFilePath!);
-            Assert.Equal("gif", gifCodec);
-            Assert.InRange(gifDuration, 2, 4.5);
+            (codec, duration) = await RecordPausedAsync(0);
+            Assert.Equal("gif", codec);
+            Assert.InRange(duration, 2, 4.5);
             Assert.Equal(2, Directory.GetFiles(folder).Length);
         }
 

@@ -18,29 +18,22 @@ namespace VelveVik.GitHubGist.Plugin;
 public sealed class GitHubGistUploader : Uploader, IUploaderConfigView, IUploaderConfigSettings
 {
     private GitHubGistSettings _settings = GitHubGistSettings.Load();
-    private GitHubGistConfigViewModel? _viewModel;
-    private int _views;
+    private readonly SharedConfigViewModel<GitHubGistConfigViewModel> _viewModel = new();
 
     /// <summary>
     /// Every open view of the uploader shows one view model, dropped when its last view closes; an import shows its
     /// settings in it.
     /// </summary>
-    public Control CreateConfigView()
-    {
-        var view = new GitHubGistConfigView { DataContext = _viewModel ??= new GitHubGistConfigViewModel(_settings) };
-        view.AttachedToLogicalTree += (_, _) => _views++;
-        view.DetachedFromLogicalTree += (_, _) => _viewModel = --_views == 0 ? null : _viewModel;
-        return view;
-    }
+    public Control CreateConfigView() => _viewModel.Show(new GitHubGistConfigView(), () => new GitHubGistConfigViewModel(_settings));
 
-    public string? GetConfigSettingsJson() => _viewModel == null ? null : JsonConvert.SerializeObject(_viewModel.ToSettings());
+    public string? GetConfigSettingsJson() => _viewModel.Current == null ? null : JsonConvert.SerializeObject(_viewModel.Current.ToSettings());
 
     public void SetConfigSettingsJson(string? json)
     {
         try
         {
             _settings = JsonConvert.DeserializeObject<GitHubGistSettings>(json ?? string.Empty) ?? _settings;
-            _viewModel?.Load(_settings);
+            _viewModel.Current?.Load(_settings);
             _ = _settings.SaveAsync();
         }
         catch (JsonException)

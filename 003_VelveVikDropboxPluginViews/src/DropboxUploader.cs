@@ -21,33 +21,26 @@ public sealed class DropboxUploader : Uploader, IUploaderConfigView, IUploaderCo
 {
     private const string SettingsName = "Dropbox";
     private DropboxSettings _settings = PluginSettingsManager.Load<DropboxSettings>(SettingsName);
-    private DropboxConfigViewModel? _viewModel;
-    private int _views;
+    private readonly SharedConfigViewModel<DropboxConfigViewModel> _viewModel = new();
 
     /// <summary>
     /// Every open view of the uploader shows one view model, dropped when its last view closes; an import shows its
     /// settings in it.
     /// </summary>
-    public Control CreateConfigView()
+    public Control CreateConfigView() => _viewModel.Show(new DropboxConfigView(), () =>
     {
-        if (_viewModel == null)
-        {
-            var viewModel = _viewModel = new DropboxConfigViewModel(_settings);
-            viewModel.PropertyChanged += (_, _) => _settings = viewModel.ToSettings();
-        }
-        var view = new DropboxConfigView { DataContext = _viewModel };
-        view.AttachedToLogicalTree += (_, _) => _views++;
-        view.DetachedFromLogicalTree += (_, _) => _viewModel = --_views == 0 ? null : _viewModel;
-        return view;
-    }
+        var viewModel = new DropboxConfigViewModel(_settings);
+        viewModel.PropertyChanged += (_, _) => _settings = viewModel.ToSettings();
+        return viewModel;
+    });
 
-    public string? GetConfigSettingsJson() => JsonSerializer.Serialize(_viewModel?.ToSettings() ?? _settings);
+    public string? GetConfigSettingsJson() => JsonSerializer.Serialize(_viewModel.Current?.ToSettings() ?? _settings);
 
     public void SetConfigSettingsJson(string? json)
     {
         if (string.IsNullOrWhiteSpace(json)) return;
         _settings = JsonSerializer.Deserialize<DropboxSettings>(json) ?? _settings;
-        _viewModel?.Load(_settings);
+        _viewModel.Current?.Load(_settings);
         _ = PluginSettingsManager.SaveAsync(SettingsName, _settings);
     }
 

@@ -17,29 +17,22 @@ namespace VelveVik.Pastebin.Plugin;
 public sealed class PastebinUploader : Uploader, IUploaderConfigView, IUploaderConfigSettings
 {
     private PastebinSettings _settings = PastebinSettings.Load();
-    private PastebinConfigViewModel? _viewModel;
-    private int _views;
+    private readonly SharedConfigViewModel<PastebinConfigViewModel> _viewModel = new();
 
     /// <summary>
     /// Every open view of the uploader shows one view model, dropped when its last view closes; an import shows its
     /// settings in it.
     /// </summary>
-    public Control CreateConfigView()
-    {
-        var view = new PastebinConfigView { DataContext = _viewModel ??= new PastebinConfigViewModel(_settings) };
-        view.AttachedToLogicalTree += (_, _) => _views++;
-        view.DetachedFromLogicalTree += (_, _) => _viewModel = --_views == 0 ? null : _viewModel;
-        return view;
-    }
+    public Control CreateConfigView() => _viewModel.Show(new PastebinConfigView(), () => new PastebinConfigViewModel(_settings));
 
-    public string? GetConfigSettingsJson() => _viewModel == null ? null : JsonConvert.SerializeObject(_viewModel.ToSettings());
+    public string? GetConfigSettingsJson() => _viewModel.Current == null ? null : JsonConvert.SerializeObject(_viewModel.Current.ToSettings());
 
     public void SetConfigSettingsJson(string? json)
     {
         try
         {
             _settings = JsonConvert.DeserializeObject<PastebinSettings>(json ?? string.Empty) ?? _settings;
-            _viewModel?.Load(_settings);
+            _viewModel.Current?.Load(_settings);
             _ = _settings.SaveAsync();
         }
         catch (JsonException)
@@ -69,7 +62,7 @@ public sealed class PastebinUploader : Uploader, IUploaderConfigView, IUploaderC
             result = new UploadResult { Response = "Pastebin upload failed: " + ex.Message };
         }
 
-        var viewModel = _viewModel;
+        var viewModel = _viewModel.Current;
         Dispatcher.UIThread.Post(() => viewModel?.StatusMessage = result.IsSuccess ? "Uploaded: " + result.URL : result.Response);
         return result;
     }

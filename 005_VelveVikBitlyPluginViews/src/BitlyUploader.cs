@@ -19,29 +19,22 @@ namespace VelveVik.Bitly.Plugin;
 public sealed class BitlyUploader : URLShortener, IUploaderConfigView, IUploaderConfigSettings
 {
     private BitlySettings _settings = BitlySettings.Load();
-    private BitlyConfigViewModel? _viewModel;
-    private int _views;
+    private readonly SharedConfigViewModel<BitlyConfigViewModel> _viewModel = new();
 
     /// <summary>
     /// Every open view of the uploader shows one view model, dropped when its last view closes; an import shows its
     /// settings in it.
     /// </summary>
-    public Control CreateConfigView()
-    {
-        var view = new BitlyConfigView { DataContext = _viewModel ??= new BitlyConfigViewModel(_settings) };
-        view.AttachedToLogicalTree += (_, _) => _views++;
-        view.DetachedFromLogicalTree += (_, _) => _viewModel = --_views == 0 ? null : _viewModel;
-        return view;
-    }
+    public Control CreateConfigView() => _viewModel.Show(new BitlyConfigView(), () => new BitlyConfigViewModel(_settings));
 
-    public string? GetConfigSettingsJson() => _viewModel == null ? null : JsonConvert.SerializeObject(_viewModel.ToSettings());
+    public string? GetConfigSettingsJson() => _viewModel.Current == null ? null : JsonConvert.SerializeObject(_viewModel.Current.ToSettings());
 
     public void SetConfigSettingsJson(string? json)
     {
         try
         {
             _settings = JsonConvert.DeserializeObject<BitlySettings>(json ?? string.Empty) ?? _settings;
-            _viewModel?.Load(_settings);
+            _viewModel.Current?.Load(_settings);
             _ = _settings.SaveAsync();
         }
         catch (JsonException)
@@ -72,7 +65,7 @@ public sealed class BitlyUploader : URLShortener, IUploaderConfigView, IUploader
             result = new UploadResult { Response = "Bitly shortening failed: " + ex.Message };
         }
 
-        var viewModel = _viewModel;
+        var viewModel = _viewModel.Current;
         Dispatcher.UIThread.Post(() => viewModel?.StatusMessage = result.IsSuccess ? "Shortened: " + result.URL : result.Response);
         return result;
     }

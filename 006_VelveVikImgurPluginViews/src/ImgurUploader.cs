@@ -25,33 +25,26 @@ public sealed class ImgurUploader : Uploader, IUploaderConfigView, IUploaderConf
     internal const string RefreshKey = "Imgur.RefreshToken";
     private const string SettingsName = "Imgur";
     private ImgurSettings _settings = PluginSettingsManager.Load<ImgurSettings>(SettingsName);
-    private ImgurConfigViewModel? _viewModel;
-    private int _views;
+    private readonly SharedConfigViewModel<ImgurConfigViewModel> _viewModel = new();
 
     /// <summary>
     /// Every open view of the uploader shows one view model, dropped when its last view closes; an import shows its
     /// settings in it.
     /// </summary>
-    public Control CreateConfigView()
+    public Control CreateConfigView() => _viewModel.Show(new ImgurConfigView(), () =>
     {
-        if (_viewModel == null)
-        {
-            var viewModel = _viewModel = new ImgurConfigViewModel(_settings);
-            viewModel.PropertyChanged += (_, _) => _settings = viewModel.ToSettings();
-        }
-        var view = new ImgurConfigView { DataContext = _viewModel };
-        view.AttachedToLogicalTree += (_, _) => _views++;
-        view.DetachedFromLogicalTree += (_, _) => _viewModel = --_views == 0 ? null : _viewModel;
-        return view;
-    }
+        var viewModel = new ImgurConfigViewModel(_settings);
+        viewModel.PropertyChanged += (_, _) => _settings = viewModel.ToSettings();
+        return viewModel;
+    });
 
-    public string? GetConfigSettingsJson() => JsonSerializer.Serialize(_viewModel?.ToSettings() ?? _settings);
+    public string? GetConfigSettingsJson() => JsonSerializer.Serialize(_viewModel.Current?.ToSettings() ?? _settings);
 
     public void SetConfigSettingsJson(string? json)
     {
         if (string.IsNullOrWhiteSpace(json)) return;
         _settings = JsonSerializer.Deserialize<ImgurSettings>(json) ?? _settings;
-        _viewModel?.Load(_settings);
+        _viewModel.Current?.Load(_settings);
         _ = PluginSettingsManager.SaveAsync(SettingsName, _settings);
     }
 

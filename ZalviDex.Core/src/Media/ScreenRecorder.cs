@@ -32,6 +32,7 @@ public sealed class ScreenRecorder
         _options = options;
         OutputPath = outputPath;
         _toGif = options.VideoCodec == "gif" && !options.UseCustomCommands;
+        var filter = intent == RecordingIntent.Presentation ? "mpdecimate" : null;
         var display = string.IsNullOrEmpty(options.VideoSource) ? Environment.GetEnvironmentVariable("DISPLAY") : options.VideoSource;
         // A selected region would add "-video_size WxH" here and "+X,Y" after the display.
         _inputArgs = $"-y -f x11grab -framerate {fps} -draw_mouse {(showCursor ? 1 : 0)} -i {display} " +
@@ -41,9 +42,8 @@ public sealed class ScreenRecorder
             0 => string.Empty,
             1 => "-map 0:v -map 1:a ",
             _ => $"-filter_complex \"{string.Concat(audioSources.Select((_, i) => $"[{i + 1}:a]"))}amix=inputs={audioSources.Count}[a]\" -map 0:v -map \"[a]\" "
-        }) + (_toGif ? (intent == RecordingIntent.Presentation ? "-vf mpdecimate " : string.Empty) + "-c:v libx264rgb -preset ultrafast -qp 0"
-            : options.GetVideoArgs(intent == RecordingIntent.Presentation ? "mpdecimate" : null)) +
-            (intent == RecordingIntent.Presentation ? " -fps_mode vfr" : string.Empty) +
+        }) + (_toGif ? (filter == null ? string.Empty : $"-vf {filter} ") + "-c:v libx264rgb -preset ultrafast -qp 0" : options.GetVideoArgs(filter)) +
+            (filter == null ? string.Empty : " -fps_mode vfr") +
             (audioSources.Count > 0 ? " " + options.GetAudioArgs() : string.Empty) + " " + options.UserArgs;
     }
 
