@@ -28,6 +28,7 @@ namespace ZalviDex.Tests
         public async Task WindowSelector_ListsTheWindow_AndItsCaptureIsItsPartOfTheScreen()
         {
             using var xmessage = Process.Start("xmessage", "-geometry +40+50 -title ZdxCaptureTest Capture test");
+            Process? cover = null;
             try
             {
                 var viewModel = new WindowSelectorViewModel(_windows);
@@ -50,12 +51,25 @@ namespace ZalviDex.Tests
                 Assert.Equal(screen.GetPixel(46, 56), window.GetPixel(5, 5));
                 Assert.Equal(255, screen.GetPixel(0, 0).Alpha);
 
+                // A window lying over the chosen one is not captured: the chosen one is brought to the front first.
+                cover = Process.Start("xmessage", "-geometry +60+60 -title ZdxCover Covering window");
+                for (int i = 0; i < 50 && _windows.SearchWindow("ZdxCover") == 0; i++)
+                {
+                    await Task.Delay(100);
+                }
+                await Task.Delay(500);
+                using (var covered = await capture.CaptureWindowAsync(chosen.Handle, _windows))
+                {
+                    Assert.Equal(window.Bytes, covered.Bytes);
+                }
+
                 viewModel.CancelCommand.Execute(null);
                 Assert.Null(chosen);
             }
             finally
             {
                 xmessage!.Kill();
+                cover?.Kill();
             }
         }
 

@@ -48,12 +48,24 @@ namespace ZalviDex.Tests
             await vm.AbortRecordingCommand.ExecuteAsync(null);
             Assert.Single(Directory.GetFiles(folder));
 
-            // A GIF's palette is made at Stop from all its parts; a paused GIF recording is one file.
-            SettingsManager.Settings.FFmpegOptions.VideoCodec = "gif";
+            // A GIF's palette is made at Stop from all its parts, with the extra arguments (played once: no NETSCAPE2.0
+            // loop block); a paused GIF recording is one file.
+            var options = SettingsManager.Settings.FFmpegOptions;
+            (options.VideoCodec, options.GifDither, options.GifBayerScale, options.UserArgs) = ("gif", "bayer", 5, "-loop -1");
             (codec, duration) = await RecordPausedAsync(0);
             Assert.Equal("gif", codec);
             Assert.InRange(duration, 2, 4.5);
+            Assert.DoesNotContain("NETSCAPE2.0", File.ReadAllText(vm.OutputFilePath!, System.Text.Encoding.Latin1));
             Assert.Equal(2, Directory.GetFiles(folder).Length);
+
+            // A Stop whose GIF pass fails (a Bayer scale ffmpeg refuses) keeps the recorded part and leaves no empty GIF.
+            options.GifBayerScale = 6;
+            vm.StartRecordingCommand.Execute(null);
+            await Task.Delay(1000);
+            await vm.StopRecordingCommand.ExecuteAsync(null);
+            Assert.NotNull(vm.ErrorMessage);
+            Assert.Single(Directory.GetFiles(folder, "*.gif.part0.mkv"));
+            Assert.Equal(3, Directory.GetFiles(folder).Length);
         }
 
         [AvaloniaFact]

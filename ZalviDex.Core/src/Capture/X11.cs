@@ -10,6 +10,8 @@ namespace ZalviDex.Core.Capture
         private const string Lib = "libX11.so.6";
         public const int ZPixmap = 2;
         public const int IsViewable = 2;
+        public const int ClientMessage = 33;
+        public const nint SubstructureNotifyMask = 1 << 19, SubstructureRedirectMask = 1 << 20;
 
         [StructLayout(LayoutKind.Sequential)]
         public struct XImage
@@ -34,6 +36,17 @@ namespace ZalviDex.Core.Capture
             public nint Screen;
         }
 
+        [StructLayout(LayoutKind.Sequential, Size = 192)]
+        public struct XClientMessageEvent
+        {
+            public int Type;
+            public nint Serial;
+            public int SendEvent;
+            public nint Display, Window, MessageType;
+            public int Format;
+            public nint Data0, Data1, Data2, Data3, Data4;
+        }
+
         [DllImport(Lib)] public static extern nint XOpenDisplay(string? name);
         [DllImport(Lib)] public static extern int XCloseDisplay(nint display);
         [DllImport(Lib)] public static extern nint XDefaultRootWindow(nint display);
@@ -48,6 +61,8 @@ namespace ZalviDex.Core.Capture
         [DllImport(Lib)] public static extern int XFetchName(nint display, nint window, out nint name);
         [DllImport(Lib)] public static extern int XGetInputFocus(nint display, out nint focus, out int revertTo);
         [DllImport(Lib)] public static extern int XFree(nint data);
+        [DllImport(Lib)] public static extern int XRaiseWindow(nint display, nint window);
+        [DllImport(Lib)] public static extern int XSendEvent(nint display, nint window, bool propagate, nint eventMask, ref XClientMessageEvent message);
 
         /// <summary>
         /// Runs the call on a new connection to the display that DISPLAY names.

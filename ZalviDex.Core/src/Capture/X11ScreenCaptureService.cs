@@ -47,12 +47,15 @@ namespace ZalviDex.Core.Capture
             CaptureWindowAsync(windowService.GetForegroundWindow(), windowService, options);
 
         /// <summary>
-        /// The window's rectangle of the screen, so it is captured as it is seen.
+        /// The window's rectangle of the screen, so it is captured as it is seen, after the window was brought to the
+        /// front and drew its uncovered part, so what lay over it is not captured.
         /// </summary>
-        public Task<SKBitmap> CaptureWindowAsync(nint windowHandle, IWindowService windowService, CaptureOptions options = null!)
+        public async Task<SKBitmap> CaptureWindowAsync(nint windowHandle, IWindowService windowService, CaptureOptions options = null!)
         {
+            windowService.SetForegroundWindow(windowHandle);
+            await Task.Delay(200);
             Rectangle bounds = windowService.GetWindowBounds(windowHandle);
-            return CaptureRectAsync(SKRect.Create(bounds.X, bounds.Y, bounds.Width, bounds.Height), options);
+            return await CaptureRectAsync(SKRect.Create(bounds.X, bounds.Y, bounds.Width, bounds.Height), options);
         }
 
         public Task<CursorInfo> CaptureCursorAsync() => throw new NotSupportedException("Cursor capture is not built in.");

@@ -16,7 +16,22 @@ namespace ZalviDex.Core.Capture
             return active?.FirstOrDefault() is > 0 and var window ? window : focus;
         });
 
-        public bool SetForegroundWindow(nint handle) => throw new NotSupportedException();
+        /// <summary>
+        /// Raises the window; a running window manager (_NET_SUPPORTING_WM_CHECK) is asked to activate it (_NET_ACTIVE_WINDOW).
+        /// </summary>
+        public bool SetForegroundWindow(nint handle) => X11.Use(display =>
+        {
+            nint root = X11.XDefaultRootWindow(display);
+            if (X11.GetLongProperty(display, root, "_NET_SUPPORTING_WM_CHECK")?.Length > 0)
+            {
+                var message = new X11.XClientMessageEvent
+                {
+                    Type = X11.ClientMessage, Window = handle, MessageType = X11.XInternAtom(display, "_NET_ACTIVE_WINDOW", false), Format = 32, Data0 = 2
+                };
+                X11.XSendEvent(display, root, false, X11.SubstructureRedirectMask | X11.SubstructureNotifyMask, ref message);
+            }
+            return X11.XRaiseWindow(display, handle) != 0;
+        });
 
         public string GetWindowText(nint handle) => X11.Use(display => X11.GetTitle(display, handle));
 

@@ -14,7 +14,7 @@ public enum RecordingIntent
 /// <summary>
 /// Records the X screen with ffmpeg (x11grab). Each pause ends one part file and each resume starts the next;
 /// Stop joins the parts into the output file, so it holds no paused time; Abort deletes them. A GIF's parts are
-/// lossless H.264 videos that Stop makes the GIF of: its palette is made only when its input ends.
+/// lossless H.264 videos that Stop makes the GIF of, with the extra arguments: its palette is made only when its input ends.
 /// </summary>
 public sealed class ScreenRecorder
 {
@@ -44,7 +44,7 @@ public sealed class ScreenRecorder
             _ => $"-filter_complex \"{string.Concat(audioSources.Select((_, i) => $"[{i + 1}:a]"))}amix=inputs={audioSources.Count}[a]\" -map 0:v -map \"[a]\" "
         }) + (_toGif ? (filter == null ? string.Empty : $"-vf {filter} ") + "-c:v libx264rgb -preset ultrafast -qp 0" : options.GetVideoArgs(filter)) +
             (filter == null ? string.Empty : " -fps_mode vfr") +
-            (audioSources.Count > 0 ? " " + options.GetAudioArgs() : string.Empty) + " " + options.UserArgs;
+            (audioSources.Count > 0 ? " " + options.GetAudioArgs() : string.Empty) + (_toGif ? string.Empty : " " + options.UserArgs);
     }
 
     public string OutputPath { get; }
@@ -95,13 +95,15 @@ public sealed class ScreenRecorder
         }
         var list = OutputPath + ".parts.txt";
         File.WriteAllLines(list, parts.Select(part => $"file '{part.Replace("'", @"'\''")}'"));
-        int exitCode = await FFmpeg.RunAsync(_options.FFmpegPath, $"-y -f concat -safe 0 -i \"{list}\" {(_toGif ? _options.GetVideoArgs(null) : "-c copy")} \"{OutputPath}\"", line => { lock (_output) _output.Add(line); });
-        DeleteParts();
+        int exitCode = await FFmpeg.RunAsync(_options.FFmpegPath, $"-y -f concat -safe 0 -i \"{list}\" {(_toGif ? $"{_options.GetVideoArgs(null)} {_options.UserArgs}" : "-c copy")} \"{OutputPath}\"", line => { lock (_output) _output.Add(line); });
         File.Delete(list);
         if (exitCode != 0)
         {
+            // The recorded parts are kept.
+            File.Delete(OutputPath);
             throw new InvalidOperationException(LastOutput);
         }
+        DeleteParts();
     }
 
     public async Task AbortAsync()
