@@ -26,6 +26,7 @@ namespace ZalviDex.Tests
             PluginSettingsManager.SettingsFolder = SettingsTests.NewTempFolder();
             var uploader = new NextcloudUploader();
             var viewModel = (NextcloudConfigViewModel)uploader.CreateConfigView().DataContext!;
+            Assert.Same(viewModel, uploader.CreateConfigView().DataContext); // the settings window and the Destinations pane
             viewModel.ServerUrl = app.Urls.First() + "/nextcloud/";
             await viewModel.StartBrowserLoginCommand.ExecuteAsync(null);
             var loginUrl = viewModel.StatusMessage!.Split('(', ')')[1];
@@ -62,6 +63,7 @@ namespace ZalviDex.Tests
             var (folder, ports) = Servers.Value;
             PluginSettingsManager.SettingsFolder = SettingsTests.NewTempFolder();
             var uploader = new FtpUploader();
+            Assert.Same(uploader.CreateConfigView().DataContext, uploader.CreateConfigView().DataContext); // window and pane
             var cases = new (string Json, string Root)[]
             {
                 ($"{{'Protocol':0,'Port':{ports[0]},'Username':'zalvidex','IsActive':true}}", "ftp"),

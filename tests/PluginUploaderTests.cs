@@ -122,7 +122,7 @@ namespace ZalviDex.Tests
         [AvaloniaFact]
         public async Task Bitly_ShortensAUrlThatRedirectsToIt_AndReportsAMissingToken()
         {
-            var (vm, _) = await OpenSettingsAsync<BitlyConfigViewModel>(typeof(BitlyUploader), "/bitly");
+            var (vm, window) = await OpenSettingsAsync<BitlyConfigViewModel>(typeof(BitlyUploader), "/bitly");
             vm.AccessToken = "zalvidex-token";
             var result = await UploadService.Instance.ShortenUrlAsync("https://example.com/a/long/path?x=1");
             using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
@@ -132,6 +132,19 @@ namespace ZalviDex.Tests
             var dialogs = new ToolsTests.FakeDialogService();
             await AfterUploadTasksRunner.RunAsync([new() { IsSuccess = true, URL = "https://example.com/b" }], AfterUploadTasks.UseURLShortener | AfterUploadTasks.CopyURLToClipboard, dialogs);
             Assert.StartsWith(await StandIn.Value + "/bitly/", dialogs.ClipboardText);
+
+            // A shortening through the default destination, another one, leaves the open window on its own destination.
+            var original = UploadService.Instance.GetDefaultInstance(UploaderCategory.UrlShortener)!;
+            vm.Domain = "win.example";
+            var copy = UploadService.Instance.DuplicateInstance(original, UploaderCategory.UrlShortener);
+            copy.SettingsJson = copy.SettingsJson!.Replace("win.example", "copy.example");
+            UploadService.Instance.SetDefault(UploaderCategory.UrlShortener, copy);
+            Assert.Contains("\"copy.example/", (await UploadService.Instance.ShortenUrlAsync("https://example.com/c")).Response);
+            Assert.Equal("win.example", vm.Domain);
+            vm.Domain = "typed.example";
+            window.Close();
+            Assert.Contains("typed.example", original.SettingsJson);
+            Assert.Contains("copy.example", copy.SettingsJson);
 
             vm.AccessToken = string.Empty;
             Assert.Contains("403", (await UploadService.Instance.ShortenUrlAsync("https://example.com/")).Response);

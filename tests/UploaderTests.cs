@@ -62,6 +62,19 @@ namespace ZalviDex.Tests
             var album = (await GetJsonAsync("albums?albumName=Screens")).Single();
             Assert.Equal(result.URL.Split('/').Last(), (string?)album["assets"]![0]!["id"]);
             Assert.Contains(result.URL, File.ReadAllText(Path.Combine(SettingsManager.PersonalFolder, "History.json")));
+
+            // Two uploads at once through the one provider each run with their own destination's settings.
+            var settings = JObject.Parse(UploadService.Instance.GetDefaultInstance(UploaderCategory.Image)!.SettingsJson!);
+            settings["Snapshot"]!["AddToAlbum"] = false;
+            UploadService.Instance.AddInstance("Immich", UploaderCategory.Image, "No album", settings.ToString(), ["jpg"]);
+            var paths = new[] { "p.png", "j.jpg" }.Select(name => Path.Combine(SettingsManager.PersonalFolder, name)).ToArray();
+            foreach (var path in paths)
+            {
+                await File.WriteAllBytesAsync(path, NewContent());
+            }
+            var results = await Task.WhenAll(paths.Select(UploadService.Instance.UploadFileAsync));
+            var inAlbum = (await GetJsonAsync("albums?albumName=Screens")).Single()["assets"]!.Select(asset => (string?)asset["id"]).ToList();
+            Assert.Equal([true, false], results.Select(item => inAlbum.Contains(item.URL.Split('/').Last())));
         }
 
         [AvaloniaFact]

@@ -24,17 +24,15 @@ public sealed class NextcloudUploader : Uploader, IUploaderConfigView, IUploader
 {
     internal const string SettingsName = "Nextcloud";
     private readonly NextcloudSettings _settings = PluginSettingsManager.Load<NextcloudSettings>(SettingsName);
-    private NextcloudConfigViewModel? _viewModel;
+    private readonly SharedConfigViewModel<NextcloudConfigViewModel> _viewModel = new();
 
+    /// <summary>
+    /// Every open view of the uploader shows one view model, dropped when its last view closes.
+    /// </summary>
     public Control CreateConfigView()
     {
-        var viewModel = _viewModel = new NextcloudConfigViewModel(_settings);
-        var view = new NextcloudConfigView { DataContext = viewModel };
-        view.DetachedFromLogicalTree += (_, _) =>
-        {
-            if (_viewModel == viewModel) _viewModel = null;
-            _ = PluginSettingsManager.SaveAsync(SettingsName, _settings);
-        };
+        var view = _viewModel.Show(new NextcloudConfigView(), () => new NextcloudConfigViewModel(_settings));
+        view.DetachedFromLogicalTree += (_, _) => _ = PluginSettingsManager.SaveAsync(SettingsName, _settings);
         return view;
     }
 
@@ -44,7 +42,7 @@ public sealed class NextcloudUploader : Uploader, IUploaderConfigView, IUploader
     {
         if (string.IsNullOrWhiteSpace(json)) return;
         JsonConvert.PopulateObject(json, _settings);
-        _viewModel?.Refresh();
+        _viewModel.Current?.Refresh();
         _ = PluginSettingsManager.SaveAsync(SettingsName, _settings);
     }
 

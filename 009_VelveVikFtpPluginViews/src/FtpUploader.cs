@@ -26,17 +26,15 @@ public sealed class FtpUploader : Uploader, IUploaderConfigView, IUploaderConfig
 {
     private const string SettingsName = "Ftp";
     private readonly FtpSettings _settings = PluginSettingsManager.Load<FtpSettings>(SettingsName);
-    private FtpConfigViewModel? _viewModel;
+    private readonly SharedConfigViewModel<FtpConfigViewModel> _viewModel = new();
 
+    /// <summary>
+    /// Every open view of the uploader shows one view model, dropped when its last view closes.
+    /// </summary>
     public Control CreateConfigView()
     {
-        var viewModel = _viewModel = new FtpConfigViewModel(_settings);
-        var view = new FtpConfigView { DataContext = viewModel };
-        view.DetachedFromLogicalTree += (_, _) =>
-        {
-            if (_viewModel == viewModel) _viewModel = null;
-            _ = PluginSettingsManager.SaveAsync(SettingsName, _settings);
-        };
+        var view = _viewModel.Show(new FtpConfigView(), () => new FtpConfigViewModel(_settings));
+        view.DetachedFromLogicalTree += (_, _) => _ = PluginSettingsManager.SaveAsync(SettingsName, _settings);
         return view;
     }
 
@@ -46,7 +44,7 @@ public sealed class FtpUploader : Uploader, IUploaderConfigView, IUploaderConfig
     {
         if (string.IsNullOrWhiteSpace(json)) return;
         JsonConvert.PopulateObject(json, _settings);
-        _viewModel?.Refresh();
+        _viewModel.Current?.Refresh();
         _ = PluginSettingsManager.SaveAsync(SettingsName, _settings);
     }
 
@@ -62,7 +60,7 @@ public sealed class FtpUploader : Uploader, IUploaderConfigView, IUploaderConfig
             result = new UploadResult { Response = $"{_settings.Protocol} upload failed: {ex.Message}" };
         }
 
-        var viewModel = _viewModel;
+        var viewModel = _viewModel.Current;
         if (viewModel != null) Dispatcher.UIThread.Post(() => viewModel.StatusMessage = result.IsSuccess ? $"Uploaded: {result.URL}" : result.Response);
         return result;
     }

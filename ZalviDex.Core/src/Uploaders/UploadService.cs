@@ -41,6 +41,9 @@ namespace ZalviDex.Core.Uploaders
         // Per provider, the instance whose settings its one uploader object holds now.
         private readonly Dictionary<string, DestinationInstance> _held = new();
 
+        // Per provider, taken while an upload or shortening loads and uses its settings.
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<string, SemaphoreSlim> _busy = new();
+
         public static UploadService Instance { get; } = new();
 
         public IReadOnlyList<UploaderProviderInfo> Providers { get; private set; } = Array.Empty<UploaderProviderInfo>();
@@ -282,12 +285,8 @@ namespace ZalviDex.Core.Uploaders
                 return new UploadResult { IsSuccess = false, Response = $"The uploader '{instance.ProviderName}' of the destination '{instance.Name}' is not loaded." };
             }
 
-            // An open settings view keeps its values: they are exported into its instance when this instance's
-            // settings go in, and that instance's settings go back in after the upload.
-            var held = _held.GetValueOrDefault(instance.ProviderName);
-            ImportInstanceSettings(instance);
             DebugHelper.WriteLine($"Uploading {filePath} to {instance.Name}.");
-            var uploaded = await Task.Run(() =>
+            return await RunWithSettingsAsync(instance, () =>
             {
                 UploadResult result;
                 try
@@ -307,12 +306,6 @@ namespace ZalviDex.Core.Uploaders
                 }
                 return result;
             });
-            if (held != null && held != instance)
-            {
-                ImportInstanceSettings(held);
-            }
-
-            return uploaded;
         }
 
         /// <summary>
@@ -326,13 +319,37 @@ namespace ZalviDex.Core.Uploaders
                 return Task.FromResult(new UploadResult { IsSuccess = false, Response = "No URL shortener destination is set." });
             }
 
-            ImportInstanceSettings(instance);
-            return Task.Run(() =>
+            return RunWithSettingsAsync(instance, () =>
             {
                 var result = shortener.ShortenURL(url);
                 DebugHelper.WriteLine(result.IsSuccess ? $"URL shortened: {result.URL}" : $"URL shortening failed: {result.Response}");
                 return result;
             });
+        }
+
+        /// <summary>
+        /// Runs an upload or shortening off the UI thread with the instance's settings in its provider; one at a time
+        /// per provider, so none runs with another's settings. An open settings view keeps its values: they are
+        /// exported into its instance when this instance's settings go in, and that instance's settings go back in after.
+        /// </summary>
+        private async Task<UploadResult> RunWithSettingsAsync(DestinationInstance instance, Func<UploadResult> run)
+        {
+            var gate = _busy.GetOrAdd(instance.ProviderName, _ => new SemaphoreSlim(1));
+            await gate.WaitAsync();
+            var held = _held.GetValueOrDefault(instance.ProviderName);
+            try
+            {
+                ImportInstanceSettings(instance);
+                return await Task.Run(run);
+            }
+            finally
+            {
+                if (held != null && held != instance)
+                {
+                    ImportInstanceSettings(held);
+                }
+                gate.Release();
+            }
         }
 
         public static UploaderCategory GetCategory(string filePath)
