@@ -88,6 +88,12 @@ namespace ZalviDex.Tests
             Assert.True(second.IsSuccess, second.Response);
             Assert.Equal(first.URL, second.URL);
             Assert.Contains(DebugHelper.Lines, line => line.EndsWith("Immich Result: " + first.URL.Split('/').Last()));
+
+            // The check also runs when the album already holds assets.
+            var inAlbum = new ImmichUploaderSettingsSnapshot { UseDuplicateCheck = true, AddToAlbum = true, AlbumName = "Checked" };
+            var third = await UploadAsync(inAlbum, "third.png", content = NewContent());
+            await UploadAsync(inAlbum, "fourth.png", content);
+            Assert.Contains(DebugHelper.Lines, line => line.EndsWith("Immich Result: " + third.URL.Split('/').Last()));
         }
 
         [AvaloniaFact]
@@ -101,6 +107,7 @@ namespace ZalviDex.Tests
             viewModel.ServerUrl = await StandIn.Value;
             viewModel.SelectedAuthModeIndex = 1;
             viewModel.ApiKey = await GetApiKeyAsync();
+            (viewModel.AddToAlbum, viewModel.AutoCreateAlbum, viewModel.AlbumName) = (true, true, "Not created yet");
             Assert.True(raised > 0);
             Assert.True(viewModel.VerifyConnectionCommand.CanExecute(null));
 
@@ -111,7 +118,7 @@ namespace ZalviDex.Tests
             Assert.True(viewModel.SupportsPasswordLogin && viewModel.SupportsDuplicateDetection && !viewModel.SupportsOAuth);
             Assert.Contains(viewModel.Albums, album => album.Name == "Holidays");
             Assert.Contains("API key", viewModel.ConnectionSummary);
-            Assert.Equal(Email, ImmichUploaderSettings.Load().UserEmail);
+            Assert.Equal((Email, "Not created yet"), (ImmichUploaderSettings.Load().UserEmail, ImmichUploaderSettings.Load().AlbumName));
 
             viewModel.SelectedAuthModeIndex = 0;
             viewModel.Email = Email;
@@ -124,6 +131,11 @@ namespace ZalviDex.Tests
             await viewModel.VerifyConnectionCommand.ExecuteAsync(null);
             Assert.False(viewModel.IsConnected);
             Assert.Contains("401", viewModel.StatusMessage);
+
+            // A key the server does not know finds no user, which is no error.
+            (viewModel.SelectedAuthModeIndex, viewModel.ApiKey) = (1, "not-a-key");
+            await viewModel.VerifyConnectionCommand.ExecuteAsync(null);
+            Assert.Equal("The server returned no user for these credentials.", viewModel.StatusMessage);
         }
 
         [AvaloniaFact]

@@ -489,9 +489,8 @@ public sealed partial class ImmichUploader : Uploader, IUploaderConfigWindow, IU
             // 4. Duplicate Check
             string? assetId = null;
 
-            // Skipped whenever album assets were found, so those uploads never get a duplicate
-            // check. The file name is sent as the item ID and the SHA-1 as the checksum.
-            if (settings.UseDuplicateCheck && uploadedAssetIds.Count == 0)
+            // The file name is sent as the item ID and the SHA-1 as the checksum.
+            if (settings.UseDuplicateCheck)
             {
                 var key = new ImmichFinalStates.ImmichBulkUploadCheckItem
                 {
@@ -561,7 +560,7 @@ public sealed partial class ImmichUploader : Uploader, IUploaderConfigWindow, IU
                     // With AssetCount 0 or missing, the details fetch is skipped and the asset is
                     // added directly.
                     bool isAssetInAlbum = (album.AssetCount ?? 0) > 0 &&
-                                          (await client.GetAlbumInfoAsync(album.Id)).Assets?.Any(x => x.Id == assetId) == true;
+                                          (await client.GetAlbumInfoAsync(album.Id)).Assets?.Any(x => x?.Id == assetId) == true;
 
                     if (!isAssetInAlbum)
                     {

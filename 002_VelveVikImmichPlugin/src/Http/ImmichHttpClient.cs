@@ -434,13 +434,18 @@ internal sealed class ImmichHttpClient
 
     private async Task<T?> SendOptionalJsonAsync<T>(UnifiedHttpRequest request)
     {
-        var response = await SendAsync(request).ConfigureAwait(false);
+        var client = UploaderHttpFactory.Instance.CreateClient(Constants.DefaultClientName);
+        var response = await client.SendAsync(request).ConfigureAwait(false);
         if (response.StatusCode is HttpStatusCode.NotFound or HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
         {
             return default;
         }
 
-        response.EnsureSuccessStatusCode();
+        if (!IsSuccessStatusCode(response.StatusCode))
+        {
+            await ThrowApiExceptionAsync(response).ConfigureAwait(false);
+        }
+
         return await response.ReadAsJsonAsync<T>().ConfigureAwait(false);
     }
 

@@ -255,12 +255,13 @@ public partial class ImmichUploaderSettingsViewModel : ObservableObject
 
             // The selection order is: the album whose name matches AlbumName ignoring case, then
             // the first real album, then the first item. The selection is null when the server
-            // returned no albums.
+            // returned no albums, or when no album matches and AutoCreateAlbum is on, so the
+            // album to be created keeps its name.
             var existingAlbum = AvailableAlbums.FirstOrDefault(item =>
                 string.Equals(item.Name, AlbumName, StringComparison.OrdinalIgnoreCase));
             SelectedAlbum = existingAlbum
-                ?? AvailableAlbums.FirstOrDefault(item => !item.IsAutoCreate)
-                ?? AvailableAlbums.FirstOrDefault();
+                ?? (AutoCreateAlbum ? null : AvailableAlbums.FirstOrDefault(item => !item.IsAutoCreate)
+                ?? AvailableAlbums.FirstOrDefault());
 
             if (result.IsConnected)
             {

@@ -23,13 +23,14 @@ public partial class ProviderExplorerView : UserControl
     private Control BuildItemRow()
     {
         // A transparent background rather than none makes the whole row hit-testable, so hover and
-        // taps register on empty padding too.
+        // taps register on empty padding too. It is set at style priority, so the pointer-over
+        // style below can replace it.
         var row = new Border
         {
             Padding = new Thickness(16, 8, 16, 8),
-            Background = Brushes.Transparent,
             Cursor = new Cursor(StandardCursorType.Hand)
         };
+        row.SetValue(Border.BackgroundProperty, Brushes.Transparent, BindingPriority.Style);
         // The row's own DataContext is the item, so Tag carries the DataContext of the element
         // named Root for handlers that need the outer context.
         row.Bind(TagProperty, new Binding(nameof(DataContext)) { Source = this });
