@@ -1,8 +1,11 @@
 using System.IO.Compression;
 using System.Net.Http.Json;
+using Avalonia.Automation;
+using Avalonia.Controls;
 using Avalonia.Media.Imaging;
 using Avalonia.Headless.XUnit;
 using Avalonia.Platform.Storage;
+using Avalonia.VisualTree;
 using VelveVik.Immich.Plugin;
 using VelveVik.Immich.Plugin.Settings;
 using ZalviDex.Core;
@@ -80,7 +83,12 @@ namespace ZalviDex.Tests
             await vm.RefreshCommand.ExecuteAsync(null);
             Assert.Equal(new[] { "Holidays", "notes.txt", "dot.png" }, vm.Items.Select(item => item.Item.Name));
             Assert.True(vm.Items[2].HasThumbnail);
-            new ProviderExplorerWindow { DataContext = vm }.Show();
+            var window = new ProviderExplorerWindow { DataContext = vm };
+            window.Show();
+            // The search bar's sort direction button turns the order of the files and keeps the view.
+            window.GetVisualDescendants().OfType<Button>().Single(b => AutomationProperties.GetName(b) == "Toggle Sort Direction").Command!.Execute(null);
+            Assert.Equal(new[] { "Holidays", "dot.png", "notes.txt" }, vm.Items.Select(item => item.Item.Name));
+            Assert.True(vm.IsGridView);
             await vm.NavigateToFolderCommand.ExecuteAsync("/Holidays");
             Assert.Equal("dot.png", Assert.Single(vm.Items).Item.Name);
             Assert.Equal(new[] { "/", "/Holidays" }, vm.Breadcrumbs.Select(part => part.Path));
