@@ -118,7 +118,8 @@ namespace ZalviDex.Tests
             Assert.True(viewModel.SupportsPasswordLogin && viewModel.SupportsDuplicateDetection && !viewModel.SupportsOAuth);
             Assert.Contains(viewModel.Albums, album => album.Name == "Holidays");
             Assert.Contains("API key", viewModel.ConnectionSummary);
-            Assert.Equal((Email, "Not created yet"), (ImmichUploaderSettings.Load().UserEmail, ImmichUploaderSettings.Load().AlbumName));
+            var saved = ImmichUploaderSettings.Load();
+            Assert.Equal((Email, "Not created yet"), (saved.UserEmail, saved.AlbumName));
 
             viewModel.SelectedAuthModeIndex = 0;
             viewModel.Email = Email;
