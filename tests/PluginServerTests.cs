@@ -102,7 +102,7 @@ namespace ZalviDex.Tests
             var folder = Directory.CreateTempSubdirectory("zalvidex-servers-").FullName;
             var root = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "ZalviDex.slnx"))) root = Path.GetDirectoryName(root)!;
-            var server = Process.Start(new ProcessStartInfo("/usr/bin/python3", new[] { Path.Combine(root, "009_VelveVikFtpPluginViews/servers/run-servers.py"), folder }.Concat(ports.Select(p => p.ToString())))
+            var server = Process.Start(new ProcessStartInfo("/usr/bin/python3", new[] { Path.Combine(root, "VelveVik.Ftp.Plugin/servers/run-servers.py"), folder }.Concat(ports.Select(p => p.ToString())))
             {
                 RedirectStandardOutput = true
             })!;
