@@ -15,9 +15,9 @@ namespace ZalviDex.UI.Views
 {
     public partial class DestinationSettingsView
     {
-        private void InitializeComponent() => BuildLayout(null!, this);
+        private void InitializeComponent() => BuildLayout(this);
 
-        private static void BuildLayout(IServiceProvider serviceProvider, DestinationSettingsView view)
+        private static void BuildLayout(DestinationSettingsView view)
         {
             var rootGrid = new Grid
             {
@@ -27,15 +27,15 @@ namespace ZalviDex.UI.Views
             };
             view.Child = rootGrid;
 
-            rootGrid.Children.Add(BuildCategoryPane(serviceProvider));
-            rootGrid.Children.Add(BuildContentPane(serviceProvider));
+            rootGrid.Children.Add(BuildCategoryPane());
+            rootGrid.Children.Add(BuildContentPane());
 
             var nameScope = new NameScope();
             NameScope.SetNameScope(view, nameScope);
             nameScope.Complete();
         }
 
-        private static Control BuildCategoryPane(IServiceProvider serviceProvider)
+        private static Control BuildCategoryPane()
         {
             var categoryPane = new Border
             {
@@ -61,7 +61,7 @@ namespace ZalviDex.UI.Views
             return categoryPane;
         }
 
-        private static Control BuildContentPane(IServiceProvider serviceProvider)
+        private static Control BuildContentPane()
         {
             var contentGrid = new Grid
             {
@@ -71,7 +71,7 @@ namespace ZalviDex.UI.Views
             Grid.SetColumn(contentGrid, 1);
 
             contentGrid.Children.Add(BuildHeader());
-            contentGrid.Children.Add(BuildBody(serviceProvider));
+            contentGrid.Children.Add(BuildBody());
 
             return contentGrid;
         }
@@ -123,7 +123,7 @@ namespace ZalviDex.UI.Views
             return headerGrid;
         }
 
-        private static Control BuildBody(IServiceProvider serviceProvider)
+        private static Control BuildBody()
         {
             var bodyGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("260,16,*") };
             Grid.SetRow(bodyGrid, 1);
@@ -167,7 +167,7 @@ namespace ZalviDex.UI.Views
             detailsPanel.Children.Add(BuildErrorSection());
             detailsPanel.Children.Add(BuildIdentitySection());
             detailsPanel.Children.Add(BuildDefinitionSection());
-            detailsPanel.Children.Add(BuildFileTypeSection(serviceProvider));
+            detailsPanel.Children.Add(BuildFileTypeSection());
             detailsPanel.Children.Add(BuildProviderSettingsSection());
             detailsPanel.Children.Add(BuildMediaExplorerSection());
 
@@ -391,7 +391,7 @@ namespace ZalviDex.UI.Views
             return section;
         }
 
-        private static Control BuildFileTypeSection(IServiceProvider serviceProvider)
+        private static Control BuildFileTypeSection()
         {
             var section = new StackPanel { Spacing = 8 };
 

@@ -20,6 +20,8 @@ namespace ZalviDex.UI.Views
         /// </summary>
         private const string IconFontUri = "avares://VelveVik.ImageEditor/Assets#lucide";
 
+        private void InitializeComponent() => BuildLayout();
+
         private void BuildLayout()
         {
             Name = "Root";
@@ -31,7 +33,7 @@ namespace ZalviDex.UI.Views
             // The flyout is registered under the key "ItemMenuFlyout" before any content exists,
             // so the key is already present when child controls are attached and resolve resources
             // by name.
-            Resources.Add("ItemMenuFlyout", CreateItemMenuFlyout());
+            Resources.Add("ItemMenuFlyout", CreateItemContextMenu());
 
             // There are seven rows: 0 toolbar, 1 breadcrumbs, 2 search, 3 content, 4 status, 5
             // success, 6 error. Row 3 is the only star row and holds the loading overlay, grid
@@ -155,9 +157,8 @@ namespace ZalviDex.UI.Views
             BindTo(breadcrumbs, ItemsControl.ItemsSourceProperty, "Breadcrumbs");
             // Each ItemsControl instance gets a new panel from this factory.
             breadcrumbs.ItemsPanel = CreateBreadcrumbItemsPanel();
-            // This template applies only to BreadcrumbPart items. The control it builds gets the
-            // item as its DataContext.
-            breadcrumbs.ItemTemplate = new FuncDataTemplate<BreadcrumbPart>((_, _) => CreateBreadcrumbItem());
+            // The control the template builds gets its breadcrumb entry as its DataContext.
+            breadcrumbs.ItemTemplate = CreateBreadcrumbItemTemplate();
             border.Child = breadcrumbs;
 
             return border;
@@ -281,8 +282,8 @@ namespace ZalviDex.UI.Views
             // The grid and list views bind the same Items collection, and only one of them is
             // visible at a time.
             BindTo(items, ItemsControl.ItemsSourceProperty, "Items");
-            items.ItemsPanel = new FuncTemplate<Panel>(() => CreateGridItemsPanel());
-            items.ItemTemplate = new FuncDataTemplate<MediaItemViewModel>((_, _) => CreateGridItem());
+            items.ItemsPanel = CreateItemsWrapPanel();
+            items.ItemTemplate = new FuncDataTemplate<MediaItemViewModel>((_, _) => BuildItemCard());
             panel.Children.Add(items);
 
             // The button sits inside the scrolled content, so it appears after the last item
@@ -324,8 +325,8 @@ namespace ZalviDex.UI.Views
 
             var items = new ItemsControl();
             BindTo(items, ItemsControl.ItemsSourceProperty, "Items");
-            items.ItemsPanel = new FuncTemplate<Panel>(() => CreateListItemsPanel());
-            items.ItemTemplate = new FuncDataTemplate<MediaItemViewModel>((_, _) => CreateListItem());
+            items.ItemsPanel = new FuncTemplate<Panel>(() => BuildItemsPanel());
+            items.ItemTemplate = new FuncDataTemplate<MediaItemViewModel>((_, _) => BuildItemRow());
             panel.Children.Add(items);
 
             var loadMoreButton = CreateLoadMoreButton();
