@@ -25,7 +25,7 @@ public sealed class ImmichApiException : Exception
 /// The bulk upload check's wire values: a rejected item with reason "duplicate" names the asset
 /// the server already holds.
 /// </summary>
-internal static class ImmichFinalStates
+internal static class ImmichBulkUploadCheck
 {
     public const string ASSET_ACTION_REJECT = "reject";
     public const string ASSET_REASON_DUPLICATE = "duplicate";

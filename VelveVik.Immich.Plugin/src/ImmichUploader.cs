@@ -20,7 +20,7 @@ namespace VelveVik.Immich.Plugin;
     AuthInfoUrl = "https://api.immich.app/endpoints/search/uploadAsset",
     VersionInfoUrl = "https://api.immich.app/endpoints/server/getVersion",
     ImageResource = "avares://VelveVik.Immich.Plugin/Resources/immich.png")]
-public sealed partial class ImmichUploader : Uploader, IUploaderConfigWindow, IUploaderConfigView, IUploaderConfigSettings
+public sealed partial class ImmichUploader : ImmichUploaderBase, IUploaderConfigWindow, IUploaderConfigView, IUploaderConfigSettings
 {
     // This must keep the same property names and tag as the view model's envelope so clipboard
     // JSON is interchangeable.
@@ -32,7 +32,7 @@ public sealed partial class ImmichUploader : Uploader, IUploaderConfigWindow, IU
 
     public ImmichUploader()
     {
-        LoadSettingsFromManager();
+        FillMissingSettingsDefaults();
     }
 
     private Window? _configWindow;
@@ -81,7 +81,7 @@ public sealed partial class ImmichUploader : Uploader, IUploaderConfigWindow, IU
 
     private ImmichUploaderSettingsViewModel CreateConfigViewModel()
     {
-        var settings = (ImmichUploaderSettings?)_settings;
+        var settings = _settings;
         var viewModel = new ImmichUploaderSettingsViewModel
         {
             ServerUrl = settings?.ServerUrl ?? ImmichUploaderSettingsDefaults.DefaultServerUrl,
@@ -336,9 +336,9 @@ public sealed partial class ImmichUploader : Uploader, IUploaderConfigWindow, IU
     }
 
     // Fills only null values and never overwrites what the user stored.
-    private void LoadSettingsFromManager()
+    private void FillMissingSettingsDefaults()
     {
-        var settings = (ImmichUploaderSettings?)_settings;
+        var settings = _settings;
         if (settings != null)
         {
             settings.AlbumName ??= "ZalviDex";
@@ -373,7 +373,7 @@ public sealed partial class ImmichUploader : Uploader, IUploaderConfigWindow, IU
     // uploadedAssetIds.
     private async Task<UploadResult> UploadAsync(Stream stream, string fileName)
     {
-        var settings = (ImmichUploaderSettings?)_settings ?? new ImmichUploaderSettings();
+        var settings = _settings ?? new ImmichUploaderSettings();
         var serverUrl = ImmichServerUrlNormalizer.Normalize(settings.ServerUrl);
 
         if (string.IsNullOrWhiteSpace(serverUrl))
@@ -439,7 +439,7 @@ public sealed partial class ImmichUploader : Uploader, IUploaderConfigWindow, IU
                     else
                     {
                         // Bulk Check
-                        var keys = candidateAssetIds.Select(id => new ImmichFinalStates.ImmichBulkUploadCheckItem
+                        var keys = candidateAssetIds.Select(id => new ImmichBulkUploadCheck.ImmichBulkUploadCheckItem
                         {
                             assetId = id.ToString(),
                             checksum = string.Empty
@@ -453,8 +453,8 @@ public sealed partial class ImmichUploader : Uploader, IUploaderConfigWindow, IU
                             foreach (var item in bulkResult.Results)
                             {
                                 if (!string.IsNullOrEmpty(item.AssetId) &&
-                                    item.Action == ImmichFinalStates.ASSET_ACTION_REJECT &&
-                                    item.Reason == ImmichFinalStates.ASSET_REASON_DUPLICATE)
+                                    item.Action == ImmichBulkUploadCheck.ASSET_ACTION_REJECT &&
+                                    item.Reason == ImmichBulkUploadCheck.ASSET_REASON_DUPLICATE)
                                 {
                                     validIds.Add(item.AssetId);
                                 }
@@ -492,7 +492,7 @@ public sealed partial class ImmichUploader : Uploader, IUploaderConfigWindow, IU
             // The file name is sent as the item ID and the SHA-1 as the checksum.
             if (settings.UseDuplicateCheck)
             {
-                var key = new ImmichFinalStates.ImmichBulkUploadCheckItem
+                var key = new ImmichBulkUploadCheck.ImmichBulkUploadCheckItem
                 {
                     assetId = fileName,
                     checksum = sha1Hash

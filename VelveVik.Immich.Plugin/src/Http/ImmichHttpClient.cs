@@ -238,7 +238,7 @@ internal sealed class ImmichHttpClient
     /// <summary>
     /// Bulk check if asset exists
     /// </summary>
-    public async Task<ImmichBulkUploadCheckItemResponse?> CheckBulkUploadAsync(ImmichFinalStates.ImmichBulkUploadCheckItem key)
+    public async Task<ImmichBulkUploadCheckItemResponse?> CheckBulkUploadAsync(ImmichBulkUploadCheck.ImmichBulkUploadCheckItem key)
     {
         var body = new { assets = new[] { key } };
         var request = CreateJsonRequest(HttpMethod.Post, "assets/bulk-upload-check", body);
@@ -263,7 +263,7 @@ internal sealed class ImmichHttpClient
     /// <summary>
     /// Bulk check assets existence (Bulk Version)
     /// </summary>
-    public async Task<ImmichBulkUploadCheckResponse?> BulkUploadCheckAsync(ImmichFinalStates.ImmichBulkUploadCheckItem[] keys)
+    public async Task<ImmichBulkUploadCheckResponse?> BulkUploadCheckAsync(ImmichBulkUploadCheck.ImmichBulkUploadCheckItem[] keys)
     {
         var body = new { assets = keys };
         return await PostJsonAsync<ImmichBulkUploadCheckResponse>("assets/bulk-upload-check", body).ConfigureAwait(false);

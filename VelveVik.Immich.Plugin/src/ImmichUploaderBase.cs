@@ -6,11 +6,11 @@ namespace VelveVik.Immich.Plugin;
 /// The SDK uploader with this plugin's stored settings in <c>_settings</c>; the same instance is
 /// <see cref="ImmichUploaderSettings.Current"/>, which the settings window saves into.
 /// </summary>
-public abstract class Uploader : ZalviDex.Uploaders.PluginSdk.Uploader
+public abstract class ImmichUploaderBase : ZalviDex.Uploaders.PluginSdk.Uploader
 {
     protected readonly ImmichUploaderSettings _settings;
 
-    protected Uploader()
+    protected ImmichUploaderBase()
     {
         _settings = ImmichUploaderSettings.Current = ImmichUploaderSettings.Load();
     }
