@@ -182,9 +182,9 @@ namespace ZalviDex.Tests
         public void LinuxSelectorDiagnostics_ReadTheSession()
         {
             var x11 = Diagnose(name => name == "DISPLAY" ? ":13" : null);
-            Assert.Equal("X11", x11.CurrentSessionType);
-            Assert.Equal(LinuxInteractiveRegionSelectorPreference.ZalviDexOverlay, x11.RecommendedPreference);
-            Assert.Equal("No xdg-desktop-portal backend installed", x11.PortalBackend.DisplayName);
+            Assert.Equal("X11", x11.SessionType);
+            Assert.Equal(LinuxInteractiveRegionSelectorPreference.ZalviDexOverlay, x11.AutomaticPreference);
+            Assert.Equal("No xdg-desktop-portal backend installed", x11.PortalBackendSummary);
 
             string data = NewTempFolder();
             Directory.CreateDirectory(Path.Combine(data, "xdg-desktop-portal", "portals"));
@@ -199,18 +199,18 @@ namespace ZalviDex.Tests
                 ["PATH"] = data,
             };
             var wayland = Diagnose(name => env.GetValueOrDefault(name));
-            Assert.Equal("Wayland", wayland.CurrentSessionType);
-            Assert.Equal("gtk", wayland.PortalBackend.DisplayName);
+            Assert.Equal("Wayland", wayland.SessionType);
+            Assert.Equal("gtk", wayland.PortalBackendSummary);
             Assert.Equal(
                 [LinuxInteractiveRegionSelectorPreference.Automatic, LinuxInteractiveRegionSelectorPreference.PortalDialog, LinuxInteractiveRegionSelectorPreference.Slurp],
-                wayland.AvailableSelectors);
-            Assert.Equal(LinuxInteractiveRegionSelectorPreference.PortalDialog, wayland.RecommendedPreference);
+                wayland.AvailablePreferences);
+            Assert.Equal(LinuxInteractiveRegionSelectorPreference.PortalDialog, wayland.AutomaticPreference);
 
             if (!OperatingSystem.IsLinux()) return;
-            var previous = PlatformServices.Interactive;
+            var previous = PlatformServices.InteractiveRegionSelector;
             try
             {
-                PlatformServices.Interactive = new InteractiveRegionSelectorService(name => name == "DISPLAY" ? ":13" : null);
+                PlatformServices.InteractiveRegionSelector = new InteractiveRegionSelectorService(name => name == "DISPLAY" ? ":13" : null);
                 Assert.Equal("No Linux region-selector decision has been recorded yet.", new SettingsViewModel().LinuxRegionSelectorLastDecisionText);
                 InteractiveRegionSelectorFactory.RecordDecision(new LinuxRegionSelectorRuntimeDecision(
                     "Region capture", "overlay", "ZalviDex overlay", LinuxInteractiveRegionSelectorPreference.Automatic,
@@ -223,7 +223,7 @@ namespace ZalviDex.Tests
             }
             finally
             {
-                PlatformServices.Interactive = previous;
+                PlatformServices.InteractiveRegionSelector = previous;
             }
         }
     }

@@ -4,7 +4,7 @@ using System.Reflection;
 namespace ZalviDex.Platform.Abstractions
 {
     /// <summary>
-    /// Display texts of enum values and the names the settings page reads off the Linux selector records.
+    /// Display texts of enum values and of the Linux selector records.
     /// </summary>
     public static class EnumExtensions
     {
@@ -22,17 +22,6 @@ namespace ZalviDex.Platform.Abstractions
             public string DisplayName => preference.GetDisplayName();
         }
 
-        extension(LinuxRegionSelectorDiagnostics diagnostics)
-        {
-            public string CurrentSessionType => diagnostics.SessionType;
-
-            public LinuxPortalBackend PortalBackend => new(diagnostics.PortalBackendSummary);
-
-            public IReadOnlyList<LinuxInteractiveRegionSelectorPreference> AvailableSelectors => diagnostics.AvailablePreferences;
-
-            public LinuxInteractiveRegionSelectorPreference RecommendedPreference => diagnostics.AutomaticPreference;
-        }
-
         extension(LinuxRegionSelectorRuntimeDecision decision)
         {
             public string Summary =>
@@ -40,9 +29,4 @@ namespace ZalviDex.Platform.Abstractions
                 $"requested {decision.RequestedPreference.GetDisplayName()}) {decision.Outcome} at {decision.TimestampUtc:yyyy-MM-dd HH:mm:ss} UTC";
         }
     }
-
-    /// <summary>
-    /// The xdg-desktop-portal backend as the diagnostics summarise it.
-    /// </summary>
-    public readonly record struct LinuxPortalBackend(string DisplayName);
 }

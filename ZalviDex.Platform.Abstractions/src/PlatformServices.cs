@@ -7,7 +7,7 @@ namespace ZalviDex.Platform.Abstractions
     {
         public static IPlatformRuntime Runtime { get; set; } = null!;
 
-        public static IInteractiveRegionSelectorService Interactive { get; set; } = null!;
+        public static IInteractiveRegionSelectorService InteractiveRegionSelector { get; set; } = null!;
 
         public static IScreenCaptureService ScreenCapture { get; set; } = null!;
 

@@ -32,7 +32,7 @@ namespace ZalviDex.UI
             SecretStore.Folder = SettingsManager.PersonalFolder;
             SettingsManager.LoadSettings();
             PlatformServices.Runtime = new AvaloniaPlatformRuntime();
-            PlatformServices.Interactive = new InteractiveRegionSelectorService();
+            PlatformServices.InteractiveRegionSelector = new InteractiveRegionSelectorService();
             PlatformServices.ScreenCapture = new X11ScreenCaptureService { RegionSelector = RegionSelectorOverlay.SelectAsync };
             PlatformServices.Window = new X11WindowService();
             DebugHelper.WriteLine($"{AppResources.ProductNameWithVersion} started.");

@@ -69,7 +69,7 @@ namespace ZalviDex.Core.Capture
         private async Task<(SKBitmap Still, SKRectI Rect)> SelectOnStillAsync()
         {
             var requested = SettingsManager.Settings.LinuxRegionSelectorPreference;
-            var diagnostics = PlatformServices.Interactive.GetDiagnostics();
+            var diagnostics = PlatformServices.InteractiveRegionSelector.GetDiagnostics();
             var effective = requested != LinuxInteractiveRegionSelectorPreference.Automatic && diagnostics.AvailablePreferences.Contains(requested)
                 ? requested : diagnostics.AutomaticPreference;
             var still = await CaptureFullScreenAsync();

@@ -197,7 +197,7 @@ namespace ZalviDex.UI.ViewModels
         /// view model is created.
         /// </summary>
         public IReadOnlyList<LinuxInteractiveRegionSelectorPreference> LinuxRegionSelectorPreferences { get; } =
-            PlatformServices.Interactive.LinuxRegionSelectorPreferences;
+            PlatformServices.InteractiveRegionSelector.LinuxRegionSelectorPreferences;
 
         public LinuxInteractiveRegionSelectorPreference LinuxRegionSelectorPreference
         {
@@ -230,15 +230,15 @@ namespace ZalviDex.UI.ViewModels
         /// </summary>
         private async Task PopulateLinuxRegionSelectorDiagnostics()
         {
-            var diagnostics = PlatformServices.Interactive.GetDiagnostics();
-            LinuxRegionSelectorCurrentSessionText = diagnostics.CurrentSessionType.ToString();
-            LinuxRegionSelectorPortalBackendText = diagnostics.PortalBackend.DisplayName;
+            var diagnostics = PlatformServices.InteractiveRegionSelector.GetDiagnostics();
+            LinuxRegionSelectorCurrentSessionText = diagnostics.SessionType;
+            LinuxRegionSelectorPortalBackendText = diagnostics.PortalBackendSummary;
             // Selector names are joined with ", ", so selectors named A and B give "A, B", and an
             // empty list gives "".
             LinuxRegionSelectorAvailableText = string.Join(
                 ", ",
-                diagnostics.AvailableSelectors.Select(descriptor => descriptor.DisplayName));
-            LinuxRegionSelectorAutomaticText = diagnostics.RecommendedPreference.GetDisplayName();
+                diagnostics.AvailablePreferences.Select(descriptor => descriptor.DisplayName));
+            LinuxRegionSelectorAutomaticText = diagnostics.AutomaticPreference.GetDisplayName();
             LinuxRegionSelectorLastDecisionText = (await InteractiveRegionSelectorFactory.TakeLastDecisionAsync())?.Summary
                 ?? "No Linux region-selector decision has been recorded yet.";
         }

@@ -11,7 +11,7 @@ namespace ZalviDex.RegionCapture.ScreenRecording;
 public class LinuxDiagnosticService : IDiagnosticService
 {
     public string WriteRegionCaptureDiagnostics(string personalFolder) =>
-        Write(personalFolder, "RegionCaptureDiagnostics", PlatformServices.Interactive.GetDiagnostics().ToString());
+        Write(personalFolder, "RegionCaptureDiagnostics", PlatformServices.InteractiveRegionSelector.GetDiagnostics().ToString());
 
     public string WriteRecordingDiagnostics(string personalFolder)
     {
