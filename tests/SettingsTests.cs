@@ -125,17 +125,17 @@ namespace ZalviDex.Tests
             var vm = new SettingsViewModel();
             Assert.True(vm.UseMyImagesFolder);
 
-            vm.UseMyImagesFolder0 = true;
+            vm.UseMyPicturesAppFolder = true;
             Assert.Equal(vm.PredefinedPath2, SettingsManager.Settings.DefaultFolderDestinationPath);
 
             string custom = Path.Combine(TestApp.TempRoot, "Custom shots");
-            vm.UsePersonalImages = true;
+            vm.UseCustomFolder = true;
             vm.CustomFolderPathText = custom;
             Assert.Equal(custom, vm.DefaultFolderDestinationPath);
 
             var reopened = new SettingsViewModel();
-            Assert.True(reopened.UsePersonalImages);
-            Assert.False(reopened.UseMyImagesFolder0);
+            Assert.True(reopened.UseCustomFolder);
+            Assert.False(reopened.UseMyPicturesAppFolder);
             Assert.Equal(custom, reopened.CustomFolderPathText);
         }
 

@@ -96,10 +96,10 @@ namespace ZalviDex.UI.ViewModels
             _isLoading = true;
             try
             {
-                SubscribeImageEffectsSettings();
-                SubscribeHistorySettings();
-                SubscribeRecentTasksSettings();
-                SubscribeOutputProperties();
+                LoadImageEffectsSettings();
+                LoadHistorySettings();
+                LoadRecentTasksSettings();
+                LoadOutputProperties();
                 SyncDefaultFolderDestinationOptionForCurrentPath();
             }
             finally
@@ -323,10 +323,10 @@ namespace ZalviDex.UI.ViewModels
         public IEnumerable<string> PresetPathOptions =>
             [PredefinedPath1, PredefinedPath2, PredefinedPath3, PredefinedPath4, PredefinedPath5, PredefinedPath6];
 
-        private bool _usePersonalImages;
+        private bool _useCustomFolder;
         private bool _useMyImagesFolder;
-        private bool _useMyImagesFolder0;
-        private bool _useMyImagesFolder1;
+        private bool _useMyPicturesAppFolder;
+        private bool _useMyPicturesScreenshotsFolder;
         private bool _useVelveVikDataPath;
         private bool _useVelveVikPortablePath;
         private bool _useVelveVikRoamingPath;
@@ -334,12 +334,12 @@ namespace ZalviDex.UI.ViewModels
         /// <summary>
         /// The custom-folder choice: the path comes from CustomFolderPathText.
         /// </summary>
-        public bool UsePersonalImages
+        public bool UseCustomFolder
         {
-            get => _usePersonalImages;
+            get => _useCustomFolder;
             set
             {
-                if (SetProperty(ref _usePersonalImages, value) && value && !_isLoading)
+                if (SetProperty(ref _useCustomFolder, value) && value && !_isLoading)
                 {
                     DefaultFolderDestinationPath = _defaultFolderDestinationPath;
                 }
@@ -348,9 +348,9 @@ namespace ZalviDex.UI.ViewModels
 
         public bool UseMyImagesFolder { get => _useMyImagesFolder; set => SetPresetOption(ref _useMyImagesFolder, value, PredefinedPath1); }
 
-        public bool UseMyImagesFolder0 { get => _useMyImagesFolder0; set => SetPresetOption(ref _useMyImagesFolder0, value, PredefinedPath2); }
+        public bool UseMyPicturesAppFolder { get => _useMyPicturesAppFolder; set => SetPresetOption(ref _useMyPicturesAppFolder, value, PredefinedPath2); }
 
-        public bool UseMyImagesFolder1 { get => _useMyImagesFolder1; set => SetPresetOption(ref _useMyImagesFolder1, value, PredefinedPath3); }
+        public bool UseMyPicturesScreenshotsFolder { get => _useMyPicturesScreenshotsFolder; set => SetPresetOption(ref _useMyPicturesScreenshotsFolder, value, PredefinedPath3); }
 
         public bool UseVelveVikDataPath { get => _useVelveVikDataPath; set => SetPresetOption(ref _useVelveVikDataPath, value, PredefinedPath4); }
 
@@ -366,7 +366,7 @@ namespace ZalviDex.UI.ViewModels
             get => _defaultFolderDestinationPath;
             set
             {
-                if (SetProperty(ref _defaultFolderDestinationPath, value ?? string.Empty) && UsePersonalImages)
+                if (SetProperty(ref _defaultFolderDestinationPath, value ?? string.Empty) && UseCustomFolder)
                 {
                     DefaultFolderDestinationPath = _defaultFolderDestinationPath;
                 }
@@ -380,7 +380,7 @@ namespace ZalviDex.UI.ViewModels
         {
             if (SetProperty(ref field, value, propertyName) && value && !_isLoading)
             {
-                IsCheckedWithDefaultPath(true, path);
+                SetDefaultFolderPath(true, path);
             }
         }
 

@@ -21,7 +21,7 @@ namespace ZalviDex.UI.ViewModels
     public sealed partial class SettingsViewModel
     {
         /// <summary>
-        /// Observable copies of the history and recent-task settings, filled by the Subscribe
+        /// Observable copies of the history and recent-task settings, filled by the Load
         /// methods below.
         /// </summary>
         [ObservableProperty] private bool _historySaveTasks;
@@ -42,13 +42,13 @@ namespace ZalviDex.UI.ViewModels
         /// Copies values from Settings into the observable fields only. Nothing in these methods
         /// writes back to Settings.
         /// </summary>
-        private void SubscribeHistorySettings()
+        private void LoadHistorySettings()
         {
             HistorySaveTasks = Settings.HistorySaveTasks;
             HistoryCheckURL = Settings.HistoryCheckURL;
         }
 
-        private void SubscribeRecentTasksSettings()
+        private void LoadRecentTasksSettings()
         {
             RecentTasksSave = Settings.RecentTasksSave;
             // No range is enforced on the count here. It is taken as stored.

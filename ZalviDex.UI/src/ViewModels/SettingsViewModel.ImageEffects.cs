@@ -98,7 +98,7 @@ namespace ZalviDex.UI.ViewModels
             };
         }
 
-        private void SubscribeImageEffectsSettings()
+        private void LoadImageEffectsSettings()
         {
             FolderDestinationThisPC = Settings.FolderDestinationThisPC;
         }

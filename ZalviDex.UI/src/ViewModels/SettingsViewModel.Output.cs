@@ -21,7 +21,7 @@ namespace ZalviDex.UI.ViewModels
         /// Mirrors output settings into observable properties. The two counters are raised
         /// explicitly because nothing above assigns them.
         /// </summary>
-        private void SubscribeOutputProperties()
+        private void LoadOutputProperties()
         {
             WhatsNewDataUrl = Settings.WhatsNewDataUrl;
             WhatsNewReleaseNotesBaseUrl = Settings.WhatsNewReleaseNotesBaseUrl;
@@ -69,21 +69,21 @@ namespace ZalviDex.UI.ViewModels
                     "MyImages");
             }
 
-            // Comparison is ordinal and case-sensitive. UsePersonalImages is true whenever the
+            // Comparison is ordinal and case-sensitive. UseCustomFolder is true whenever the
             // path is not one of the preset paths.
             var isPresetPath = PresetPathOptions.Contains(DefaultFolderDestinationPath, StringComparer.Ordinal);
-            UsePersonalImages = !isPresetPath;
+            UseCustomFolder = !isPresetPath;
             UseMyImagesFolder = string.Equals(DefaultFolderDestinationPath, PredefinedPath1, StringComparison.Ordinal);
-            UseMyImagesFolder0 = string.Equals(DefaultFolderDestinationPath, PredefinedPath2, StringComparison.Ordinal);
-            UseMyImagesFolder1 = string.Equals(DefaultFolderDestinationPath, PredefinedPath3, StringComparison.Ordinal);
+            UseMyPicturesAppFolder = string.Equals(DefaultFolderDestinationPath, PredefinedPath2, StringComparison.Ordinal);
+            UseMyPicturesScreenshotsFolder = string.Equals(DefaultFolderDestinationPath, PredefinedPath3, StringComparison.Ordinal);
             UseVelveVikDataPath = string.Equals(DefaultFolderDestinationPath, PredefinedPath4, StringComparison.Ordinal);
             UseVelveVikPortablePath = string.Equals(DefaultFolderDestinationPath, PredefinedPath5, StringComparison.Ordinal);
             UseVelveVikRoamingPath = string.Equals(DefaultFolderDestinationPath, PredefinedPath6, StringComparison.Ordinal);
 
-            var hasMatchingPreset = UsePersonalImages ||
+            var hasMatchingPreset = UseCustomFolder ||
                                     UseMyImagesFolder ||
-                                    UseMyImagesFolder0 ||
-                                    UseMyImagesFolder1 ||
+                                    UseMyPicturesAppFolder ||
+                                    UseMyPicturesScreenshotsFolder ||
                                     UseVelveVikDataPath ||
                                     UseVelveVikPortablePath ||
                                     UseVelveVikRoamingPath;
@@ -104,7 +104,7 @@ namespace ZalviDex.UI.ViewModels
         /// that field changed. Only a checked option also assigns through the public property.
         /// CustomFolderPathText is raised in both cases.
         /// </summary>
-        private bool IsCheckedWithDefaultPath(bool isChecked, string path)
+        private bool SetDefaultFolderPath(bool isChecked, string path)
         {
             var setAndNotify = SetProperty(ref _defaultFolderDestinationPath, path, nameof(DefaultFolderDestinationPath));
 
