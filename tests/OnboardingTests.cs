@@ -110,7 +110,7 @@ namespace ZalviDex.Tests
             Assert.True(vm.Ocr.IsOverSizeThreshold);
             foreach (var option in vm.Ocr.AvailableLanguages) option.IsSelected = option.Lang.Code is "eng" or "deu" or "fra";
             vm.Ocr.ToggleLanguageCommand.Execute("deu");
-            Assert.Equal(29, vm.Ocr.TotalSizeFormatted);
+            Assert.Equal(29, vm.Ocr.TotalSizeMb);
 
             var reports = new List<string>();
             CaptureManager.StatusReported += reports.Add;

@@ -53,9 +53,9 @@ public partial class OcrStepViewModel : ViewModelBase
 
     private IEnumerable<OcrLanguageOption> Selected => AvailableLanguages.Where(o => o.IsSelected);
 
-    public int TotalSizeFormatted => Selected.Where(o => !o.IsInstalled).Sum(o => o.SizeMb);
+    public int TotalSizeMb => Selected.Where(o => !o.IsInstalled).Sum(o => o.SizeMb);
 
-    public bool IsOverSizeThreshold => TotalSizeFormatted > SizeThresholdMb;
+    public bool IsOverSizeThreshold => TotalSizeMb > SizeThresholdMb;
 
     public string Summary => $"OCR languages: {string.Join(", ", Selected.Select(o => o.Lang.DisplayName))}";
 
@@ -65,7 +65,7 @@ public partial class OcrStepViewModel : ViewModelBase
     [RelayCommand]
     private void ToggleLanguage(string code)
     {
-        OnPropertyChanged(nameof(TotalSizeFormatted));
+        OnPropertyChanged(nameof(TotalSizeMb));
         OnPropertyChanged(nameof(IsOverSizeThreshold));
     }
 
@@ -76,10 +76,10 @@ public partial class OcrStepViewModel : ViewModelBase
     /// </summary>
     public async Task DownloadAsync()
     {
-        var codes = Selected.Where(o => !o.IsInstalled).ToList();
-        if (codes.Count > 0 && !Directory.Exists(OcrLanguageData.Folder)) codes = Selected.ToList();
+        var options = Selected.Where(o => !o.IsInstalled).ToList();
+        if (options.Count > 0 && !Directory.Exists(OcrLanguageData.Folder)) options = Selected.ToList();
         var failed = new List<string>();
-        foreach (var option in codes)
+        foreach (var option in options)
         {
             try
             {
