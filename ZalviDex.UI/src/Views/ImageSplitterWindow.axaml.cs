@@ -41,8 +41,7 @@ public partial class ImageSplitterWindow : SurfaceWindow
     /// </summary>
     private async void OnFilePickerRequested(object? sender, EventArgs e)
     {
-        var topLevel = StorageProvider;
-        var result = await topLevel.OpenFilePickerAsync(new FilePickerOpenOptions
+        var result = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = "Select image to split",
             AllowMultiple = false,
@@ -71,8 +70,7 @@ public partial class ImageSplitterWindow : SurfaceWindow
 
     private async void OnFolderPickerRequested(object? sender, EventArgs e)
     {
-        var topLevel = StorageProvider;
-        var result = await topLevel.OpenFolderPickerAsync(new FolderPickerOpenOptions
+        var result = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
         {
             Title = "Select output folder",
             AllowMultiple = false

@@ -34,8 +34,7 @@ public partial class VideoConverterWindow : SurfaceWindow
 
     private async void OnFilePickerRequested(object? sender, System.EventArgs e)
     {
-        var topLevel = StorageProvider;
-        var files = await topLevel.OpenFilePickerAsync(new FilePickerOpenOptions
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = "Select video file",
             AllowMultiple = false,
@@ -64,8 +63,7 @@ public partial class VideoConverterWindow : SurfaceWindow
 
     private async void OnFolderPickerRequested(object? sender, System.EventArgs e)
     {
-        var topLevel = StorageProvider;
-        var folders = await topLevel.OpenFolderPickerAsync(new FolderPickerOpenOptions
+        var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
         {
             Title = "Select output folder",
             AllowMultiple = false
