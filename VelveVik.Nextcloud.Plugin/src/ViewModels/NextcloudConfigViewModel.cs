@@ -12,14 +12,14 @@ namespace VelveVik.Nextcloud.Plugin.ViewModels;
 /// </summary>
 public partial class NextcloudConfigViewModel : ObservableObject
 {
-    private readonly NextcloudSettings _s;
+    private readonly NextcloudSettings _settings;
     private string? _loginUrl;
     private string? _pollEndpoint;
     private string? _pollToken;
 
     public NextcloudConfigViewModel(NextcloudSettings settings)
     {
-        _s = settings;
+        _settings = settings;
     }
 
     [ObservableProperty]
@@ -31,24 +31,24 @@ public partial class NextcloudConfigViewModel : ObservableObject
     [ObservableProperty]
     private string? _statusMessage;
 
-    public string ServerUrl { get => _s.ServerUrl; set => SetProperty(_s.ServerUrl, value, _s, (s, v) => s.ServerUrl = v); }
-    public string LoginName { get => _s.LoginName; set => SetProperty(_s.LoginName, value, _s, (s, v) => s.LoginName = v); }
-    public string? DisplayName { get => _s.DisplayName; set => SetProperty(_s.DisplayName, value, _s, (s, v) => s.DisplayName = v); }
-    public string? UserId { get => _s.UserId; set => SetProperty(_s.UserId, value, _s, (s, v) => s.UserId = v); }
-    public string? ServerProductName { get => _s.ServerProductName; set => SetProperty(_s.ServerProductName, value, _s, (s, v) => s.ServerProductName = v); }
-    public string? ServerVersion { get => _s.ServerVersion; set => SetProperty(_s.ServerVersion, value, _s, (s, v) => s.ServerVersion = v); }
-    public string? ThemeName { get => _s.ThemeName; set => SetProperty(_s.ThemeName, value, _s, (s, v) => s.ThemeName = v); }
-    public bool SupportsPublicLinks { get => _s.SupportsPublicLinks; set => SetProperty(_s.SupportsPublicLinks, value, _s, (s, v) => s.SupportsPublicLinks = v); }
-    public bool SupportsSharePasswords { get => _s.SupportsSharePasswords; set => SetProperty(_s.SupportsSharePasswords, value, _s, (s, v) => s.SupportsSharePasswords = v); }
-    public bool SupportsShareExpiry { get => _s.SupportsShareExpiry; set => SetProperty(_s.SupportsShareExpiry, value, _s, (s, v) => s.SupportsShareExpiry = v); }
-    public bool SupportsChunkedUpload { get => _s.SupportsChunkedUpload; set => SetProperty(_s.SupportsChunkedUpload, value, _s, (s, v) => s.SupportsChunkedUpload = v); }
-    public bool SupportsSearch { get => _s.SupportsSearch; set => SetProperty(_s.SupportsSearch, value, _s, (s, v) => s.SupportsSearch = v); }
-    public string RemotePath { get => _s.RemotePath; set => SetProperty(_s.RemotePath, value, _s, (s, v) => s.RemotePath = v); }
-    public bool UseChunkedUpload { get => _s.UseChunkedUpload; set => SetProperty(_s.UseChunkedUpload, value, _s, (s, v) => s.UseChunkedUpload = v); }
-    public decimal ChunkSizeMiB { get => _s.ChunkSizeMiB; set => SetProperty(_s.ChunkSizeMiB, value, _s, (s, v) => s.ChunkSizeMiB = v); }
-    public bool CreateShare { get => _s.CreateShare; set => SetProperty(_s.CreateShare, value, _s, (s, v) => s.CreateShare = v); }
-    public bool AutoExpireShare { get => _s.AutoExpireShare; set => SetProperty(_s.AutoExpireShare, value, _s, (s, v) => s.AutoExpireShare = v); }
-    public decimal ShareExpireDays { get => _s.ShareExpireDays; set => SetProperty(_s.ShareExpireDays, value, _s, (s, v) => s.ShareExpireDays = v); }
+    public string ServerUrl { get => _settings.ServerUrl; set => SetProperty(_settings.ServerUrl, value, _settings, (s, v) => s.ServerUrl = v); }
+    public string LoginName { get => _settings.LoginName; set => SetProperty(_settings.LoginName, value, _settings, (s, v) => s.LoginName = v); }
+    public string? DisplayName { get => _settings.DisplayName; set => SetProperty(_settings.DisplayName, value, _settings, (s, v) => s.DisplayName = v); }
+    public string? UserId { get => _settings.UserId; set => SetProperty(_settings.UserId, value, _settings, (s, v) => s.UserId = v); }
+    public string? ServerProductName { get => _settings.ServerProductName; set => SetProperty(_settings.ServerProductName, value, _settings, (s, v) => s.ServerProductName = v); }
+    public string? ServerVersion { get => _settings.ServerVersion; set => SetProperty(_settings.ServerVersion, value, _settings, (s, v) => s.ServerVersion = v); }
+    public string? ThemeName { get => _settings.ThemeName; set => SetProperty(_settings.ThemeName, value, _settings, (s, v) => s.ThemeName = v); }
+    public bool SupportsPublicLinks { get => _settings.SupportsPublicLinks; set => SetProperty(_settings.SupportsPublicLinks, value, _settings, (s, v) => s.SupportsPublicLinks = v); }
+    public bool SupportsSharePasswords { get => _settings.SupportsSharePasswords; set => SetProperty(_settings.SupportsSharePasswords, value, _settings, (s, v) => s.SupportsSharePasswords = v); }
+    public bool SupportsShareExpiry { get => _settings.SupportsShareExpiry; set => SetProperty(_settings.SupportsShareExpiry, value, _settings, (s, v) => s.SupportsShareExpiry = v); }
+    public bool SupportsChunkedUpload { get => _settings.SupportsChunkedUpload; set => SetProperty(_settings.SupportsChunkedUpload, value, _settings, (s, v) => s.SupportsChunkedUpload = v); }
+    public bool SupportsSearch { get => _settings.SupportsSearch; set => SetProperty(_settings.SupportsSearch, value, _settings, (s, v) => s.SupportsSearch = v); }
+    public string RemotePath { get => _settings.RemotePath; set => SetProperty(_settings.RemotePath, value, _settings, (s, v) => s.RemotePath = v); }
+    public bool UseChunkedUpload { get => _settings.UseChunkedUpload; set => SetProperty(_settings.UseChunkedUpload, value, _settings, (s, v) => s.UseChunkedUpload = v); }
+    public decimal ChunkSizeMiB { get => _settings.ChunkSizeMiB; set => SetProperty(_settings.ChunkSizeMiB, value, _settings, (s, v) => s.ChunkSizeMiB = v); }
+    public bool CreateShare { get => _settings.CreateShare; set => SetProperty(_settings.CreateShare, value, _settings, (s, v) => s.CreateShare = v); }
+    public bool AutoExpireShare { get => _settings.AutoExpireShare; set => SetProperty(_settings.AutoExpireShare, value, _settings, (s, v) => s.AutoExpireShare = v); }
+    public decimal ShareExpireDays { get => _settings.ShareExpireDays; set => SetProperty(_settings.ShareExpireDays, value, _settings, (s, v) => s.ShareExpireDays = v); }
 
     public string AppPassword
     {
@@ -104,7 +104,7 @@ public partial class NextcloudConfigViewModel : ObservableObject
         LoginName = (string?)login["loginName"] ?? string.Empty;
         AppPassword = (string?)login["appPassword"] ?? string.Empty;
         HasPendingBrowserLogin = false;
-        await NextcloudApi.RefreshProfileAsync(_s);
+        await NextcloudApi.RefreshProfileAsync(_settings);
         return $"Signed in as {DisplayName}.";
     });
 
@@ -115,7 +115,7 @@ public partial class NextcloudConfigViewModel : ObservableObject
     private Task RefreshProfileAsync() => RunAsync(async () =>
     {
         ServerUrl = NextcloudApi.NormalizeServerUrl(ServerUrl);
-        await NextcloudApi.RefreshProfileAsync(_s);
+        await NextcloudApi.RefreshProfileAsync(_settings);
         return $"Profile refreshed: {DisplayName} on {ServerProductName} {ServerVersion}.";
     });
 
@@ -129,9 +129,9 @@ public partial class NextcloudConfigViewModel : ObservableObject
     private Task ClearCredentialsAsync() => RunAsync(() =>
     {
         SecretStore.Remove(NextcloudSettings.AppPasswordKey);
-        _s.LoginName = string.Empty;
-        _s.UserId = _s.DisplayName = _s.ServerProductName = _s.ServerVersion = _s.ThemeName = null;
-        _s.SupportsPublicLinks = _s.SupportsSharePasswords = _s.SupportsShareExpiry = _s.SupportsChunkedUpload = _s.SupportsSearch = false;
+        _settings.LoginName = string.Empty;
+        _settings.UserId = _settings.DisplayName = _settings.ServerProductName = _settings.ServerVersion = _settings.ThemeName = null;
+        _settings.SupportsPublicLinks = _settings.SupportsSharePasswords = _settings.SupportsShareExpiry = _settings.SupportsChunkedUpload = _settings.SupportsSearch = false;
         return Task.FromResult<string?>("Stored credentials cleared.");
     });
 
@@ -155,7 +155,7 @@ public partial class NextcloudConfigViewModel : ObservableObject
         {
             IsBusy = false;
             Refresh();
-            await PluginSettingsManager.SaveAsync(NextcloudUploader.SettingsName, _s);
+            await PluginSettingsManager.SaveAsync(NextcloudUploader.SettingsName, _settings);
         }
     }
 }
