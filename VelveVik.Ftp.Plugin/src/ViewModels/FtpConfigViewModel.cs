@@ -8,11 +8,11 @@ namespace VelveVik.Ftp.Plugin.ViewModels;
 /// </summary>
 public partial class FtpConfigViewModel : ObservableObject
 {
-    private readonly FtpSettings _s;
+    private readonly FtpSettings _settings;
 
     public FtpConfigViewModel(FtpSettings settings)
     {
-        _s = settings;
+        _settings = settings;
     }
 
     public IReadOnlyList<FtpProtocol> Protocols { get; } = Enum.GetValues<FtpProtocol>();
@@ -22,17 +22,17 @@ public partial class FtpConfigViewModel : ObservableObject
     [ObservableProperty]
     private string? _statusMessage;
 
-    public string Name { get => _s.Name; set => SetProperty(_s.Name, value, _s, (s, v) => s.Name = v); }
-    public string Host { get => _s.Host; set => SetProperty(_s.Host, value, _s, (s, v) => s.Host = v); }
-    public int Port { get => _s.Port; set => SetProperty(_s.Port, value, _s, (s, v) => s.Port = v); }
-    public string Username { get => _s.Username; set => SetProperty(_s.Username, value, _s, (s, v) => s.Username = v); }
-    public bool IsActive { get => _s.IsActive; set => SetProperty(_s.IsActive, value, _s, (s, v) => s.IsActive = v); }
-    public string SubFolderPath { get => _s.SubFolderPath; set => SetProperty(_s.SubFolderPath, value, _s, (s, v) => s.SubFolderPath = v); }
-    public string BrowserProtocol { get => _s.BrowserProtocol; set => SetProperty(_s.BrowserProtocol, value, _s, (s, v) => s.BrowserProtocol = v); }
-    public string HttpHomePath { get => _s.HttpHomePath; set => SetProperty(_s.HttpHomePath, value, _s, (s, v) => s.HttpHomePath = v); }
-    public bool HttpHomePathAutoAddSubFolderPath { get => _s.HttpHomePathAutoAddSubFolderPath; set => SetProperty(_s.HttpHomePathAutoAddSubFolderPath, value, _s, (s, v) => s.HttpHomePathAutoAddSubFolderPath = v); }
-    public bool HttpHomePathNoExtension { get => _s.HttpHomePathNoExtension; set => SetProperty(_s.HttpHomePathNoExtension, value, _s, (s, v) => s.HttpHomePathNoExtension = v); }
-    public string Keypath { get => _s.Keypath; set => SetProperty(_s.Keypath, value, _s, (s, v) => s.Keypath = v); }
+    public string Name { get => _settings.Name; set => SetProperty(_settings.Name, value, _settings, (s, v) => s.Name = v); }
+    public string Host { get => _settings.Host; set => SetProperty(_settings.Host, value, _settings, (s, v) => s.Host = v); }
+    public int Port { get => _settings.Port; set => SetProperty(_settings.Port, value, _settings, (s, v) => s.Port = v); }
+    public string Username { get => _settings.Username; set => SetProperty(_settings.Username, value, _settings, (s, v) => s.Username = v); }
+    public bool IsActive { get => _settings.IsActive; set => SetProperty(_settings.IsActive, value, _settings, (s, v) => s.IsActive = v); }
+    public string SubFolderPath { get => _settings.SubFolderPath; set => SetProperty(_settings.SubFolderPath, value, _settings, (s, v) => s.SubFolderPath = v); }
+    public string BrowserProtocol { get => _settings.BrowserProtocol; set => SetProperty(_settings.BrowserProtocol, value, _settings, (s, v) => s.BrowserProtocol = v); }
+    public string HttpHomePath { get => _settings.HttpHomePath; set => SetProperty(_settings.HttpHomePath, value, _settings, (s, v) => s.HttpHomePath = v); }
+    public bool HttpHomePathAutoAddSubFolderPath { get => _settings.HttpHomePathAutoAddSubFolderPath; set => SetProperty(_settings.HttpHomePathAutoAddSubFolderPath, value, _settings, (s, v) => s.HttpHomePathAutoAddSubFolderPath = v); }
+    public bool HttpHomePathNoExtension { get => _settings.HttpHomePathNoExtension; set => SetProperty(_settings.HttpHomePathNoExtension, value, _settings, (s, v) => s.HttpHomePathNoExtension = v); }
+    public string Keypath { get => _settings.Keypath; set => SetProperty(_settings.Keypath, value, _settings, (s, v) => s.Keypath = v); }
     public bool IsFtps => Protocol == FtpProtocol.FTPS;
     public bool IsSftp => Protocol == FtpProtocol.SFTP;
 
@@ -51,10 +51,10 @@ public partial class FtpConfigViewModel : ObservableObject
     // A port still at a protocol's default follows the protocol: FTP and explicit FTPS 21, implicit FTPS 990, SFTP 22.
     public FtpProtocol Protocol
     {
-        get => _s.Protocol;
+        get => _settings.Protocol;
         set
         {
-            if (SetProperty(_s.Protocol, value, _s, (s, v) => s.Protocol = v))
+            if (SetProperty(_settings.Protocol, value, _settings, (s, v) => s.Protocol = v))
             {
                 SetDefaultPort();
                 OnPropertyChanged(nameof(IsFtps));
@@ -65,10 +65,10 @@ public partial class FtpConfigViewModel : ObservableObject
 
     public FtpsEncryption FtpsEncryption
     {
-        get => _s.FtpsEncryption;
+        get => _settings.FtpsEncryption;
         set
         {
-            if (SetProperty(_s.FtpsEncryption, value, _s, (s, v) => s.FtpsEncryption = v))
+            if (SetProperty(_settings.FtpsEncryption, value, _settings, (s, v) => s.FtpsEncryption = v))
             {
                 SetDefaultPort();
             }
