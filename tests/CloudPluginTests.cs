@@ -84,11 +84,11 @@ namespace ZalviDex.Tests
             var viewModel = (ImgurConfigViewModel)uploader.CreateConfigView().DataContext!;
             viewModel.CallbackUrl = "https://example.com/cb#error=access_denied";
             viewModel.CompleteLoginCommand.Execute(null);
-            Assert.Contains("access_denied", viewModel.AnonymousInfo);
+            Assert.Contains("access_denied", viewModel.AccountInfo);
             using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
             viewModel.CallbackUrl = (await browser.GetAsync(server + "/oauth2/authorize?client_id=cid&response_type=token")).Headers.Location!.ToString();
             viewModel.CompleteLoginCommand.Execute(null);
-            Assert.True(viewModel.IsLoggedIn, viewModel.AnonymousInfo);
+            Assert.True(viewModel.IsLoggedIn, viewModel.AccountInfo);
 
             await viewModel.LoadAlbumsCommand.ExecuteAsync(null);
             viewModel.SelectedAlbum = viewModel.Albums.Single(album => album.Title == "Trips");

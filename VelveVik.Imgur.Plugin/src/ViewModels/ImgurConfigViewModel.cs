@@ -20,7 +20,7 @@ public partial class ImgurConfigViewModel : ObservableObject
     private string? _loginInfo;
 
     [ObservableProperty] private string _clientId;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(AnonymousInfo))] private int _accountType;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(AccountInfo))] private int _accountType;
     [ObservableProperty] private bool _isLoggedIn = SecretStore.Get(ImgurUploader.TokenKey) != null;
     [ObservableProperty] private string _callbackUrl = string.Empty;
     [ObservableProperty] private bool _uploadToSelectedAlbum;
@@ -43,7 +43,7 @@ public partial class ImgurConfigViewModel : ObservableObject
 
     public ObservableCollection<ImgurAlbum> Albums { get; } = new();
 
-    public string? AnonymousInfo => AccountType == 0
+    public string? AccountInfo => AccountType == 0
         ? "Anonymous uploads belong to no account: keep the deletion link of each upload to remove it."
         : _loginInfo;
 
@@ -85,7 +85,7 @@ public partial class ImgurConfigViewModel : ObservableObject
         {
             _loginInfo = ex.Message;
         }
-        OnPropertyChanged(nameof(AnonymousInfo));
+        OnPropertyChanged(nameof(AccountInfo));
     }
 
     [RelayCommand]
