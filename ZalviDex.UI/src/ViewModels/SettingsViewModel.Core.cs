@@ -210,7 +210,7 @@ namespace ZalviDex.UI.ViewModels
         /// <summary>
         /// Makes the view re-read the save folder and the custom path after the settings changed.
         /// </summary>
-        private void RefreshImageExplorerItems()
+        private void RefreshSaveFolderPaths()
         {
             OnPropertyChanged(nameof(DefaultFolderDestinationPath));
             OnPropertyChanged(nameof(CustomFolderPathText));

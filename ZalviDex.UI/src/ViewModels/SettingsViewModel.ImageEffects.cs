@@ -114,7 +114,7 @@ namespace ZalviDex.UI.ViewModels
             {
                 try
                 {
-                    RefreshImageExplorerItems();
+                    RefreshSaveFolderPaths();
                     OnPropertyChanged(nameof(FolderDestinationThisPC));
                 }
                 catch (Exception ex)

@@ -54,10 +54,10 @@ namespace ZalviDex.UI.ViewModels
         /// </summary>
         private string _defaultFolderDestinationPath = AppDomain.CurrentDomain.BaseDirectory;
 
-        private void RefreshImageExplorerItemsWithDefaultPath()
+        private void RefreshSaveFolderPathsWithDefaultPath()
         {
             Initialize();
-            RefreshImageExplorerItems();
+            RefreshSaveFolderPaths();
         }
 
         private void SyncDefaultFolderDestinationOptionForCurrentPath()
